@@ -1,0 +1,83 @@
+using System;
+using System.Collections;
+using System.IO;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
+using Org.BouncyCastle.X509.Store;
+
+namespace Security.Tests
+{
+    /// <summary>Test certificates made on the fly, and CMS signatures with them.</summary>
+    public class TestCert
+    {
+        public X509Certificate Certificate;
+        public AsymmetricKeyParameter PrivateKey;
+
+        public static TestCert Make(string subject, string crlUrl = null)
+        {
+            var random = new SecureRandom();
+            var keys = new RsaKeyPairGenerator();
+            keys.Init(new KeyGenerationParameters(random, 2048));
+            AsymmetricCipherKeyPair pair = keys.GenerateKeyPair();
+            var gen = new X509V3CertificateGenerator();
+            gen.SetSerialNumber(BigInteger.ValueOf(DateTime.UtcNow.Ticks));
+            gen.SetIssuerDN(new X509Name(subject));
+            gen.SetSubjectDN(new X509Name(subject));
+            gen.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+            gen.SetNotAfter(DateTime.UtcNow.AddYears(1));
+            gen.SetPublicKey(pair.Public);
+            gen.AddExtension(X509Extensions.KeyUsage, true, new KeyUsage(KeyUsage.DigitalSignature | KeyUsage.NonRepudiation | KeyUsage.CrlSign | KeyUsage.KeyCertSign));
+            if (crlUrl != null)
+            {
+                var name = new GeneralNames(new GeneralName(GeneralName.UniformResourceIdentifier, crlUrl));
+                gen.AddExtension(X509Extensions.CrlDistributionPoints, false,
+                    new CrlDistPoint(new[] { new DistributionPoint(new DistributionPointName(name), null, null) }));
+            }
+            var cert = gen.Generate(new Asn1SignatureFactory("SHA256WITHRSA", pair.Private, random));
+            return new TestCert { Certificate = cert, PrivateKey = pair.Private };
+        }
+
+        /// <summary>PKCS#12 with the legacy encryption that Mono reads.</summary>
+        public byte[] ToPfx(string password)
+        {
+            var store = new Pkcs12StoreBuilder().Build();
+            store.SetKeyEntry("key", new AsymmetricKeyEntry(PrivateKey), new[] { new X509CertificateEntry(Certificate) });
+            using (var ms = new MemoryStream())
+            {
+                store.Save(ms, password.ToCharArray(), new SecureRandom());
+                return Pkcs12Utilities.ConvertToDefiniteLength(ms.ToArray(), password.ToCharArray());
+            }
+        }
+
+        public System.Security.Cryptography.X509Certificates.X509Certificate2 ToX509Certificate2(string password = "test")
+        {
+            return new System.Security.Cryptography.X509Certificates.X509Certificate2(ToPfx(password), password,
+                System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.Exportable | System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.PersistKeySet);
+        }
+
+        public byte[] SignCms(byte[] content, bool attached)
+        {
+            var gen = new CmsSignedDataGenerator();
+            gen.AddSigner(PrivateKey, Certificate, CmsSignedGenerator.DigestSha256);
+            gen.AddCertificates(X509StoreFactory.Create("Certificate/Collection", new X509CollectionStoreParameters(new ArrayList { Certificate })));
+            return gen.Generate(new CmsProcessableByteArray(content), attached).GetEncoded();
+        }
+    }
+
+    public static class TempFiles
+    {
+        public static string Write(byte[] data, string ext = ".bin")
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ext);
+            File.WriteAllBytes(path, data);
+            return path;
+        }
+    }
+}
