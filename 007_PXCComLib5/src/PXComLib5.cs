@@ -769,6 +769,29 @@ namespace PXCComLib5
         [System.Runtime.InteropServices.DispId(110)]
         [System.Runtime.InteropServices.TypeLibFunc(System.Runtime.InteropServices.TypeLibFuncFlags.FHidden)]
         public virtual extern int AddBookmakrkItem([System.Runtime.InteropServices.In] int nParent, [System.Runtime.InteropServices.In] int dwDetectFlags, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr), System.Runtime.InteropServices.In] string sDet_FontName, [System.Runtime.InteropServices.In] int nDet_FontStyle, [System.Runtime.InteropServices.In] int nDet_Size, [System.Runtime.InteropServices.In] int nDet_SizeDelta, [System.Runtime.InteropServices.In] int nDet_TextColor, [System.Runtime.InteropServices.In] int dwDisplayFlags, [System.Runtime.InteropServices.In] int dwDisplayColor);
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [System.Runtime.InteropServices.DispId(1)]
+        public virtual extern void set_Option([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr), System.Runtime.InteropServices.In] string sName, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Struct), System.Runtime.InteropServices.In] object pValue);
+
+        [System.Runtime.InteropServices.DispId(2)]
+        public virtual extern string Name { [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)][return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr)] get; }
+
+        public virtual extern event _IPXCPrinterEvents_OnStartDocEventHandler OnStartDoc;
+
+        public virtual extern event _IPXCPrinterEvents_OnStartPageEventHandler OnStartPage;
+
+        public virtual extern event _IPXCPrinterEvents_OnEndPageEventHandler OnEndPage;
+
+        public virtual extern event _IPXCPrinterEvents_OnEndDocEventHandler OnEndDoc;
+
+        public virtual extern event _IPXCPrinterEvents_OnFileSavedEventHandler OnFileSaved;
+
+        public virtual extern event _IPXCPrinterEvents_OnFileSentEventHandler OnFileSent;
+
+        public virtual extern event _IPXCPrinterEvents_OnErrorEventHandler OnError;
+
+        public virtual extern event _IPXCPrinterEvents_OnDocSpooledEventHandler OnDocSpooled;
     }
 
     /// <summary>
@@ -789,5 +812,279 @@ namespace PXCComLib5
         void RemoveOrphanPrinters(
             [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr), System.Runtime.InteropServices.In] string pServerName,
             [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr), System.Runtime.InteropServices.In] string pPrinterName);
+    }
+
+    /// <summary>
+    /// The printer's dual interface, as the coclass implements it. Its members keep the coclass's
+    /// DispIds; Option is a parameterized property, reached through its put accessor.
+    /// </summary>
+    [System.Runtime.InteropServices.ComImport]
+    [System.Runtime.InteropServices.TypeLibType(System.Runtime.InteropServices.TypeLibTypeFlags.FDispatchable | System.Runtime.InteropServices.TypeLibTypeFlags.FNonExtensible | System.Runtime.InteropServices.TypeLibTypeFlags.FDual)]
+    [System.Runtime.InteropServices.Guid("6C5A7E1D-2F3B-4B8E-9D41-0A7C3E5B9F12")]
+    public interface IPXCPrinter
+    {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [System.Runtime.InteropServices.DispId(1)]
+        void set_Option([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr), System.Runtime.InteropServices.In] string sName, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Struct), System.Runtime.InteropServices.In] object pValue);
+
+        [System.Runtime.InteropServices.DispId(2)]
+        string Name { [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)][return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr)] get; }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [System.Runtime.InteropServices.DispId(3)]
+        void SetRegInfo([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr), System.Runtime.InteropServices.In] string pRegKey, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr), System.Runtime.InteropServices.In] string pDevCode);
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [System.Runtime.InteropServices.DispId(4)]
+        void ResetDefaults();
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [System.Runtime.InteropServices.DispId(5)]
+        void ApplyOptions([System.Runtime.InteropServices.In] int dwFlags);
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [System.Runtime.InteropServices.DispId(7)]
+        void PrintDocument([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr), System.Runtime.InteropServices.In] string documentFileName, [System.Runtime.InteropServices.In] int waitForFinish);
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [System.Runtime.InteropServices.DispId(8)]
+        void WaitForPrintEvent([System.Runtime.InteropServices.In] PXCComLib5.PrintEvent @event, [System.Runtime.InteropServices.In] int timeOut);
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [System.Runtime.InteropServices.DispId(9)]
+        int AddBookmarkItem([System.Runtime.InteropServices.In] int nParent, [System.Runtime.InteropServices.In] int dwDetectFlags, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr), System.Runtime.InteropServices.In] string sDet_FontName, [System.Runtime.InteropServices.In] int nDet_FontStyle, [System.Runtime.InteropServices.In] int nDet_Size, [System.Runtime.InteropServices.In] int nDet_SizeDelta, [System.Runtime.InteropServices.In] int nDet_TextColor, [System.Runtime.InteropServices.In] int dwDisplayFlags, [System.Runtime.InteropServices.In] int dwDisplayColor);
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [System.Runtime.InteropServices.DispId(10)]
+        void AddTextWatermark([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr), System.Runtime.InteropServices.In] string sName, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr), System.Runtime.InteropServices.In] string sText, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr), System.Runtime.InteropServices.In] string sFontName, [System.Runtime.InteropServices.In] int dwFontWeight, [System.Runtime.InteropServices.In] int bItalic, [System.Runtime.InteropServices.In] int bOutline, [System.Runtime.InteropServices.In] int nFontSize, [System.Runtime.InteropServices.In] int nLineWidth, [System.Runtime.InteropServices.In] int nTextColor, [System.Runtime.InteropServices.In] int dwAlign, [System.Runtime.InteropServices.In] int xOffset, [System.Runtime.InteropServices.In] int yOffset, [System.Runtime.InteropServices.In] int nAngle, [System.Runtime.InteropServices.In] int dwOpacity, [System.Runtime.InteropServices.In] int dwFlags, [System.Runtime.InteropServices.In] int dwPlaceType, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr), System.Runtime.InteropServices.In] string sRange);
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [System.Runtime.InteropServices.DispId(11)]
+        void AddImageWatermark([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr), System.Runtime.InteropServices.In] string sName, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr), System.Runtime.InteropServices.In] string sImageFileName, [System.Runtime.InteropServices.In] int dwTransColor, [System.Runtime.InteropServices.In] int dwWidth, [System.Runtime.InteropServices.In] int dwHeight, [System.Runtime.InteropServices.In] int dwAlign, [System.Runtime.InteropServices.In] int xOffset, [System.Runtime.InteropServices.In] int yOffset, [System.Runtime.InteropServices.In] int nAngle, [System.Runtime.InteropServices.In] int dwOpacity, [System.Runtime.InteropServices.In] int dwFlags, [System.Runtime.InteropServices.In] int dwPlaceType, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr), System.Runtime.InteropServices.In] string sRange);
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [System.Runtime.InteropServices.DispId(12)]
+        void StorePrinterOptions([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Interface), System.Runtime.InteropServices.In] IStream pStream);
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [System.Runtime.InteropServices.DispId(13)]
+        void ReStorePrinterOptions([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Interface), System.Runtime.InteropServices.In] IStream pStream);
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [System.Runtime.InteropServices.DispId(14)]
+        void SetAsDefaultPrinter();
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [System.Runtime.InteropServices.DispId(15)]
+        void RestoreDefaultPrinter();
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [System.Runtime.InteropServices.DispId(16)]
+        void AddSMTPServer([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr), System.Runtime.InteropServices.In] string sName, [System.Runtime.InteropServices.In] int nPort, [System.Runtime.InteropServices.In] int bNeedAuth, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr), System.Runtime.InteropServices.In] string sUser, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr), System.Runtime.InteropServices.In] string sPassword, [System.Runtime.InteropServices.In] int bSecureConnection);
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [System.Runtime.InteropServices.DispId(17)]
+        void ShowSettings([System.Runtime.InteropServices.In, System.Runtime.InteropServices.ComAliasName("PXCComLib5.ULONG_PTR")] uint hParent, out bool bOK);
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        [System.Runtime.InteropServices.DispId(110)]
+        [System.Runtime.InteropServices.TypeLibFunc(System.Runtime.InteropServices.TypeLibFuncFlags.FHidden)]
+        int AddBookmakrkItem([System.Runtime.InteropServices.In] int nParent, [System.Runtime.InteropServices.In] int dwDetectFlags, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr), System.Runtime.InteropServices.In] string sDet_FontName, [System.Runtime.InteropServices.In] int nDet_FontStyle, [System.Runtime.InteropServices.In] int nDet_Size, [System.Runtime.InteropServices.In] int nDet_SizeDelta, [System.Runtime.InteropServices.In] int nDet_TextColor, [System.Runtime.InteropServices.In] int dwDisplayFlags, [System.Runtime.InteropServices.In] int dwDisplayColor);
+
+    }
+
+    /// <summary>
+    /// Coclass interface: "new CPXCPrinter()" creates CPXCPrinterClass through COM, and its events
+    /// come from _IPXCPrinterEvents_Event.
+    /// </summary>
+    [System.Runtime.InteropServices.ComImport]
+    [System.Runtime.InteropServices.Guid("6C5A7E1D-2F3B-4B8E-9D41-0A7C3E5B9F12")]
+    [System.Runtime.InteropServices.CoClass(typeof(CPXCPrinterClass))]
+    public interface CPXCPrinter : IPXCPrinter, _IPXCPrinterEvents_Event
+    {
+    }
+
+    [System.Runtime.InteropServices.ComImport]
+    [System.Runtime.InteropServices.Guid("127EDB28-902F-4487-AC32-3EF045C7AB9F")]
+    [System.Runtime.InteropServices.CoClass(typeof(CPXCControlExClass))]
+    public interface CPXCControlEx : IPXCControlEx
+    {
+    }
+
+    /// <summary>
+    /// The outgoing event interface of the printer. Its Guid is the one the event provider asks the
+    /// connection-point container for.
+    /// </summary>
+    [System.Runtime.InteropServices.ComImport]
+    [System.Runtime.InteropServices.Guid("3A5C8949-679E-4E2B-BA27-59AD6B1DBE40")]
+    [System.Runtime.InteropServices.InterfaceType(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIDispatch)]
+    [System.Runtime.InteropServices.TypeLibType(System.Runtime.InteropServices.TypeLibTypeFlags.FHidden | System.Runtime.InteropServices.TypeLibTypeFlags.FDispatchable)]
+    public interface _IPXCPrinterEvents
+    {
+        [System.Runtime.InteropServices.DispId(1)]
+        void OnStartDoc(int a, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr)] string b, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr)] string c);
+
+        [System.Runtime.InteropServices.DispId(2)]
+        void OnStartPage(int a, int b);
+
+        [System.Runtime.InteropServices.DispId(3)]
+        void OnEndPage(int a, int b);
+
+        [System.Runtime.InteropServices.DispId(4)]
+        void OnEndDoc(int a, int b);
+
+        [System.Runtime.InteropServices.DispId(5)]
+        void OnFileSaved(int a, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr)] string b);
+
+        [System.Runtime.InteropServices.DispId(6)]
+        void OnFileSent(int a, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr)] string b);
+
+        [System.Runtime.InteropServices.DispId(7)]
+        void OnError(int a, int b);
+
+        [System.Runtime.InteropServices.DispId(8)]
+        void OnDocSpooled(int a, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr)] string b, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr)] string c);
+    }
+
+    /// <summary>
+    /// The .NET events over _IPXCPrinterEvents; _IPXCPrinterEvents_EventProvider turns their add and
+    /// remove into Advise and Unadvise.
+    /// </summary>
+    [System.Runtime.InteropServices.ComEventInterface(typeof(_IPXCPrinterEvents), typeof(_IPXCPrinterEvents_EventProvider))]
+    [System.Runtime.InteropServices.TypeLibType(System.Runtime.InteropServices.TypeLibTypeFlags.FHidden)]
+    [System.Runtime.InteropServices.ComVisible(false)]
+    public interface _IPXCPrinterEvents_Event
+    {
+        event _IPXCPrinterEvents_OnStartDocEventHandler OnStartDoc;
+        event _IPXCPrinterEvents_OnStartPageEventHandler OnStartPage;
+        event _IPXCPrinterEvents_OnEndPageEventHandler OnEndPage;
+        event _IPXCPrinterEvents_OnEndDocEventHandler OnEndDoc;
+        event _IPXCPrinterEvents_OnFileSavedEventHandler OnFileSaved;
+        event _IPXCPrinterEvents_OnFileSentEventHandler OnFileSent;
+        event _IPXCPrinterEvents_OnErrorEventHandler OnError;
+        event _IPXCPrinterEvents_OnDocSpooledEventHandler OnDocSpooled;
+    }
+
+    [System.Runtime.InteropServices.ComVisible(false)]
+    public delegate void _IPXCPrinterEvents_OnStartDocEventHandler(int a, string b, string c);
+
+    [System.Runtime.InteropServices.ComVisible(false)]
+    public delegate void _IPXCPrinterEvents_OnStartPageEventHandler(int a, int b);
+
+    [System.Runtime.InteropServices.ComVisible(false)]
+    public delegate void _IPXCPrinterEvents_OnEndPageEventHandler(int a, int b);
+
+    [System.Runtime.InteropServices.ComVisible(false)]
+    public delegate void _IPXCPrinterEvents_OnEndDocEventHandler(int a, int b);
+
+    [System.Runtime.InteropServices.ComVisible(false)]
+    public delegate void _IPXCPrinterEvents_OnFileSavedEventHandler(int a, string b);
+
+    [System.Runtime.InteropServices.ComVisible(false)]
+    public delegate void _IPXCPrinterEvents_OnFileSentEventHandler(int a, string b);
+
+    [System.Runtime.InteropServices.ComVisible(false)]
+    public delegate void _IPXCPrinterEvents_OnErrorEventHandler(int a, int b);
+
+    [System.Runtime.InteropServices.ComVisible(false)]
+    public delegate void _IPXCPrinterEvents_OnDocSpooledEventHandler(int a, string b, string c);
+
+    /// <summary>
+    /// The print event that WaitForPrintEvent waits for. Its values are those of the type library.
+    /// </summary>
+    public enum PrintEvent
+    {
+    }
+
+    /// <summary>
+    /// The COM stream that StorePrinterOptions and ReStorePrinterOptions take.
+    /// </summary>
+    [System.Runtime.InteropServices.ComImport]
+    [System.Runtime.InteropServices.Guid("0000000C-0000-0000-C000-000000000046")]
+    [System.Runtime.InteropServices.InterfaceType(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsIUnknown)]
+    public interface IStream
+    {
+    }
+
+    internal sealed partial class _IPXCPrinterEvents_EventProvider
+    {
+        event _IPXCPrinterEvents_OnStartDocEventHandler _IPXCPrinterEvents_Event.OnStartDoc
+        {
+            add { add_OnStartDoc(value); }
+            remove { remove_OnStartDoc(value); }
+        }
+
+        event _IPXCPrinterEvents_OnStartPageEventHandler _IPXCPrinterEvents_Event.OnStartPage
+        {
+            add { add_OnStartPage(value); }
+            remove { remove_OnStartPage(value); }
+        }
+
+        event _IPXCPrinterEvents_OnEndPageEventHandler _IPXCPrinterEvents_Event.OnEndPage
+        {
+            add { add_OnEndPage(value); }
+            remove { remove_OnEndPage(value); }
+        }
+
+        event _IPXCPrinterEvents_OnEndDocEventHandler _IPXCPrinterEvents_Event.OnEndDoc
+        {
+            add { add_OnEndDoc(value); }
+            remove { remove_OnEndDoc(value); }
+        }
+
+        event _IPXCPrinterEvents_OnFileSavedEventHandler _IPXCPrinterEvents_Event.OnFileSaved
+        {
+            add { add_OnFileSaved(value); }
+            remove { remove_OnFileSaved(value); }
+        }
+
+        event _IPXCPrinterEvents_OnFileSentEventHandler _IPXCPrinterEvents_Event.OnFileSent
+        {
+            add { add_OnFileSent(value); }
+            remove { remove_OnFileSent(value); }
+        }
+
+        event _IPXCPrinterEvents_OnErrorEventHandler _IPXCPrinterEvents_Event.OnError
+        {
+            add { add_OnError(value); }
+            remove { remove_OnError(value); }
+        }
+
+        event _IPXCPrinterEvents_OnDocSpooledEventHandler _IPXCPrinterEvents_Event.OnDocSpooled
+        {
+            add { add_OnDocSpooled(value); }
+            remove { remove_OnDocSpooled(value); }
+        }
+
+        /// <summary>
+        /// Unadvises every sink still in the list and releases the connection point, so the
+        /// provider holds nothing of the source afterwards.
+        /// </summary>
+        public void Finalize()
+        {
+            bool lockTaken = false;
+            try
+            {
+                System.Threading.Monitor.Enter(this, ref lockTaken);
+                if (m_ConnectionPoint != null)
+                {
+                    System.Runtime.InteropServices.ComTypes.IConnectionPoint connectionPoint = m_ConnectionPoint;
+                    System.Collections.ArrayList sinks = m_aEventSinkHelpers;
+                    m_ConnectionPoint = null;
+                    m_aEventSinkHelpers = null;
+                    foreach (_IPXCPrinterEvents_SinkHelper helper in sinks)
+                        connectionPoint.Unadvise(helper.m_dwCookie);
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(connectionPoint);
+                }
+            }
+            catch (System.Exception)
+            {
+            }
+            finally
+            {
+                if (lockTaken)
+                    System.Threading.Monitor.Exit(this);
+            }
+        }
     }
 }
