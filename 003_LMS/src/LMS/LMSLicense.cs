@@ -344,8 +344,8 @@ namespace LMS
 
                     var smtp = new SmtpClient
                     {
-                        Host = "smtp.gmail.com",
-                        Port = 587,
+                        Host = Helpers.Setting("LMS_SMTP_HOST", "smtp.gmail.com"),
+                        Port = int.Parse(Helpers.Setting("LMS_SMTP_PORT", "587")),
                         EnableSsl = true,
                         DeliveryMethod = SmtpDeliveryMethod.Network,
                         Credentials = new NetworkCredential(fromAddress.Address, _emailFromPassword),

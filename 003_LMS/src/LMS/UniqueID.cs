@@ -31,7 +31,7 @@ namespace LMS
     {
         internal override string Get()
         {
-            var driveQuery = new ManagementClass("win32_processor");
+            var driveQuery = new ManagementClass("win32_baseboard");
             var modemCollection = driveQuery.GetInstances();
             string mid = string.Empty;
 

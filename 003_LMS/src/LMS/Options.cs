@@ -1,6 +1,6 @@
 using System;
 
-namespace LanvoTix
+namespace LMS
 {
     /// <summary>
     /// Machine is zero, so it means no flag is set, and HasFlag(Machine) is true for every value.
@@ -31,5 +31,22 @@ namespace LanvoTix
         Expired,
         Invalid_License,
         License_Not_Found
+    }
+
+    /// <summary>
+    /// What a queued usage update does: replace the counter's value, or add to it.
+    /// </summary>
+    public enum Action
+    {
+        Update,
+        Add
+    }
+
+    /// <summary>
+    /// The passphrase that the stores encrypt saved licences with.
+    /// </summary>
+    internal static class LM
+    {
+        internal const string SecretKey = "Torrelia LMS local licence";
     }
 }

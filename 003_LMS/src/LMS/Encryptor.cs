@@ -4,7 +4,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 
-namespace LanvoTix
+namespace LMS
 {
     /// <summary>
     /// Output is base64 of [16-byte salt][16-byte IV][ciphertext]; both sides must agree on this

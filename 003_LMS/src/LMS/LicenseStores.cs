@@ -4,7 +4,7 @@ using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
 
-namespace LanvoTix
+namespace LMS
 {
     /// <summary>
     /// Stores licences as plain files; path here is a full file path.
@@ -134,8 +134,8 @@ namespace LanvoTix
                         // The writer is not disposed, so Flush is what pushes the data out before
                         // the stream closes.
                         var stream = new StreamWriter(isolatedStream);
-                        // WriteLine adds a line break, so text read back ends with a newline.
-                        stream.WriteLine(data);
+                        // Written as is, so the text read back matches its .pki hash.
+                        stream.Write(data);
                        stream.Flush();
 
                     }
@@ -146,7 +146,7 @@ namespace LanvoTix
                     using (var isolatedStream = new IsolatedStorageFileStream(path, FileMode.Create, storage))
                     {
                         var stream = new StreamWriter(isolatedStream);
-                        stream.WriteLine(data);
+                        stream.Write(data);
                         stream.Flush();
 
                     }
@@ -159,8 +159,8 @@ namespace LanvoTix
         {
             using (IsolatedStorageFile storage = IsolatedStorageFile.GetUserStoreForAssembly())
             {
-                // Matches names ending in "lic" inside TORRELIA, with or without a dot.
-                return storage.GetFileNames("TORRELIA\\*lic");
+                // Matches names ending in "lic" inside LICENSE_FOLDER, with or without a dot.
+                return storage.GetFileNames(Path.Combine(LICENSE_FOLDER, "*lic"));
             }
         }
 

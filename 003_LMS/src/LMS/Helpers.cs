@@ -6,7 +6,7 @@ using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Net;
 
-namespace LanvoTix
+namespace LMS
 {
     internal class Helpers
     {
@@ -155,6 +155,14 @@ namespace LanvoTix
             }
 
             return useCmdWmic;
+        }
+
+        /// <summary>
+        /// A setting from the environment, or its default when it is not set.
+        /// </summary>
+        internal static string Setting(string name, string defaultValue)
+        {
+            return Environment.GetEnvironmentVariable(name) ?? defaultValue;
         }
 
         internal static System.Diagnostics.Process CreateProcess(string fileName, string args)
