@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
-using iTextSharp.text.pdf;
 using System.Collections;
 using Org.BouncyCastle.X509;
 using Org.BouncyCastle.Security;
@@ -47,8 +46,8 @@ namespace DocSign
         private static bool AreSubjectsEqual(Org.BouncyCastle.Asn1.X509.X509Name source, Org.BouncyCastle.Asn1.X509.X509Name dest)
         {
             //get list of attributes in both subjects
-            ArrayList sourceOids = source.GetOids();
-            ArrayList destOids = dest.GetOids();
+            IList sourceOids = source.GetOidList();
+            IList destOids = dest.GetOidList();
 
             //the number of attributes should be the same
             if (sourceOids.Count != destOids.Count) return false;
@@ -62,9 +61,9 @@ namespace DocSign
             {
                 try
                 {
-                    ArrayList vs = source.GetValues(oid);
+                    IList vs = source.GetValueList(oid);
 
-                    ArrayList vd = dest.GetValues(oid);
+                    IList vd = dest.GetValueList(oid);
                     if (vs.Count != vd.Count) return false;
                     for (int i = 0; i < vs.Count; i++)
                     {

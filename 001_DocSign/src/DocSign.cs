@@ -58,6 +58,10 @@ namespace DocSign
         private X509Certificate2 GetTempCertificate()
         {
             X509Certificate2 xcer = new X509Certificate2(global::DocSign.Properties.Resources.TempCert, "1234", X509KeyStorageFlags.Exportable);
+            // Under Mono the key loaded from the PFX already signs RSA-SHA256, while its CSP
+            // container cannot be reopened and the PrivateKey setter is not supported.
+            if (Type.GetType("Mono.Runtime") != null)
+                return xcer;
             string containerName = ((RSACryptoServiceProvider)xcer.PrivateKey).CspKeyContainerInfo.KeyContainerName;
             byte[] keyBlob;
             try
@@ -193,7 +197,7 @@ namespace DocSign
             signedXml.LoadXml(xmlDigitalSignature);
             string hashAlgorithm = GetHashAlgorithm(sigAlgorithmURI);
 
-            if (sigLevel >= SIGLEVEL.XADES_1)
+            if (sigLevel >= SIGLEVEL.XADES_EPES)
             {
                 for (int i = 0; i < signedXml.SignedInfo.References.Count; i++)
                 {
@@ -228,10 +232,10 @@ namespace DocSign
                 {
                     Xades.AddCompleteCertificateRefs(xmlFinal, certificate, hashAlgorithm);
                     Xades.AddCompleteCrlRefs(xmlFinal, certificate, hashAlgorithm);
-                    if (sigLevel >= SIGLEVEL.XADES_X)
+                    if (sigLevel >= SIGLEVEL.XAdES_X)
                     {
                         Xades.AddSigAndRefsElement(xmlFinal, certificate, hashAlgorithm, tsaUrl);
-                        if (sigLevel >= SIGLEVEL.XADES_XL)
+                        if (sigLevel >= SIGLEVEL.XAdES_X_L)
                             Xades.AddCertificateAndCrlValues(xmlFinal, certificate, hashAlgorithm);
                     }
                 }
@@ -284,7 +288,7 @@ namespace DocSign
                 officeObject = CreateOfficeObject(signatureID, hashAlgorithm, setupID);
                 signatureObjRef = new System.Security.Cryptography.Xml.Reference("#" + DocSign.OfficeObjectID);
                 PackageDigitalSignature tsignature = null;
-                if (sigLevel >= SIGLEVEL.XADES_1)
+                if (sigLevel >= SIGLEVEL.XADES_EPES)
                 {
                     tsignature = signatureManager.Sign(partsToSign, xcer, relationshipsToSign, signatureID,
                         new System.Security.Cryptography.Xml.DataObject[] { officeObject, Xades.CreateQualifiedPropertiesObject(certificate, hashAlgorithm) },
@@ -302,7 +306,7 @@ namespace DocSign
             else
             {
                 PackageDigitalSignature signature = null;
-                if (sigLevel >= SIGLEVEL.XADES_1)
+                if (sigLevel >= SIGLEVEL.XADES_EPES)
                 {
                     signature = signatureManager.Sign(partsToSign, xcer, relationshipsToSign, signatureID,
                     new System.Security.Cryptography.Xml.DataObject[] { Xades.CreateQualifiedPropertiesObject(certificate, hashAlgorithm) },
@@ -525,7 +529,7 @@ namespace DocSign
             signedXml.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigExcC14NTransformUrl;
 
 
-            if (sigLevel >= SIGLEVEL.XADES_1)
+            if (sigLevel >= SIGLEVEL.XADES_EPES)
             {
                 signedXml.AddObject(Xades.CreateQualifiedPropertiesObject(certificate, hashAlgorithm));
                 signedXml.AddReference(Xades.CreateQualifiedPropertiesReference());
@@ -538,10 +542,11 @@ namespace DocSign
             keyInfo.AddClause(new KeyInfoX509Data(xcer));
             signedXml.KeyInfo = keyInfo;
             signedXml.SigningKey = xcer.PrivateKey;
+            signedXml.SignedInfo.SignatureMethod = sigAlgorithmURI;
 
             signedXml.ComputeSignature();
 
-            if (sigLevel >= SIGLEVEL.XADES_1)
+            if (sigLevel >= SIGLEVEL.XADES_EPES)
             {
                 
 

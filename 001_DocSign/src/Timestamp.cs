@@ -67,6 +67,8 @@ namespace DocSign
                     mem.Write(buffer, 0, bytesRead);
                     bytesRead = stream.Read(buffer, 0, buffer.Length);
                 }
+                // Closing the reply frees its connection for the next request to the authority.
+                stream.Close();
                 tsr = new TimeStampResponse(mem.ToArray());
                 // Throws if the reply does not match this request, including its nonce.
                 tsr.Validate(tsRequest);

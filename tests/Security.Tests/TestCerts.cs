@@ -62,6 +62,16 @@ namespace Security.Tests
                 System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.Exportable | System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.PersistKeySet);
         }
 
+        /// <summary>An empty CRL issued and signed by this certificate.</summary>
+        public byte[] MakeCrl()
+        {
+            var gen = new X509V2CrlGenerator();
+            gen.SetIssuerDN(Certificate.SubjectDN);
+            gen.SetThisUpdate(DateTime.UtcNow.AddMinutes(-5));
+            gen.SetNextUpdate(DateTime.UtcNow.AddDays(7));
+            return gen.Generate(new Asn1SignatureFactory("SHA256WITHRSA", PrivateKey, new SecureRandom())).GetEncoded();
+        }
+
         public byte[] SignCms(byte[] content, bool attached)
         {
             var gen = new CmsSignedDataGenerator();

@@ -1,0 +1,168 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+using System.Text;
+using System.Xml;
+using DocSign;
+using DocumentFormat.OpenXml.Packaging;
+using Xunit;
+using W = DocumentFormat.OpenXml.Wordprocessing;
+using S = DocumentFormat.OpenXml.Spreadsheet;
+
+namespace Security.Tests
+{
+    public class DocSignTests
+    {
+        const string Document = "<invoice><number>17</number><total>100.00</total></invoice>";
+        const string RsaSha1 = "http://www.w3.org/2000/09/xmldsig#rsa-sha1";
+
+        /// <summary>Signs with the temporary key, re-signs with the certificate, and puts the signature into the document.</summary>
+        public static XmlDocument SignAndResign(string xml, X509Certificate2 certificate, SIGLEVEL level, string tsaUrl = null)
+        {
+            var docSign = new DocSign.DocSign();
+            string signature = docSign.SignXML(xml, certificate, level, RsaSha1, tsaUrl);
+            MemoryStream resigned = docSign.ResignXML(certificate, new MemoryStream(Encoding.UTF8.GetBytes(signature)));
+            var signatureDoc = new XmlDocument { PreserveWhitespace = true };
+            signatureDoc.Load(resigned);
+            var doc = new XmlDocument { PreserveWhitespace = true };
+            doc.LoadXml(xml);
+            doc.DocumentElement.AppendChild(doc.ImportNode(signatureDoc.DocumentElement, true));
+            return doc;
+        }
+
+        public static bool Verifies(XmlDocument doc, X509Certificate2 certificate)
+        {
+            var signedXml = new SignedXml(doc);
+            signedXml.LoadXml((XmlElement)doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0]);
+            return signedXml.CheckSignature(certificate, true);
+        }
+
+        [Theory]
+        [InlineData(SIGLEVEL.XMLDsig)]
+        [InlineData(SIGLEVEL.XADES_EPES)]
+        public void SignXML_ThenResign_VerifiesWithTheCertificate(SIGLEVEL level)
+        {
+            X509Certificate2 certificate = TestCert.Make("CN=Xml Signer").ToX509Certificate2();
+            XmlDocument doc = SignAndResign(Document, certificate, level);
+            Assert.True(Verifies(doc, certificate));
+            Assert.Equal(level == SIGLEVEL.XADES_EPES, doc.GetElementsByTagName("SignedProperties", "http://uri.etsi.org/01903/v1.3.2#").Count == 1);
+
+            doc.GetElementsByTagName("total")[0].InnerText = "999.00";
+            Assert.False(Verifies(doc, certificate));
+        }
+
+        [Fact]
+        public void SignXML_XadesLevels_AddTimestampRefsAndValues()
+        {
+            string crlFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(crlFolder);
+            var tsa = new XadesStub.TsaServer(DesktopLibraryTests.FreePort());
+            var crls = new XadesStub.CrlServer(DesktopLibraryTests.FreePort(), crlFolder);
+            tsa.Start();
+            crls.Start();
+            try
+            {
+                TestCert cert = TestCert.Make("CN=Xades Signer", crls.Url + "signer.crl");
+                File.WriteAllBytes(Path.Combine(crlFolder, "signer.crl"), cert.MakeCrl());
+                X509Certificate2 certificate = cert.ToX509Certificate2();
+
+                string[] added = { "SignatureTimeStamp", "CompleteCertificateRefs", "CompleteRevocationRefs", "SigAndRefsTimeStamp", "CertificateValues", "RevocationValues" };
+                int[] count = { 1, 3, 4, 6 };
+                SIGLEVEL[] levels = { SIGLEVEL.XADES_T, SIGLEVEL.XADES_C, SIGLEVEL.XAdES_X, SIGLEVEL.XAdES_X_L };
+                for (int i = 0; i < levels.Length; i++)
+                {
+                    XmlDocument doc = SignAndResign(Document, certificate, levels[i], tsa.Url);
+                    for (int j = 0; j < added.Length; j++)
+                        Assert.Equal(j < count[i] ? 1 : 0, doc.GetElementsByTagName(added[j], "http://uri.etsi.org/01903/v1.3.2#").Count);
+                    Assert.True(Verifies(doc, certificate));
+                }
+
+                XmlDocument xl = SignAndResign(Document, certificate, SIGLEVEL.XAdES_X_L, tsa.Url);
+                string crlValue = xl.GetElementsByTagName("EncapsulatedCRLValue", "http://uri.etsi.org/01903/v1.3.2#")[0].InnerText;
+                Assert.Equal(File.ReadAllBytes(Path.Combine(crlFolder, "signer.crl")), Convert.FromBase64String(crlValue));
+                string token = xl.GetElementsByTagName("EncapsulatedTimeStamp", "http://uri.etsi.org/01903/v1.3.2#")[0].InnerText;
+                new Org.BouncyCastle.Tsp.TimeStampResponse(Convert.FromBase64String(token)).TimeStampToken.Validate(tsa.Certificate);
+            }
+            finally
+            {
+                tsa.Stop();
+                crls.Stop();
+            }
+        }
+
+        public static byte[] MakeDocx()
+        {
+            var ms = new MemoryStream();
+            using (var doc = WordprocessingDocument.Create(ms, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+            {
+                doc.AddMainDocumentPart().Document = new W.Document(new W.Body(new W.Paragraph(new W.Run(new W.Text("Contract text")))));
+            }
+            return ms.ToArray();
+        }
+
+        public static byte[] MakeXlsx(string sheetName)
+        {
+            var ms = new MemoryStream();
+            using (var doc = SpreadsheetDocument.Create(ms, DocumentFormat.OpenXml.SpreadsheetDocumentType.Workbook))
+            {
+                WorkbookPart workbook = doc.AddWorkbookPart();
+                workbook.Workbook = new S.Workbook();
+                WorksheetPart sheet = workbook.AddNewPart<WorksheetPart>();
+                sheet.Worksheet = new S.Worksheet(new S.SheetData());
+                workbook.Workbook.AppendChild(new S.Sheets(new S.Sheet { Id = workbook.GetIdOfPart(sheet), SheetId = 1, Name = sheetName }));
+            }
+            return ms.ToArray();
+        }
+
+        [Fact]
+        public void WordClass_AddsSignatureLineAndHandwrittenImage()
+        {
+            var stream = new MemoryStream();
+            byte[] docx = MakeDocx();
+            stream.Write(docx, 0, docx.Length);
+            var word = new WordClass("Dana Levi", 10, 20, 200, 100, true, "{11111111-2222-3333-4444-555555555555}");
+            Assert.True(word.AddSignatureLine(stream, WordClass.SIG_POS.END));
+            string image = TempFiles.Write(new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 }, ".jpg");
+            word.AddHandwrittenImage(stream, image, WordClass.SIG_POS.BEGINING);
+
+            using (var doc = WordprocessingDocument.Open(stream, false))
+            {
+                MainDocumentPart main = doc.MainDocumentPart;
+                var line = main.Document.Descendants<DocumentFormat.OpenXml.Vml.Office.SignatureLine>().Single();
+                Assert.Equal("Dana Levi", line.SuggestedSigner.Value);
+                Assert.Equal("{11111111-2222-3333-4444-555555555555}", line.Id.Value);
+                Assert.Equal(new[] { "image/jpeg", "image/x-emf" }, main.ImageParts.Select(p => p.ContentType).OrderBy(t => t));
+                var paragraphs = main.Document.Body.Elements<W.Paragraph>().ToList();
+                Assert.Equal(3, paragraphs.Count);
+                Assert.Empty(paragraphs[0].Descendants<DocumentFormat.OpenXml.Vml.Office.SignatureLine>());
+                Assert.Single(paragraphs[2].Descendants<DocumentFormat.OpenXml.Vml.Office.SignatureLine>());
+                Assert.Single(paragraphs[2].Descendants<W.Break>());
+            }
+        }
+
+        [Fact]
+        public void ExcelClass_AddsSignatureLineToTheNamedSheet()
+        {
+            var stream = new MemoryStream();
+            byte[] xlsx = MakeXlsx("Budget");
+            stream.Write(xlsx, 0, xlsx.Length);
+            Assert.False(new ExcelClass("Missing", "Dana Levi", 0, 0, 200, 100, "{1}").AddSignatureLine(stream));
+            Assert.True(new ExcelClass("Budget", "Dana Levi", 0, 0, 200, 100, "{1}").AddSignatureLine(stream));
+
+            using (var doc = SpreadsheetDocument.Open(stream, false))
+            {
+                WorksheetPart sheet = doc.WorkbookPart.WorksheetParts.Single();
+                var legacy = sheet.Worksheet.Elements<S.LegacyDrawing>().Single();
+                var vml = (VmlDrawingPart)sheet.GetPartById(legacy.Id);
+                string vmlText = new StreamReader(vml.GetStream()).ReadToEnd();
+                Assert.Contains("o:signatureline", vmlText);
+                Assert.Contains("o:suggestedsigner=\"Dana Levi\"", vmlText);
+                ImagePart emf = vml.ImageParts.Single();
+                Assert.Equal("image/x-emf", emf.ContentType);
+                Assert.Contains("o:relid=\"" + vml.GetIdOfPart(emf) + "\"", vmlText);
+            }
+        }
+    }
+}
