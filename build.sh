@@ -7,5 +7,5 @@ if [ "${1:-}" = "test" ]; then
     runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
     # tests keep their licence, store and registry state out of the real home folder
     export HOME="$(mktemp -d)"
-    xvfb-run -a mono "$runner" tests/Security.Tests/bin/Debug/net48/Security.Tests.dll -parallel none
+    xvfb-run -a mono "$runner" tests/Security.Tests/bin/Debug/net48/Security.Tests.dll -parallel none -noshadow
 fi

@@ -113,7 +113,7 @@ namespace NorroBex
 
                 ErrorNumbers signResult = CryptoFunctions.TrySign(desktopAssembly, outputSlot);
 
-                if (signResult == ErrorNumbers.SUCCESS)
+                if (signResult == ErrorNumbers.Success)
                 {
                     logger.Debug("Signed successfully, filename: " + filename);
                     resBytes = outputStream.ToArray();
@@ -244,7 +244,7 @@ namespace NorroBex
 
             ErrorNumbers signResult = CryptoFunctions.TrySign(desktopAssembly, outputSlot);
 
-            if (signResult == ErrorNumbers.SUCCESS)
+            if (signResult == ErrorNumbers.Success)
             {
                 logger.Debug("Signed successfully, filename: " + filename);
                 resBytes = outputStream.ToArray();
@@ -429,7 +429,7 @@ namespace NorroBex
                     // parameter is null here.
                     object inkSlot = Activator.CreateInstance(imageSlotType, tempFile.FilePath, null, inputStream, outputStream, imageProfile);
 
-                    if ((ErrorNumbers)((Func<ErrorNumbers>)Delegate.CreateDelegate(typeof(Func<ErrorNumbers>), inkSlot, "TrySign"))() != ErrorNumbers.SUCCESS)
+                    if ((ErrorNumbers)((Func<ErrorNumbers>)Delegate.CreateDelegate(typeof(Func<ErrorNumbers>), inkSlot, "TrySign"))() != ErrorNumbers.Success)
                     {
                         return Result.FAILED_TO_SIGN;
                     }

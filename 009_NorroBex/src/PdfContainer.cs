@@ -94,7 +94,7 @@ namespace NorroBex
 
                 ErrorNumbers signResult = CryptoFunctions.TrySign(desktopAssembly, outputSlot);
 
-                if (signResult == ErrorNumbers.SUCCESS)
+                if (signResult == ErrorNumbers.Success)
                 {
                     logger.Debug("Signed successfully.");
                     // ToArray copies the whole stream no matter where its position is, so no

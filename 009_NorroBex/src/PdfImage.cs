@@ -91,7 +91,7 @@ namespace NorroBex
 
             ErrorNumbers signResult = CryptoFunctions.TrySign(desktopAssembly, outputSlot);
 
-            if (signResult == ErrorNumbers.SUCCESS)
+            if (signResult == ErrorNumbers.Success)
             {
                 logger.Debug("Signed successfully!");
                 resBytes = outputStream.ToArray();

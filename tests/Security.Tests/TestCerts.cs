@@ -72,6 +72,31 @@ namespace Security.Tests
             return gen.Generate(new Asn1SignatureFactory("SHA256WITHRSA", PrivateKey, new SecureRandom())).GetEncoded();
         }
 
+        /// <summary>
+        /// Puts the certificate with its key (first, so the store loads it with the key) into the current user's personal store (HOME is a
+        /// temporary folder in test runs), and into the trusted roots when asked.
+        /// </summary>
+        public System.Security.Cryptography.X509Certificates.X509Certificate2 AddToStore(bool trusted = false)
+        {
+            var certificate = ToX509Certificate2();
+            // Mono finds a store certificate's key in the key pair named by the hash of its
+            // to-be-signed part (SHA-256 here, the signature's digest)
+            var container = new System.Security.Cryptography.CspParameters { KeyContainerName = BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(Certificate.GetTbsCertificate())).Replace("-", "") };
+            using (var rsa = new System.Security.Cryptography.RSACryptoServiceProvider(container))
+            {
+                rsa.ImportParameters(((System.Security.Cryptography.RSA)certificate.PrivateKey).ExportParameters(true));
+                rsa.PersistKeyInCsp = true;
+            }
+            foreach (var name in trusted ? new[] { System.Security.Cryptography.X509Certificates.StoreName.My, System.Security.Cryptography.X509Certificates.StoreName.Root } : new[] { System.Security.Cryptography.X509Certificates.StoreName.My })
+            {
+                var store = new System.Security.Cryptography.X509Certificates.X509Store(name, System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser);
+                store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadWrite);
+                store.Add(certificate);
+                store.Close();
+            }
+            return certificate;
+        }
+
         public byte[] SignCms(byte[] content, bool attached)
         {
             var gen = new CmsSignedDataGenerator();
