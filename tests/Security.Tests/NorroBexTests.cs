@@ -150,3 +150,163 @@ namespace Security.Tests
         }
     }
 }
+
+namespace Security.Tests
+{
+    [Collection("licence")]
+    public class SignerTests : IDisposable
+    {
+        public SignerTests() { LmsState.Reset(); }
+        public void Dispose() { LmsState.Reset(); }
+
+        public static Signer InitFrom()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            var signer = new Signer();
+            Assert.Equal(Result.SUCCESS, signer.InitFrom(Path.Combine(folder, "automation.config")));
+            Assert.Equal(folder, Directory.GetCurrentDirectory());
+            return signer;
+        }
+
+        [Fact]
+        public void Init_Version_Profiles_AndTheLicenceRefusesWithoutALicence()
+        {
+            Assert.Equal(Result.SUCCESS, new Signer().Init());
+            Signer signer = InitFrom();
+            Assert.Equal(typeof(CyraLor.CLicense).Assembly.GetName().Version.ToString(), signer.GetVersion());
+            Assert.Equal(Result.SUCCESS, signer.GetProfiles("PDF", out string[] none));
+            Assert.Empty(none);
+            Engine.PdfProfile("First", TestCert.Make("CN=Profile Owner").ToX509Certificate2());
+            Engine.PdfProfile("Second", TestCert.Make("CN=Profile Owner").ToX509Certificate2());
+            Assert.Equal(Result.SUCCESS, signer.GetProfiles("pdf", out string[] names));
+            Assert.Equal(new[] { "First", "Second" }, names);
+
+            Assert.Equal(Result.INSUFFICIENT_LICENSE, signer.CheckAutomationLicense());
+            Assert.Equal(Result.INSUFFICIENT_LICENSE, signer.SignPDF(Engine.Pdf(), "First", "", "a.pdf", out byte[] result));
+            Assert.Null(result);
+            var refused = Assert.Throws<Exception>(() => signer.AddIDNumberToIkul(Convert.ToBase64String(Encoding.UTF8.GetBytes("<a><IKUL>x</IKUL></a>")), "1"));
+            Assert.Equal(Result.INSUFFICIENT_LICENSE.ToString(), refused.Message);
+        }
+
+        [Fact]
+        public void RequestString_DecryptsToThisMachine_SetLicenseIsRefused()
+        {
+            Signer signer = InitFrom();
+            string request = signer.GetRequestString();
+            var back = LmsState.FromJson<LMS.LMSRequest>(LMS.Encryptor.Decrypt(request, LMS.LMSLicense._prodoctId));
+            Assert.Equal(Environment.UserName, back.Name);
+            Assert.Equal(LMS.UniqueID.GetMachineUniqueID(), back.Hash);
+
+            var response = new LMS.UsageInformation { CreationTime = DateTime.UtcNow, ExpirationTime = DateTime.UtcNow.AddYears(1), LicenseTypeName = "AUTOMATION", Hash = back.Hash, Signature = Convert.ToBase64String(new byte[256]) };
+            signer.SetLicense(LMS.Encryptor.Encrypt(LMS.Json.Serialize(response), LMS.LMSLicense._prodoctId));
+            Assert.Equal(LMS.LMSResult.License_Not_Found, LMS.LMSLicense.GetInstance().Validate());
+            Assert.Equal(Result.INSUFFICIENT_LICENSE, signer.CheckAutomationLicense());
+        }
+
+        [Fact]
+        public void CLicense_EvaluationIsATrial_SigningNeedsCountLeft_TypeFromTheName()
+        {
+            var lms = LMS.LMSLicense.GetInstance();
+            CLicense license = CLicense.Instance();
+            Assert.False(license.IsEvaluation());
+            Assert.False(license.CanSign());
+
+            var properties = new System.Collections.Generic.Dictionary<string, LMS.LicenseParameters> { { CLicense.SignaturesProperty, new LMS.LicenseParameters { Value = "1", ResetsEvery = "1m" } } };
+            lms.CreateLicense(false, "AUTOMATION", DateTime.UtcNow.AddDays(1), properties);
+            Assert.False(license.IsEvaluation());
+            Assert.Equal(Signer.LicenseType.AUTOMATION, license.GetLicenseType());
+            Assert.True(license.CanSign());
+            license.Update();
+            for (int i = 0; i < 100 && license.CanSign(); i++)
+                System.Threading.Thread.Sleep(50);
+            Assert.False(license.CanSign());
+
+            LmsState.Reset();
+            lms.CreateLicense(true, "Trial", DateTime.UtcNow.AddDays(1), properties);
+            Assert.True(license.IsEvaluation());
+            Assert.Equal(Signer.LicenseType.EVALUATION, license.GetLicenseType());
+            LmsState.Reset();
+            lms.CreateLicense(true, "Trial", DateTime.UtcNow.AddDays(-1), properties);
+            Assert.False(license.IsEvaluation());
+            Assert.Equal(Signer.LicenseType.EXPIRED, license.GetLicenseType());
+        }
+
+        [Fact]
+        public void AddSigningTime_AppendsTheSigningTime()
+        {
+            string result = new Signer().AddSigningTime(Convert.ToBase64String(Encoding.UTF8.GetBytes("<doc><Signature/></doc>")), "2026-12-14T10:00:00Z");
+            var doc = new System.Xml.XmlDocument();
+            doc.LoadXml(Encoding.UTF8.GetString(Convert.FromBase64String(result)).TrimStart('\uFEFF'));
+            var time = doc.DocumentElement.LastChild;
+            Assert.Equal("SignedSignatureProperties", time.LocalName);
+            Assert.Equal("2026-12-14T10:00:00Z", time.InnerText);
+            Assert.Equal(string.Empty, new Signer().AddSigningTime(Convert.ToBase64String(Encoding.UTF8.GetBytes("not xml")), "x"));
+        }
+
+        [Fact]
+        public void DetachedVerify_ValidThenTampered()
+        {
+            TestCert cert = TestCert.Make("CN=Detached Signer");
+            cert.AddToStore(trusted: true);
+            byte[] content = Encoding.UTF8.GetBytes("detached content");
+            byte[] signature = cert.SignCms(content, false);
+            var signer = new Signer();
+            Assert.Equal(Result.SUCCESS, signer.DetachedVerify(content, signature, true, out bool valid, out bool signerValid, out string subject));
+            Assert.True(valid);
+            Assert.True(signerValid);
+            Assert.Equal("CN=Detached Signer", subject);
+
+            Assert.Equal(Result.SUCCESS, signer.DetachedVerify(Encoding.UTF8.GetBytes("other content"), signature, true, out valid, out signerValid, out subject));
+            Assert.False(valid);
+            Assert.False(signerValid);
+            Assert.Equal(Result.GENERAL_FAILURE, signer.DetachedVerify(content, content, true, out valid, out signerValid, out subject));
+        }
+
+        [Fact]
+        public void GetCardInfo_ReadsNamesFromTheCertificate()
+        {
+            TestCert.Make("CN=Card Holder, 2.5.4.42=Dana, 2.5.4.4=Levi, SERIALNUMBER=0123456789").AddToStore(trusted: true);
+            Signer signer = InitFrom();
+            string info = signer.GetCardInfo("Card Holder", null);
+            var doc = System.Xml.Linq.XDocument.Parse(info.TrimStart('\uFEFF'));
+            Assert.Equal("Dana", (string)doc.Root.Element("FirstName"));
+            Assert.Equal("Levi", (string)doc.Root.Element("LastName"));
+            Assert.Equal("Card Holder", (string)doc.Root.Element("IdNumber"));
+            Assert.Null(signer.GetCardInfo("Nobody Here", null));
+        }
+    }
+
+    public class BriraTroTests
+    {
+        static int Run(string folder, out string output, params string[] args)
+        {
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(folder, "BriraTro.exe") + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+            { RedirectStandardOutput = true, UseShellExecute = false, WorkingDirectory = folder };
+            var process = Process.Start(start);
+            output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return process.ExitCode;
+        }
+
+        [Fact]
+        public void Usage_MissingEngine_AndTheLicence()
+        {
+            string bin = Path.GetDirectoryName(typeof(BriraTroTests).Assembly.Location);
+            Assert.Equal(1, Run(bin, out string usage, "/?"));
+            Assert.Contains("BriraTro /inp <filename> /out <filename> /profile <outname>", usage);
+
+            string pdf = TempFiles.Write(Engine.Pdf(), ".pdf");
+            Assert.Equal(3, Run(bin, out string licence, "/inp", pdf, "/out", pdf + ".signed.pdf", "/profile", "P"));
+            Assert.Contains("only with the automation version", licence);
+            Assert.False(File.Exists(pdf + ".signed.pdf"));
+
+            string alone = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(alone);
+            foreach (string file in new[] { "BriraTro.exe", "NorroBex.dll", "NLog.dll" })
+                File.Copy(Path.Combine(bin, file), Path.Combine(alone, file));
+            Assert.Equal(2, Run(alone, out string missing, "/inp", pdf, "/out", pdf + ".signed.pdf", "/profile", "P"));
+            Assert.Contains("Failed to load signing library", missing);
+        }
+    }
+}

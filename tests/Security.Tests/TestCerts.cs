@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Text;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.Crypto;
@@ -93,6 +94,19 @@ namespace Security.Tests
                 store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadWrite);
                 store.Add(certificate);
                 store.Close();
+            }
+            if (trusted)
+            {
+                // X509Certificate2.Verify builds its chain with Mono's BoringSSL provider, whose
+                // trusted roots are a hashed folder of PEM files
+                string pem = "-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String(certificate.RawData, Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n";
+                string file = TempFiles.Write(Encoding.ASCII.GetBytes(pem), ".pem");
+                var openssl = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("openssl", "x509 -subject_hash -noout -in " + file) { RedirectStandardOutput = true, UseShellExecute = false });
+                string hash = openssl.StandardOutput.ReadToEnd().Trim();
+                openssl.WaitForExit();
+                string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", ".mono", "new-certs", "Trust");
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(Path.Combine(folder, hash + ".0"), pem);
             }
             return certificate;
         }
