@@ -19,6 +19,12 @@ namespace CyraLor
         protected static readonly Dictionary<string, Type> Types = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase)
         {
             { "pdf", typeof(PDFProfileXML) },
+            { "detached", typeof(DetachedProfileXML) },
+            { "pdf envelope", typeof(PDFContainerProfileXML) },
+            { "word", typeof(OfficeProfileXML) },
+            { "excel", typeof(OfficeProfileXML) },
+            { "PocketOffice", typeof(OfficeProfileXML) },
+            { "folder rule", typeof(FolderRuleXML) },
         };
 
         /// <summary>
@@ -117,5 +123,67 @@ namespace CyraLor
         {
             return GetProfile(name, "pdf") as PDFProfileXML;
         }
+    }
+
+    /// <summary>
+    /// A "detached" profile: the certificate and CSP, the digest and timestamp server, and where
+    /// the signature goes: Attached (CMS with the content inside), Detached (CMS beside it), XML
+    /// (an enveloped XML signature) or Code (the detached CMS as base64 text).
+    /// </summary>
+    public class DetachedProfileXML : ProfileXML
+    {
+        public string certificate;
+        public string csp;
+        public string signaturePosition = "Detached";
+        public string digestAlgorithm = "SHA256";
+        public string useTsa = "0";
+        public string tsaServer;
+        public string toExtract = "0";
+    }
+
+    /// <summary>
+    /// A "pdf envelope" profile: the name of the "pdf" profile the envelope is signed with.
+    /// </summary>
+    public class PDFContainerProfileXML : ProfileXML
+    {
+        public string pdfContainerProfile;
+    }
+
+    /// <summary>
+    /// A "word", "excel" or "PocketOffice" profile: the certificate, the signature algorithm and
+    /// XAdES level (a SIGLEVEL name) of the package signature, its timestamp server, and for Word
+    /// and Excel the visible signature line: image, suggested signer, box, handwritten image,
+    /// position (BEGINING or END) and, for Excel, the sheet.
+    /// </summary>
+    public class OfficeProfileXML : ProfileXML
+    {
+        public string certificate;
+        public string csp;
+        public string digestAlgorithm = "SHA256";
+        public string level = "XMLDsig";
+        public string useTsa = "0";
+        public string tsaServer;
+        public string visible = "0";
+        public string image;
+        public string suggestedSigner;
+        public string handwrittenImage;
+        public string position = "END";
+        public string sheetName;
+        public string left = "0";
+        public string top = "0";
+        public string width = "0";
+        public string height = "0";
+    }
+
+    /// <summary>
+    /// A "folder rule": while it runs, each new file of inputFolder is signed with the profile of
+    /// profileType into outputFolder.
+    /// </summary>
+    public class FolderRuleXML : ProfileXML
+    {
+        public string inputFolder;
+        public string outputFolder;
+        public string profile;
+        public string profileType = "pdf";
     }
 }

@@ -178,9 +178,12 @@ namespace CyraLor.slots
                 return Task.FromResult(Sign(content));
             }
 
-            public byte[] Sign(byte[] content)
+            /// <summary>
+            /// The CMS of content, which it holds inside unless detached.
+            /// </summary>
+            public byte[] Sign(byte[] content, bool detached = true)
             {
-                SignedCms cms = new SignedCms(new System.Security.Cryptography.Pkcs.ContentInfo(content), true);
+                SignedCms cms = new SignedCms(new System.Security.Cryptography.Pkcs.ContentInfo(content), detached);
                 System.Security.Cryptography.Pkcs.CmsSigner signer = new System.Security.Cryptography.Pkcs.CmsSigner(m_certificate)
                 {
                     DigestAlgorithm = new Oid(CryptoConfig.MapNameToOID(m_digestAlgorithm) ?? CryptoConfig.MapNameToOID("SHA256")),

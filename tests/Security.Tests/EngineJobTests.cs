@@ -1,0 +1,116 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+using System.Text;
+using System.Threading;
+using System.Xml;
+using CyraLor;
+using NorroBex;
+using NorroBex.Classes;
+using Xunit;
+
+namespace Security.Tests
+{
+    [Collection("licence")]
+    public class EngineJobTests
+    {
+        static DetachedProfileXML Detached(string name, X509Certificate2 certificate, string position)
+        {
+            var profile = new DetachedProfileXML { ProfileName = name, ProfileType = "detached", certificate = certificate.Thumbprint, signaturePosition = position };
+            profile.Save();
+            return profile;
+        }
+
+        [Fact]
+        public void SignDetached_ByProfileEachPosition_AndById()
+        {
+            Assembly engine = Engine.Load();
+            Engine.WorkFolder();
+            X509Certificate2 certificate = TestCert.Make("CN=Detached Profile").AddToStore(trusted: true);
+            byte[] content = Encoding.UTF8.GetBytes("<order><id>5</id></order>");
+            var signer = new Signer();
+            byte[] result = null;
+
+            Detached("D", certificate, "Detached");
+            Assert.Equal(Result.SUCCESS, NorroBex.Detached.SignDetached(engine, content.ToStream(), "D", "", "o.xml", ref result));
+            signer.DetachedVerify(content, result, true, out bool valid, out _, out string subject);
+            Assert.True(valid);
+            Assert.Equal("CN=Detached Profile", subject);
+
+            Detached("C", certificate, "Code");
+            Assert.Equal(Result.SUCCESS, NorroBex.Detached.SignDetached(engine, content.ToStream(), "C", "", "o.xml", ref result));
+            signer.DetachedVerify(content, Convert.FromBase64String(Encoding.ASCII.GetString(result)), true, out valid, out _, out _);
+            Assert.True(valid);
+
+            Detached("A", certificate, "Attached");
+            Assert.Equal(Result.SUCCESS, NorroBex.Detached.SignDetached(engine, content.ToStream(), "A", "", "o.xml", ref result));
+            var attached = SyraRo.CMS.VerifyAttached(TempFiles.Write(result));
+            Assert.True(attached.IsValid);
+            Assert.Equal(content, attached.Content);
+
+            Detached("X", certificate, "XML");
+            Assert.Equal(Result.SUCCESS, NorroBex.Detached.SignDetached(engine, content.ToStream(), "X", "", "o.xml", ref result));
+            var doc = new XmlDocument { PreserveWhitespace = true };
+            doc.Load(new MemoryStream(result));
+            Assert.True(DocSignTests.Verifies(doc, certificate));
+
+            Assert.Equal(Result.PROFILE_NOT_DEFINED, NorroBex.Detached.SignDetached(engine, content.ToStream(), "Missing", "", "o.xml", ref result));
+
+            Assert.Equal(Result.SUCCESS, NorroBex.Detached.SignDetached_ID(engine, content.ToStream(), "Detached", "Detached Profile", "SHA256", "0", "", "", "o.xml", ref result));
+            signer.DetachedVerify(content, result, true, out valid, out _, out _);
+            Assert.True(valid);
+            Assert.Equal(Result.SIGNATURE_POSITION_INVALID, NorroBex.Detached.SignDetached_ID(engine, content.ToStream(), "detached", "Detached Profile", "SHA256", "0", "", "", "o.xml", ref result));
+            Assert.Equal(Result.CERTIFICATE_NOT_FOUND, NorroBex.Detached.SignDetached_ID(engine, content.ToStream(), "Detached", "Nobody", "SHA256", "0", "", "", "o.xml", ref result));
+        }
+
+        [Fact]
+        public void SignPDFContainer_SignsWithTheNamedPdfProfile_NoPdfProfileFails()
+        {
+            Assembly engine = Engine.Load();
+            Engine.WorkFolder();
+            Engine.PdfProfile("Inner", TestCert.Make("CN=Envelope Signer").AddToStore());
+            new PDFContainerProfileXML { ProfileName = "Envelope", ProfileType = "pdf envelope", pdfContainerProfile = "Inner" }.Save();
+            new PDFContainerProfileXML { ProfileName = "Empty", ProfileType = "pdf envelope", pdfContainerProfile = "Nothing" }.Save();
+
+            byte[] signed = null;
+            Assert.Equal(Result.SUCCESS, PdfContainer.SignPDFContainer(engine, Engine.Pdf().ToStream(), "Envelope", "", "e.pdf", ref signed));
+            string report = Engine.PdfSig(signed);
+            Assert.Contains("Signature is Valid", report);
+            Assert.Contains("Envelope Signer", report);
+            Assert.Equal(Result.FAILED_TO_SIGN, PdfContainer.SignPDFContainer(engine, Engine.Pdf().ToStream(), "Empty", "", "e.pdf", ref signed));
+            Assert.Null(signed);
+            Assert.Equal(Result.PROFILE_NOT_DEFINED, PdfContainer.SignPDFContainer(engine, Engine.Pdf().ToStream(), "Missing", "", "e.pdf", ref signed));
+        }
+
+        [Fact]
+        public void FolderRule_SignsNewFilesUntilStopped()
+        {
+            Assembly engine = Engine.Load();
+            string work = Engine.WorkFolder();
+            string input = Directory.CreateDirectory(Path.Combine(work, "in")).FullName;
+            string output = Directory.CreateDirectory(Path.Combine(work, "out")).FullName;
+            Engine.PdfProfile("Folder", TestCert.Make("CN=Folder Signer").AddToStore());
+            new FolderRuleXML { ProfileName = "Rule", ProfileType = "folder rule", inputFolder = input, outputFolder = output, profile = "Folder", profileType = "pdf" }.Save();
+
+            Folders.StartFolderSigning(engine, "Rule", "");
+            try
+            {
+                File.WriteAllBytes(Path.Combine(input, "one.pdf"), Engine.Pdf());
+                string signed = Path.Combine(output, "one.pdf");
+                for (int i = 0; i < 100 && !File.Exists(signed); i++)
+                    Thread.Sleep(100);
+                Thread.Sleep(300);
+                Assert.Contains("Signature is Valid", Engine.PdfSig(File.ReadAllBytes(signed)));
+            }
+            finally
+            {
+                Folders.StopFolderSigning(engine, "Rule");
+            }
+            File.WriteAllBytes(Path.Combine(input, "two.pdf"), Engine.Pdf());
+            Thread.Sleep(2000);
+            Assert.False(File.Exists(Path.Combine(output, "two.pdf")));
+        }
+    }
+}
