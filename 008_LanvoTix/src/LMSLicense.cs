@@ -1,4 +1,5 @@
 using LanvoTix.Properties;
+using LMS;
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -54,7 +55,7 @@ namespace LanvoTix
             {
                 LMSRequest req = new LMSRequest
                 {
-                    ProductID = _productId,
+                    ProdoctID = _productId,
                     Hash = UniqueID.GetMachineUniqueID(),
                     CreationTime = DateTime.UtcNow, // Current time.
                     Name = Client.Name,

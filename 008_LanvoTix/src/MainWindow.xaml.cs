@@ -511,6 +511,18 @@ namespace LanvoTix
         }
 
         /// <summary>
+        /// Creates the PDF printer and hooks its four events to this window's handlers.
+        /// </summary>
+        private void InitPrinter()
+        {
+            PDFPrinter = new CPXCPrinter();
+            PDFPrinter.OnStartDoc += PDFPrinter_OnStartDoc;
+            PDFPrinter.OnFileSaved += PDFPrinter_OnFileSaved;
+            PDFPrinter.OnError += PDFPrinter_OnError;
+            PDFPrinter.OnDocSpooled += PDFPrinter_OnDocSpooled;
+        }
+
+        /// <summary>
         /// Records the code and releases the waiting conversion loop, which marks the item failed.
         /// </summary>
         void PDFPrinter_OnError(int JobID, int dwErrorCode)

@@ -7,8 +7,7 @@ using Microsoft.Win32;
 using NLog;
 using CyraLor;
 using System.Net.Mail;
-using com.velladex.trustlaw.License;
-using SyraRo.ServiceModel;
+using LMS;
 
 namespace LanvoTix.license
 {
@@ -89,7 +88,7 @@ namespace LanvoTix.license
             Write("Email", EmailtextBox.Text);
             String MessageOK = "הבקשה נשלחה בהצלחה";
             String MessageFalse = "לצורך קבלת הרשיון, ייצא את קובץ הבקשה עם הפרטים שלך ושלח אותם במייל הבא לתמיכה support@helpdesk.example";
-            CyraLor.Message.Show(LMSLicense.SubmitLicenseRequest(GetClientDetails()) ? MessageOK : MessageFalse);
+            CyraLor.Message.Show(LMSLicense.GetInstance().SubmitLicenseRequest(GetClientDetails()) ? MessageOK : MessageFalse);
             // The form closes after either outcome, so a failed request still leaves the details
             // saved.
             this.Dispose();

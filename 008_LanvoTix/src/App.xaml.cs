@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace LanvoTix
+{
+    /// <summary>
+    /// The application; App.xaml starts MainWindow.
+    /// </summary>
+    public partial class App : Application
+    {
+    }
+}

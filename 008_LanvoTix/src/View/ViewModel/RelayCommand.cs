@@ -1,0 +1,34 @@
+using System;
+using System.Windows.Input;
+
+namespace LanvoTix.View.ViewModel
+{
+    /// <summary>
+    /// A command that runs the action it is given; it can always execute.
+    /// </summary>
+    public class RelayCommand : ICommand
+    {
+        private readonly Action<object> m_execute;
+
+        public RelayCommand(Action<object> execute)
+        {
+            m_execute = execute;
+        }
+
+        public event EventHandler CanExecuteChanged
+        {
+            add { }
+            remove { }
+        }
+
+        public bool CanExecute(object parameter)
+        {
+            return true;
+        }
+
+        public void Execute(object parameter)
+        {
+            m_execute(parameter);
+        }
+    }
+}
