@@ -502,7 +502,7 @@ namespace NorroBex
 			}
 			using (MemoryStream ms = pdfBytes.ToStream())
 			{
-				Result result = PdfImage.SignPDFImage(desktopAssembly, ms, filename, image.ToBase64(), left, width, height, bottom, page, reverseCoordinates, isInk, ref resBytes);
+				Result result = PdfImage.SignPDFImage(desktopAssembly, ms, filename, image.ToBase64(), left, bottom, width, height, page, reverseCoordinates, isInk, ref resBytes);
 				if (result == Result.SUCCESS)
 				{
 					Update();
