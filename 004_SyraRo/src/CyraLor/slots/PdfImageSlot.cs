@@ -1,3 +1,4 @@
+// The ink pad (InkPad, the window AcquireInk opens) is a stand-in for the signature pad device.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
