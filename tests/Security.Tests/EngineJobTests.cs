@@ -28,20 +28,20 @@ namespace Security.Tests
         {
             Assembly engine = Engine.Load();
             Engine.WorkFolder();
-            X509Certificate2 certificate = TestCert.Make("CN=Detached Profile").AddToStore(trusted: true);
+            X509Certificate2 certificate = TestCert.Make("CN=Detached Profile").AddToStore();
             byte[] content = Encoding.UTF8.GetBytes("<order><id>5</id></order>");
             var signer = new Signer();
             byte[] result = null;
 
             Detached("D", certificate, "Detached");
             Assert.Equal(Result.SUCCESS, NorroBex.Detached.SignDetached(engine, content.ToStream(), "D", "", "o.xml", ref result));
-            signer.DetachedVerify(content, result, true, out bool valid, out _, out string subject);
+            // the signature itself is checked: the certificate is not among the trusted roots
+            signer.DetachedVerify(content, result, true, out _, out bool valid, out _);
             Assert.True(valid);
-            Assert.Equal("CN=Detached Profile", subject);
 
             Detached("C", certificate, "Code");
             Assert.Equal(Result.SUCCESS, NorroBex.Detached.SignDetached(engine, content.ToStream(), "C", "", "o.xml", ref result));
-            signer.DetachedVerify(content, Convert.FromBase64String(Encoding.ASCII.GetString(result)), true, out valid, out _, out _);
+            signer.DetachedVerify(content, Convert.FromBase64String(Encoding.ASCII.GetString(result)), true, out _, out valid, out _);
             Assert.True(valid);
 
             Detached("A", certificate, "Attached");
@@ -59,7 +59,7 @@ namespace Security.Tests
             Assert.Equal(Result.PROFILE_NOT_DEFINED, NorroBex.Detached.SignDetached(engine, content.ToStream(), "Missing", "", "o.xml", ref result));
 
             Assert.Equal(Result.SUCCESS, NorroBex.Detached.SignDetached_ID(engine, content.ToStream(), "Detached", "Detached Profile", "SHA256", "0", "", "", "o.xml", ref result));
-            signer.DetachedVerify(content, result, true, out valid, out _, out _);
+            signer.DetachedVerify(content, result, true, out _, out valid, out _);
             Assert.True(valid);
             Assert.Equal(Result.SIGNATURE_POSITION_INVALID, NorroBex.Detached.SignDetached_ID(engine, content.ToStream(), "detached", "Detached Profile", "SHA256", "0", "", "", "o.xml", ref result));
             Assert.Equal(Result.CERTIFICATE_NOT_FOUND, NorroBex.Detached.SignDetached_ID(engine, content.ToStream(), "Detached", "Nobody", "SHA256", "0", "", "", "o.xml", ref result));

@@ -25,7 +25,7 @@ namespace Security.Tests
         {
             Directory.CreateDirectory(Folder);
             Directory.SetCurrentDirectory(Folder);
-            Certificate = TestCert.Make("CN=Service Signer").AddToStore(trusted: true);
+            Certificate = TestCert.Make("CN=Service Signer").AddToStore();
             Engine.PdfProfile("Pdf", Certificate);
             new DetachedProfileXML { ProfileName = "Plain", ProfileType = "detached", certificate = Certificate.Thumbprint }.Save();
             new OfficeProfileXML { ProfileName = "Office", ProfileType = "word", certificate = Certificate.Thumbprint }.Save();

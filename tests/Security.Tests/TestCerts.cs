@@ -60,7 +60,7 @@ namespace Security.Tests
         public System.Security.Cryptography.X509Certificates.X509Certificate2 ToX509Certificate2(string password = "test")
         {
             return new System.Security.Cryptography.X509Certificates.X509Certificate2(ToPfx(password), password,
-                System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.Exportable | System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.PersistKeySet);
+                System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.Exportable);
         }
 
         /// <summary>An empty CRL issued and signed by this certificate.</summary>
@@ -79,7 +79,8 @@ namespace Security.Tests
         /// </summary>
         public System.Security.Cryptography.X509Certificates.X509Certificate2 AddToStore(bool trusted = false)
         {
-            var certificate = ToX509Certificate2();
+            // not PersistKeySet: the key pair below is the only persisted copy of the key
+            var certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(ToPfx("test"), "test", System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.Exportable);
             // Mono finds a store certificate's key in the key pair named by the hash of its
             // to-be-signed part (SHA-256 here, the signature's digest)
             var container = new System.Security.Cryptography.CspParameters { KeyContainerName = BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(Certificate.GetTbsCertificate())).Replace("-", "") };
@@ -92,7 +93,8 @@ namespace Security.Tests
             {
                 var store = new System.Security.Cryptography.X509Certificates.X509Store(name, System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser);
                 store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadWrite);
-                store.Add(certificate);
+                // the trusted roots get the certificate alone, without its key
+                store.Add(name == System.Security.Cryptography.X509Certificates.StoreName.Root ? new System.Security.Cryptography.X509Certificates.X509Certificate2(certificate.RawData) : certificate);
                 store.Close();
             }
             if (trusted)
@@ -107,6 +109,12 @@ namespace Security.Tests
                 string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", ".mono", "new-certs", "Trust");
                 Directory.CreateDirectory(folder);
                 File.WriteAllText(Path.Combine(folder, hash + ".0"), pem);
+            }
+            // Mono's store may list the new certificate with its key only a moment later
+            for (int found = 0, i = 0; found < 3 && i < 50; i++)
+            {
+                found = CyraLor.classes.CertificateStore.FindInStore(certificate.Thumbprint) == null ? 0 : found + 1;
+                System.Threading.Thread.Sleep(100);
             }
             return certificate;
         }
