@@ -98,11 +98,14 @@ namespace Security.Tests
             try
             {
                 File.WriteAllBytes(Path.Combine(input, "one.pdf"), Engine.Pdf());
-                string signed = Path.Combine(output, "one.pdf");
-                for (int i = 0; i < 100 && !File.Exists(signed); i++)
+                string signed = Path.Combine(output, "one.pdf"), report = "";
+                for (int i = 0; i < 150 && !report.Contains("Signature is Valid"); i++)
+                {
                     Thread.Sleep(100);
-                Thread.Sleep(300);
-                Assert.Contains("Signature is Valid", Engine.PdfSig(File.ReadAllBytes(signed)));
+                    if (File.Exists(signed))
+                        report = Engine.PdfSig(File.ReadAllBytes(signed));
+                }
+                Assert.Contains("Signature is Valid", report);
             }
             finally
             {

@@ -21,6 +21,8 @@ namespace Security.Tests
         public X509Certificate Certificate;
         public AsymmetricKeyParameter PrivateKey;
 
+        static readonly System.Collections.Generic.List<System.Security.Cryptography.X509Certificates.X509Certificate2> Imported = new System.Collections.Generic.List<System.Security.Cryptography.X509Certificates.X509Certificate2>();
+
         public static TestCert Make(string subject, string crlUrl = null)
         {
             var random = new SecureRandom();
@@ -81,14 +83,10 @@ namespace Security.Tests
         {
             // not PersistKeySet: the key pair below is the only persisted copy of the key
             var certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(ToPfx("test"), "test", System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.Exportable);
-            // Mono finds a store certificate's key in the key pair named by the hash of its
-            // to-be-signed part (SHA-256 here, the signature's digest)
-            var container = new System.Security.Cryptography.CspParameters { KeyContainerName = BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(Certificate.GetTbsCertificate())).Replace("-", "") };
-            using (var rsa = new System.Security.Cryptography.RSACryptoServiceProvider(container))
-            {
-                rsa.ImportParameters(((System.Security.Cryptography.RSA)certificate.PrivateKey).ExportParameters(true));
-                rsa.PersistKeyInCsp = true;
-            }
+            // kept alive: once collected, Mono's key of an imported PFX may remove the key pair
+            // of the same name
+            Imported.Add(certificate);
+            PersistKey(certificate);
             foreach (var name in trusted ? new[] { System.Security.Cryptography.X509Certificates.StoreName.My, System.Security.Cryptography.X509Certificates.StoreName.Root } : new[] { System.Security.Cryptography.X509Certificates.StoreName.My })
             {
                 var store = new System.Security.Cryptography.X509Certificates.X509Store(name, System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser);
@@ -110,13 +108,37 @@ namespace Security.Tests
                 Directory.CreateDirectory(folder);
                 File.WriteAllText(Path.Combine(folder, hash + ".0"), pem);
             }
-            // Mono's store may list the new certificate with its key only a moment later
-            for (int found = 0, i = 0; found < 3 && i < 50; i++)
+            // Mono's store may list the new certificate with its key only a moment later, and
+            // now and then loses the key pair again: persist it until it stays
+            for (int attempt = 0; attempt < 5 && !KeyStays(certificate); attempt++)
+                PersistKey(certificate);
+            return certificate;
+        }
+
+        /// <summary>
+        /// Mono finds a store certificate's key in the key pair named by the hash of its
+        /// to-be-signed part (SHA-256 here, the signature's digest).
+        /// </summary>
+        void PersistKey(System.Security.Cryptography.X509Certificates.X509Certificate2 certificate)
+        {
+            var container = new System.Security.Cryptography.CspParameters { KeyContainerName = BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(Certificate.GetTbsCertificate())).Replace("-", "") };
+            using (var rsa = new System.Security.Cryptography.RSACryptoServiceProvider(container))
+            {
+                rsa.ImportParameters(((System.Security.Cryptography.RSA)certificate.PrivateKey).ExportParameters(true));
+                rsa.PersistKeyInCsp = true;
+            }
+        }
+
+        static bool KeyStays(System.Security.Cryptography.X509Certificates.X509Certificate2 certificate)
+        {
+            for (int found = 0, i = 0; i < 20; i++)
             {
                 found = CyraLor.classes.CertificateStore.FindInStore(certificate.Thumbprint) == null ? 0 : found + 1;
+                if (found == 3)
+                    return true;
                 System.Threading.Thread.Sleep(100);
             }
-            return certificate;
+            return false;
         }
 
         public byte[] SignCms(byte[] content, bool attached)
