@@ -108,10 +108,18 @@ namespace Security.Tests
                 Directory.CreateDirectory(folder);
                 File.WriteAllText(Path.Combine(folder, hash + ".0"), pem);
             }
-            // Mono's store may list the new certificate with its key only a moment later, and
-            // now and then loses the key pair again: persist it until it stays
+            // Mono's store now and then lists the new certificate without its key: until it lists
+            // it with the key, write the key pair again and reload the store
             for (int attempt = 0; attempt < 5 && !KeyStays(certificate); attempt++)
+            {
+                // the store reads key pairs when it loads its certificates: reload it
                 PersistKey(certificate);
+                var personal = new System.Security.Cryptography.X509Certificates.X509Store(System.Security.Cryptography.X509Certificates.StoreName.My, System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser);
+                personal.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadWrite);
+                personal.Remove(certificate);
+                personal.Add(certificate);
+                personal.Close();
+            }
             return certificate;
         }
 
