@@ -187,6 +187,7 @@ namespace Security.Tests
             Assert.Null(result);
             var refused = Assert.Throws<Exception>(() => signer.AddIDNumberToIkul(Convert.ToBase64String(Encoding.UTF8.GetBytes("<a><IKUL>x</IKUL></a>")), "1"));
             Assert.Equal(Result.INSUFFICIENT_LICENSE.ToString(), refused.Message);
+            Assert.Equal(Result.INSUFFICIENT_LICENSE.ToString(), Assert.Throws<Exception>(() => signer.SelectCertificateID()).Message);
         }
 
         [Fact]
