@@ -12,14 +12,9 @@ using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
-using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Crypto.Operators;
-using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
 
 namespace SmtpStub
 {
@@ -174,23 +169,12 @@ namespace SmtpStub
         /// <summary>A self-signed certificate for localhost, in the PKCS#12 form Mono reads.</summary>
         static X509Certificate2 MakeCertificate()
         {
-            var random = new SecureRandom();
-            var keys = new RsaKeyPairGenerator();
-            keys.Init(new KeyGenerationParameters(random, 2048));
-            AsymmetricCipherKeyPair pair = keys.GenerateKeyPair();
-            var gen = new X509V3CertificateGenerator();
-            gen.SetSerialNumber(BigInteger.ValueOf(DateTime.UtcNow.Ticks));
-            gen.SetIssuerDN(new X509Name("CN=localhost"));
-            gen.SetSubjectDN(new X509Name("CN=localhost"));
-            gen.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-            gen.SetNotAfter(DateTime.UtcNow.AddYears(1));
-            gen.SetPublicKey(pair.Public);
-            var cert = gen.Generate(new Asn1SignatureFactory("SHA256WITHRSA", pair.Private, random));
+            var cert = Stubs.SelfSigned.Make("CN=localhost", out AsymmetricKeyParameter key);
             var store = new Pkcs12StoreBuilder().Build();
-            store.SetKeyEntry("localhost", new AsymmetricKeyEntry(pair.Private), new[] { new X509CertificateEntry(cert) });
+            store.SetKeyEntry("localhost", new AsymmetricKeyEntry(key), new[] { new X509CertificateEntry(cert) });
             using (var ms = new MemoryStream())
             {
-                store.Save(ms, "smtp".ToCharArray(), random);
+                store.Save(ms, "smtp".ToCharArray(), new SecureRandom());
                 return new X509Certificate2(ms.ToArray(), "smtp", X509KeyStorageFlags.Exportable);
             }
         }

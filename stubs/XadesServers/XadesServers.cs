@@ -10,10 +10,7 @@ using System.Net;
 using System.Threading;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Crypto.Operators;
 using Org.BouncyCastle.Math;
-using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Tsp;
 using Org.BouncyCastle.X509;
 using Org.BouncyCastle.X509.Store;
@@ -76,21 +73,8 @@ namespace XadesStub
 
         public TsaServer(int port) : base(port)
         {
-            var random = new SecureRandom();
-            var keys = new RsaKeyPairGenerator();
-            keys.Init(new KeyGenerationParameters(random, 2048));
-            AsymmetricCipherKeyPair pair = keys.GenerateKeyPair();
-            var gen = new X509V3CertificateGenerator();
-            gen.SetSerialNumber(BigInteger.ValueOf(DateTime.UtcNow.Ticks));
-            gen.SetIssuerDN(new X509Name("CN=Local Timestamp Authority"));
-            gen.SetSubjectDN(new X509Name("CN=Local Timestamp Authority"));
-            gen.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-            gen.SetNotAfter(DateTime.UtcNow.AddYears(1));
-            gen.SetPublicKey(pair.Public);
-            gen.AddExtension(X509Extensions.ExtendedKeyUsage, true, new ExtendedKeyUsage(KeyPurposeID.IdKPTimeStamping));
-            Certificate = gen.Generate(new Asn1SignatureFactory("SHA256WITHRSA", pair.Private, random));
-
-            var tokens = new TimeStampTokenGenerator(pair.Private, Certificate, TspAlgorithms.Sha256, "1.3.6.1.4.1.99999.1");
+            Certificate = Stubs.SelfSigned.Make("CN=Local Timestamp Authority", out AsymmetricKeyParameter key, KeyPurposeID.IdKPTimeStamping);
+            var tokens = new TimeStampTokenGenerator(key, Certificate, TspAlgorithms.Sha256, "1.3.6.1.4.1.99999.1");
             tokens.SetCertificates(X509StoreFactory.Create("Certificate/Collection", new X509CollectionStoreParameters(new ArrayList { Certificate })));
             generator = new TimeStampResponseGenerator(tokens, TspAlgorithms.Allowed);
         }
