@@ -131,12 +131,8 @@ namespace SignServiceStub
             ProfileXML profile = ProfileXML.GetProfile(profileName, type);
             if (profile == null)
                 return new Response { ResCode = ErrorNumbers.ProfileDoesNotExist };
-            if (!string.IsNullOrEmpty(password))
-            {
-                string thumbprint = profile.GetType().GetField("certificate").GetValue(profile) as string;
-                if (!CertificateStore.SetPassword(password, profile.GetType().GetField("csp").GetValue(profile) as string, thumbprint))
-                    return new Response { ResCode = ErrorNumbers.PasswordIncorrect };
-            }
+            if (!string.IsNullOrEmpty(password) && !CertificateStore.SetPassword(password, profile))
+                return new Response { ResCode = ErrorNumbers.PasswordIncorrect };
             MemoryStream output = new MemoryStream();
             NorroBex.ErrorNumbers result = sign(new MemoryStream(buffer), output);
             return new Response

@@ -39,10 +39,7 @@ namespace CyraLor
                     return ErrorNumbers.CannotWriteToOutputFile;
                 if (!string.IsNullOrEmpty(password))
                 {
-                    ProfileXML profile = ProfileXML.GetProfile(folderRule.profile, folderRule.profileType);
-                    Type type = profile?.GetType();
-                    string certificate = type?.GetField("certificate")?.GetValue(profile) as string;
-                    if (!CertificateStore.SetPassword(password, type?.GetField("csp")?.GetValue(profile) as string, certificate))
+                    if (!CertificateStore.SetPassword(password, ProfileXML.GetProfile(folderRule.profile, folderRule.profileType)))
                         return ErrorNumbers.PasswordIncorrect;
                 }
                 FileSystemWatcher watcher = new FileSystemWatcher(folderRule.inputFolder);

@@ -62,6 +62,16 @@ namespace CyraLor.classes
         }
 
         /// <summary>
+        /// Gives the password to the CSP of the certificate a profile names (its certificate and
+        /// csp fields).
+        /// </summary>
+        public static bool SetPassword(string password, ProfileXML profile)
+        {
+            Type type = profile?.GetType();
+            return SetPassword(password, type?.GetField("csp")?.GetValue(profile) as string, type?.GetField("certificate")?.GetValue(profile) as string);
+        }
+
+        /// <summary>
         /// Gives the CSP the password (PIN) of the certificate's key, so signing does not ask for
         /// it. False when the certificate is missing or the CSP refuses the password.
         /// </summary>

@@ -72,16 +72,9 @@ namespace CyraLor.slots
             }
             else if (m_profile.inkPoints == null || m_profile.inkPoints.Length == 0)
                 return ErrorNumbers.ImageNotOK;
-            PdfDocument document;
-            try
-            {
-                m_input.Position = 0;
-                document = PdfReader.Open(m_input, PdfDocumentOpenMode.Modify);
-            }
-            catch (Exception)
-            {
+            PdfDocument document = PdfSlot.Open(m_input);
+            if (document == null)
                 return ErrorNumbers.FileIsCorrupt;
-            }
             int pageNumber = int.TryParse(m_profile.page, out int p) ? p : 1;
             if (pageNumber < 1 || pageNumber > document.PageCount)
                 return ErrorNumbers.SigningProcessError;

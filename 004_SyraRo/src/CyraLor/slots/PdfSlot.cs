@@ -24,7 +24,6 @@ namespace CyraLor.slots
     /// </summary>
     public class PdfSlot
     {
-        protected readonly string m_filename;
         protected readonly Stream m_input;
         protected readonly Stream m_output;
         private readonly string m_profileName;
@@ -34,7 +33,6 @@ namespace CyraLor.slots
         /// </summary>
         public PdfSlot(string filename, string displayName, Stream input, Stream output, object owner, string profile)
         {
-            m_filename = filename;
             m_input = input;
             m_output = output;
             m_profileName = profile;
@@ -74,16 +72,9 @@ namespace CyraLor.slots
                     return ErrorNumbers.ImageNotOK;
                 }
             }
-            PdfDocument document;
-            try
-            {
-                input.Position = 0;
-                document = PdfReader.Open(input, PdfDocumentOpenMode.Modify);
-            }
-            catch (Exception)
-            {
+            PdfDocument document = Open(input);
+            if (document == null)
                 return ErrorNumbers.FileIsCorrupt;
-            }
             try
             {
                 int pageIndex = Math.Min(Math.Max(ParseInt(profile.page, 1), 1), document.PageCount) - 1;
@@ -108,6 +99,22 @@ namespace CyraLor.slots
             catch (Exception e)
             {
                 return ErrorNumbers.SigningProcessError;
+            }
+        }
+
+        /// <summary>
+        /// The PDF of the stream, from its start, open for changes; null when it is no PDF.
+        /// </summary>
+        public static PdfDocument Open(Stream input)
+        {
+            try
+            {
+                input.Position = 0;
+                return PdfReader.Open(input, PdfDocumentOpenMode.Modify);
+            }
+            catch (Exception)
+            {
+                return null;
             }
         }
 
