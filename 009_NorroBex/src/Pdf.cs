@@ -519,9 +519,7 @@ namespace NorroBex
                     }
                     else
                     {
-                        // The top value uses ReversedPictureTop. The PictureHeight value is passed
-                        // in the width position and PictureWidth in the height position.
-                        return SignInk_AtPosition(desktopAssembly, pdfBytes, penColor, (int)formType.GetProperty("PictureLeft").GetValue(formInstance, null), (int)formType.GetProperty("ReversedPictureTop").GetValue(formInstance, null), (int)formType.GetProperty("PictureHeight").GetValue(formInstance, null), (int)formType.GetProperty("PictureWidth").GetValue(formInstance, null), (int)formType.GetProperty("PdfPage").GetValue(formInstance, null), ref resBytes);
+                        return SignInk_AtPosition(desktopAssembly, pdfBytes, penColor, (int)formType.GetProperty("PictureLeft").GetValue(formInstance, null), (int)formType.GetProperty("PictureTop").GetValue(formInstance, null), (int)formType.GetProperty("PictureWidth").GetValue(formInstance, null), (int)formType.GetProperty("PictureHeight").GetValue(formInstance, null), (int)formType.GetProperty("PdfPage").GetValue(formInstance, null), ref resBytes);
                     }
                 }
             }

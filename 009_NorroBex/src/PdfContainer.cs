@@ -81,8 +81,16 @@ namespace NorroBex
                 if(!string.IsNullOrEmpty(password))
                 {
                     // Must run before the slot is created and signed, so the signing step sees the
-                    // password set on the profile instance.
-                    SignatureType.SetPassword(desktopAssembly, password, profileInstance);
+                    // password set on the certificate of the pdf profile.
+                    try
+                    {
+                        SignatureType.SetPassword(desktopAssembly, password, pdfProfileInstance);
+                    }
+                    catch (System.Exception ex)
+                    {
+                        logger.Error(ex);
+                        return Result.FAILED_TO_SET_PASSWORD;
+                    }
                 }
 
                 // Collects the signed output. It is read only after a successful TrySign.

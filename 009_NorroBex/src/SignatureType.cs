@@ -56,9 +56,10 @@ namespace NorroBex
             return Result.SUCCESS;
         }
 
-        private static MethodInfo StoreMethod(Assembly desktopAssembly, string name)
+        private static MethodInfo StoreMethod(Assembly desktopAssembly, string name, params Type[] parameterTypes)
         {
-            return desktopAssembly.GetType("CyraLor.classes.CertificateStore").GetMethod(name);
+            Type store = desktopAssembly.GetType("CyraLor.classes.CertificateStore");
+            return parameterTypes.Length == 0 ? store.GetMethod(name) : store.GetMethod(name, parameterTypes);
         }
 
         /// <summary>
@@ -82,7 +83,7 @@ namespace NorroBex
         /// </summary>
         public static bool SetPassword(Assembly desktopAssembly, string password, string csp, string thumbprint)
         {
-            return (bool)StoreMethod(desktopAssembly, "SetPassword").Invoke(null, new object[] { password, csp, thumbprint });
+            return (bool)StoreMethod(desktopAssembly, "SetPassword", typeof(string), typeof(string), typeof(string)).Invoke(null, new object[] { password, csp, thumbprint });
         }
 
         /// <summary>

@@ -90,7 +90,15 @@ namespace NorroBex
                 // A null or empty password skips SetPassword entirely.
                 if (!string.IsNullOrEmpty(password))
                 {
-                    SetPassword(desktopAssembly, password, profileObj);
+                    try
+                    {
+                        SetPassword(desktopAssembly, password, profileObj);
+                    }
+                    catch (Exception ex)
+                    {
+                        logger.Error(ex);
+                        return Result.FAILED_TO_SET_PASSWORD;
+                    }
                 }
 
                 logger.Debug("Creating detached slot.");

@@ -97,9 +97,17 @@ namespace Security.Tests
             Folders.StartFolderSigning(engine, "Rule", "");
             try
             {
-                File.WriteAllBytes(Path.Combine(input, "one.pdf"), Engine.Pdf());
+                // written in two parts, as another program may write it
+                byte[] pdf = Engine.Pdf();
+                using (var file = new FileStream(Path.Combine(input, "one.pdf"), FileMode.Create))
+                {
+                    file.Write(pdf, 0, pdf.Length / 2);
+                    file.Flush();
+                    Thread.Sleep(500);
+                    file.Write(pdf, pdf.Length / 2, pdf.Length - pdf.Length / 2);
+                }
                 string signed = Path.Combine(output, "one.pdf"), report = "";
-                for (int i = 0; i < 150 && !report.Contains("Signature is Valid"); i++)
+                for (int i = 0; i < 200 && !report.Contains("Signature is Valid"); i++)
                 {
                     Thread.Sleep(100);
                     if (File.Exists(signed))
@@ -114,6 +122,29 @@ namespace Security.Tests
             File.WriteAllBytes(Path.Combine(input, "two.pdf"), Engine.Pdf());
             Thread.Sleep(2000);
             Assert.False(File.Exists(Path.Combine(output, "two.pdf")));
+        }
+    
+        [Fact]
+        public void Passwords_ReachTheStoreAndAnswer_MissingInputFolderIsAnError()
+        {
+            Assembly engine = Engine.Load();
+            string work = Engine.WorkFolder();
+            X509Certificate2 certificate = TestCert.Make("CN=Pin Holder").AddToStore();
+            Engine.PdfProfile("Pin", certificate);
+            Detached("PinDetached", certificate, "Detached");
+            new PDFContainerProfileXML { ProfileName = "PinEnvelope", ProfileType = "pdf envelope", pdfContainerProfile = "Pin" }.Save();
+            byte[] content = Encoding.UTF8.GetBytes("content"), result = null;
+
+            // Mono's key container takes no PIN: each path asks the store and answers
+            Assert.False(CyraLor.classes.CertificateStore.SetPassword("1234", "", certificate.Thumbprint));
+            Assert.Equal(Result.FAILED_TO_SET_PASSWORD, PDF.SignPDF(engine, Engine.Pdf().ToStream(), "Pin", "1234", "a.pdf", ref result));
+            Assert.Equal(Result.FAILED_TO_SET_PASSWORD, NorroBex.Detached.SignDetached(engine, content.ToStream(), "PinDetached", "1234", "o.txt", ref result));
+            Assert.Equal(Result.FAILED_TO_SET_PASSWORD, PdfContainer.SignPDFContainer(engine, Engine.Pdf().ToStream(), "PinEnvelope", "1234", "e.pdf", ref result));
+            Assert.Equal(Result.SUCCESS, NorroBex.Detached.SignDetached_ID(engine, content.ToStream(), "Detached", "Pin Holder", "SHA256", "0", "", "1234", "o.txt", ref result));
+            Assert.Null(SignerTests.InitFrom().GetCardInfo("Pin Holder", "1234"));
+
+            new FolderRuleXML { ProfileName = "NoInput", ProfileType = "folder rule", inputFolder = Path.Combine(work, "missing"), outputFolder = work, profile = "Pin", profileType = "pdf" }.Save();
+            Assert.Equal(ErrorNumbers.SigningProcessError, FolderRule.Start("NoInput", ""));
         }
     }
 }

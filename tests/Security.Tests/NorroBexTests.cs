@@ -98,6 +98,12 @@ namespace Security.Tests
             string report = Engine.PdfSig(signed);
             Assert.Contains("Signature is Valid", report);
             Assert.Contains("Pdf Signer", report);
+            // the image fills its box: 50, 60 from the page's top left, 120 by 40
+            using (var page = PdfStampTests.Render(signed))
+            {
+                Assert.True(PdfStampTests.IsBlue(page.GetPixel(110, 80)));
+                Assert.False(PdfStampTests.IsBlue(page.GetPixel(110, 50)));
+            }
 
             byte[] none = null;
             Assert.Equal(Result.PROFILE_NOT_DEFINED, PDF.SignPDF(engine, Engine.Pdf().ToStream(), "Missing", "", "a.pdf", ref none));

@@ -19,25 +19,26 @@ namespace Security.Tests
     public class PdfStampTests
     {
         /// <summary>Page 1 of the PDF as pdftoppm draws it, 1 pixel a point.</summary>
-        static Bitmap Render(byte[] pdf)
+        internal static Bitmap Render(byte[] pdf)
         {
             string path = TempFiles.Write(pdf, ".pdf");
             Process.Start(new ProcessStartInfo("pdftoppm", "-r 72 -f 1 -l 1 -png \"" + path + "\" \"" + path + "\"") { UseShellExecute = false }).WaitForExit();
             return new Bitmap(Directory.GetFiles(Path.GetDirectoryName(path), Path.GetFileName(path) + "*.png").Single());
         }
 
-        static bool IsBlue(Color c) { return c.B > 150 && c.R < 120; }
+        internal static bool IsBlue(Color c) { return c.B > 150 && c.R < 120; }
 
         /// <summary>Runs action on each new top window the dialog code opens, until the dialog returns.</summary>
         static T WithDialog<T>(Action<Form> action, Func<T> run)
         {
             var timer = new System.Windows.Forms.Timer { Interval = 200 };
+            Form handled = null;
             timer.Tick += (s, e) =>
             {
                 Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.Modal);
-                if (dialog != null)
+                if (dialog != null && dialog != handled)
                 {
-                    timer.Stop();
+                    handled = dialog;
                     action(dialog);
                 }
             };
@@ -86,33 +87,58 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void SignInkAtPosition_StrokesLandInTheBox_ClosedPadFails()
+        public void SignInk_AtPositionAndThroughThePreview_StrokesLandInTheBox_ClosedPadFails()
         {
             Assembly engine = Engine.Load();
             byte[] result = null;
-            Result signed = WithDialog(pad =>
+            var padSizes = new System.Collections.Generic.List<Size>();
+            Action<Form> draw = pad =>
             {
                 Panel canvas = Find<Panel>(pad);
+                padSizes.Add(canvas.Size);
                 Mouse(canvas, "OnMouseDown", 10, 10);
                 Mouse(canvas, "OnMouseMove", 60, 30);
                 Mouse(canvas, "OnMouseMove", 90, 40);
                 Mouse(canvas, "OnMouseUp", 90, 40);
                 Find<Button>(pad).PerformClick();
-            }, () => PDF.SignInk_AtPosition(engine, Engine.Pdf(), Color.Red, 100, 200, 150, 60, 1, ref result));
-            Assert.Equal(Result.SUCCESS, signed);
+            };
+            Assert.Equal(Result.SUCCESS, WithDialog(draw, () => PDF.SignInk_AtPosition(engine, Engine.Pdf(), Color.Red, 100, 200, 150, 60, 1, ref result)));
+            AssertInk(result);
+            Assert.Equal(1, new Signer().InitFrom(Path.Combine(Engine.WorkFolder(), "a.config")) == Result.SUCCESS ? CyraLor.classes.CryptoBouncy.GetNumOfScribbles(result) : -1);
 
+            // the preview's box (100 by 100 at 0, 0) resized to 150 by 60 and moved to 100, 200
+            Result signed = WithDialog(form =>
+            {
+                PictureBox picture = Find<PictureBox>(form);
+                if (picture == null)
+                {
+                    draw(form);
+                    return;
+                }
+                Mouse(picture, "OnMouseDown", 95, 95);
+                Mouse(picture, "OnMouseMove", 150, 60);
+                Mouse(picture, "OnMouseDown", 5, 5);
+                Mouse(picture, "OnMouseMove", 105, 205);
+                Find<Button>(form, b => b.Text == "OK").PerformClick();
+            }, () => PDF.SignInk(engine, Engine.Pdf(), Color.Red, ref result));
+            Assert.Equal(Result.SUCCESS, signed);
+            AssertInk(result);
+            Assert.Equal(new[] { new Size(150, 60), new Size(150, 60) }, padSizes);
+
+            Assert.Equal(Result.GENERAL_FAILURE, WithDialog(pad => pad.Close(), () => PDF.SignInk_AtPosition(engine, Engine.Pdf(), Color.Red, 100, 200, 150, 60, 1, ref result)));
+        }
+
+        /// <summary>The pad's strokes (10, 10), (60, 30), (90, 40) in the box at 100, 200 from the page's top left.</summary>
+        static void AssertInk(byte[] result)
+        {
             PdfDocument document = PdfReader.Open(new MemoryStream(result), PdfDocumentOpenMode.Import);
             var ink = document.Pages[0].Annotations.Elements.Select(a => ((PdfSharp.Pdf.Advanced.PdfReference)a).Value as PdfDictionary).Single();
             Assert.Equal("/Ink", ink.Elements.GetName("/Subtype"));
             var points = ((PdfArray)ink.Elements.GetArray("/InkList").Elements[0]).Elements.Select(e => double.Parse(e.ToString(), System.Globalization.CultureInfo.InvariantCulture)).ToArray();
             double pageHeight = document.Pages[0].Height.Point;
-            // the pad's (10, 10), (60, 30), (90, 40) in the box at 100, 200 from the page's top left
             Assert.Equal(new[] { 110, pageHeight - 210, 160, pageHeight - 230, 190, pageHeight - 240 }, points);
             using (Bitmap page = Render(result))
                 Assert.True(page.GetPixel(160, 230).R > 150 && page.GetPixel(160, 230).G < 100);
-            Assert.Equal(1, new Signer().InitFrom(Path.Combine(Engine.WorkFolder(), "a.config")) == Result.SUCCESS ? CyraLor.classes.CryptoBouncy.GetNumOfScribbles(result) : -1);
-
-            Assert.Equal(Result.GENERAL_FAILURE, WithDialog(pad => pad.Close(), () => PDF.SignInk_AtPosition(engine, Engine.Pdf(), Color.Red, 100, 200, 150, 60, 1, ref result)));
         }
 
         [Fact]

@@ -7,6 +7,7 @@ using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
@@ -28,7 +29,12 @@ namespace Security.Tests
             var random = new SecureRandom();
             var keys = new RsaKeyPairGenerator();
             keys.Init(new KeyGenerationParameters(random, 2048));
-            AsymmetricCipherKeyPair pair = keys.GenerateKeyPair();
+            AsymmetricCipherKeyPair pair;
+            // Mono's store never lists a key with its certificate when one of its private values
+            // starts with a zero byte: make such a key again
+            do
+                pair = keys.GenerateKeyPair();
+            while (!IsFullLength((RsaPrivateCrtKeyParameters)pair.Private));
             var gen = new X509V3CertificateGenerator();
             gen.SetSerialNumber(BigInteger.ValueOf(DateTime.UtcNow.Ticks));
             gen.SetIssuerDN(new X509Name(subject));
@@ -45,6 +51,11 @@ namespace Security.Tests
             }
             var cert = gen.Generate(new Asn1SignatureFactory("SHA256WITHRSA", pair.Private, random));
             return new TestCert { Certificate = cert, PrivateKey = pair.Private };
+        }
+
+        static bool IsFullLength(RsaPrivateCrtKeyParameters key)
+        {
+            return key.Exponent.BitLength > 2040 && Array.TrueForAll(new[] { key.P, key.Q, key.DP, key.DQ, key.QInv }, value => value.BitLength > 1016);
         }
 
         /// <summary>PKCS#12 with the legacy encryption that Mono reads.</summary>
@@ -108,18 +119,6 @@ namespace Security.Tests
                 Directory.CreateDirectory(folder);
                 File.WriteAllText(Path.Combine(folder, hash + ".0"), pem);
             }
-            // Mono's store now and then lists the new certificate without its key: until it lists
-            // it with the key, write the key pair again and reload the store
-            for (int attempt = 0; attempt < 5 && !KeyStays(certificate); attempt++)
-            {
-                // the store reads key pairs when it loads its certificates: reload it
-                PersistKey(certificate);
-                var personal = new System.Security.Cryptography.X509Certificates.X509Store(System.Security.Cryptography.X509Certificates.StoreName.My, System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser);
-                personal.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadWrite);
-                personal.Remove(certificate);
-                personal.Add(certificate);
-                personal.Close();
-            }
             return certificate;
         }
 
@@ -135,18 +134,6 @@ namespace Security.Tests
                 rsa.ImportParameters(((System.Security.Cryptography.RSA)certificate.PrivateKey).ExportParameters(true));
                 rsa.PersistKeyInCsp = true;
             }
-        }
-
-        static bool KeyStays(System.Security.Cryptography.X509Certificates.X509Certificate2 certificate)
-        {
-            for (int found = 0, i = 0; i < 20; i++)
-            {
-                found = CyraLor.classes.CertificateStore.FindInStore(certificate.Thumbprint) == null ? 0 : found + 1;
-                if (found == 3)
-                    return true;
-                System.Threading.Thread.Sleep(100);
-            }
-            return false;
         }
 
         public byte[] SignCms(byte[] content, bool attached)

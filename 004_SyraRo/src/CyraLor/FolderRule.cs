@@ -35,6 +35,8 @@ namespace CyraLor
                 FolderRuleXML folderRule = ProfileXML.GetProfile(rule, "folder rule") as FolderRuleXML;
                 if (folderRule == null || !m_slots.ContainsKey(folderRule.profileType))
                     return ErrorNumbers.ProfileDoesNotExist;
+                if (!Directory.Exists(folderRule.inputFolder))
+                    return ErrorNumbers.SigningProcessError;
                 if (!Directory.Exists(folderRule.outputFolder))
                     return ErrorNumbers.CannotWriteToOutputFile;
                 if (!string.IsNullOrEmpty(password))
@@ -65,20 +67,27 @@ namespace CyraLor
         private static void SignFile(FolderRuleXML rule, string path)
         {
             byte[] content = null;
-            // the file may still be being written: wait until it can be read whole
-            for (int i = 0; i < 50 && content == null; i++)
+            // the file may still be being written: wait until its length stops changing and it
+            // can be read whole
+            long length = -1;
+            for (int i = 0; i < 30 && content == null; i++)
             {
+                Thread.Sleep(1000);
                 try
                 {
                     using (FileStream file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None))
                     {
+                        if (file.Length != length || length == 0)
+                        {
+                            length = file.Length;
+                            continue;
+                        }
                         content = new byte[file.Length];
                         file.Read(content, 0, content.Length);
                     }
                 }
                 catch (IOException)
                 {
-                    Thread.Sleep(100);
                 }
             }
             if (content == null)

@@ -124,7 +124,8 @@ namespace CyraLor.slots
         }
 
         /// <summary>
-        /// Draws the signature image, if any, into the signature's box.
+        /// Draws the signature image, if any, into the signature's box: the appearance is a form of
+        /// its own whose box starts at 0, 0.
         /// </summary>
         private class ImageAppearance : IAnnotationAppearanceHandler
         {
@@ -138,7 +139,7 @@ namespace CyraLor.slots
             public void DrawAppearance(XGraphics gfx, XRect rect)
             {
                 if (m_image != null)
-                    gfx.DrawImage(XImage.FromStream(new MemoryStream(m_image)), rect);
+                    gfx.DrawImage(XImage.FromStream(new MemoryStream(m_image)), 0, 0, rect.Width, rect.Height);
             }
         }
 
