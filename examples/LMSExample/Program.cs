@@ -4,7 +4,7 @@ using LMS;
 
 namespace LMSExample
 {
-    /// <summary>Makes a licence request, creates a local licence and deactivates it.</summary>
+    /// <summary>Makes a licence request and mails it, creates a local licence and deactivates it.</summary>
     public static class Program
     {
         public static void Main()
@@ -14,6 +14,7 @@ namespace LMSExample
 
             LMSResult result = lms.Generate(client, out string request);
             Console.WriteLine("Generate: " + result + ", request of " + request.Length + " characters");
+            Console.WriteLine("SubmitLicenseRequest: " + lms.SubmitLicenseRequest(client));
 
             var properties = new Dictionary<string, LicenseParameters>
             {

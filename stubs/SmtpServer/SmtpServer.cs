@@ -1,7 +1,7 @@
 // Stand-in for the mail server that licence requests are sent to: a small SMTP server on
 // 127.0.0.1 with STARTTLS (a certificate it makes at start) and AUTH LOGIN/PLAIN (any user is let
 // in: it stands in for delivery, not for sign-in). It keeps every message it receives, in memory
-// and, when a folder is given, as .eml files there.
+// and, when a folder is given, as .eml files there, beside its certificate (localhost.pem).
 //   mono SmtpServer.exe <port> [folder]
 using System;
 using System.Collections.Generic;
@@ -36,6 +36,12 @@ namespace SmtpStub
         {
             listener = new TcpListener(IPAddress.Loopback, port);
             this.folder = folder;
+            if (folder != null)
+            {
+                // the certificate, for the client to trust (README)
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(Path.Combine(folder, "localhost.pem"), "-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String(certificate.RawData, Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n");
+            }
         }
 
         public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }

@@ -81,10 +81,12 @@ namespace Security.Tests
         [Fact]
         public void SubmitLicenseRequest_DeliversToSmtp_FalseWhenNothingListens()
         {
-            var server = new SmtpStub.SmtpServer(0);
+            // as the README starts it: a new mail folder, and its certificate trusted for this user
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "mail");
+            var server = new SmtpStub.SmtpServer(0, folder);
             server.Start();
-            ServicePointManager.ServerCertificateValidationCallback = (s, c, ch, e) => true;
-            Environment.SetEnvironmentVariable("LMS_SMTP_HOST", "127.0.0.1");
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("cert-sync", "--quiet --user " + Path.Combine(folder, "localhost.pem")) { UseShellExecute = false }).WaitForExit();
+            Environment.SetEnvironmentVariable("LMS_SMTP_HOST", "localhost");
             try
             {
                 Environment.SetEnvironmentVariable("LMS_SMTP_PORT", server.Port.ToString());
@@ -94,6 +96,7 @@ namespace Security.Tests
                 Assert.Contains("License Request for", mail.Data);
                 var back = LmsState.FromJson<LMSRequest>(Encryptor.Decrypt(LmsState.MailBody(mail.Data), LMSLicense._prodoctId));
                 Assert.Equal(Client.Email, back.Email);
+                Assert.Equal(mail.Data, File.ReadAllText(Path.Combine(folder, "mail1.eml")));
 
                 server.Stop();
                 Environment.SetEnvironmentVariable("LMS_SMTP_PORT", DesktopLibraryTests.FreePort().ToString());

@@ -229,6 +229,18 @@ namespace Security.Tests
                 System.Threading.Thread.Sleep(50);
             Assert.False(license.CanSign());
 
+            // the stored counter's period (a month) moved back past its end: a new period starts
+            var stored = LMS.SavingLicense.GetInstance(DateTime.Now);
+            stored.LicensePropertyUses[CLicense.SignaturesProperty].StartTime = DateTime.Now.AddMonths(-2);
+            LMS.SavingLicense.SaveToAll(stored);
+            Assert.True(license.CanSign());
+            license.Update();
+            for (int i = 0; i < 100 && license.CanSign(); i++)
+                System.Threading.Thread.Sleep(50);
+            Assert.False(license.CanSign());
+            Assert.Equal(LMS.LMSResult.Success, lms.GetProperty(CLicense.SignaturesProperty, out LMS.Property used));
+            Assert.Equal("1", used.CurrentValue);
+
             LmsState.Reset();
             lms.CreateLicense(true, "Trial", DateTime.UtcNow.AddDays(1), properties);
             Assert.True(license.IsEvaluation());

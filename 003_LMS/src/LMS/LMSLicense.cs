@@ -190,6 +190,8 @@ namespace LMS
                             if (double.TryParse(Prop.MaxValue, out double _))
                                 Prop.CurrentValue = "0";
                         }
+                        License.LicensePropertyUses[PropertyName].StartTime = until.Subtract(License.LicensePropertyUses[PropertyName].ResetEvery);
+                        License.LicensePropertyUses[PropertyName].CurrentValue = Prop.CurrentValue;
                         SavingLicense.SaveToAll(License);
 
                     }
