@@ -400,11 +400,11 @@ namespace DocSign
                     byte[] bytes = new byte[outStream.Length];
                     outStream.Read(bytes, 0, bytes.Length);
 
-                    String tcadena = System.Text.Encoding.ASCII.GetString(bytes,0,bytes.Length);
+                    String tcadena = System.Text.Encoding.UTF8.GetString(bytes,0,bytes.Length);
                     Regex rspaces = new Regex(@">(\s+)<");
                     tcadena = rspaces.Replace(tcadena, "><", tcadena.Length - 1);
 
-                    bytes = System.Text.Encoding.ASCII.GetBytes(tcadena);
+                    bytes = System.Text.Encoding.UTF8.GetBytes(tcadena);
                     outStream = new MemoryStream();
                     outStream.Write(bytes, 0, bytes.Length);
                     outStream.Flush();

@@ -110,7 +110,7 @@ namespace DocSign
                 cerRef.AppendChild(issuerSerial);
                 XmlElement x509IssuerName = xdoc.CreateElement("X509IssuerName", "http://www.w3.org/2000/09/xmldsig#");
                 issuerSerial.AppendChild(x509IssuerName);
-                x509IssuerName.InnerXml = cert.Issuer;
+                x509IssuerName.InnerText = cert.Issuer;
                 KeyInfoX509Data keyInfoData = new KeyInfoX509Data(cert); 
                 string issuerName = cert.Issuer; 
                 // KeyInfoX509Data turns the serial string into the form written to
@@ -167,7 +167,7 @@ namespace DocSign
                 crlRef.AppendChild(crlIdentifier);
                 XmlElement issuer = xdoc.CreateElement("xd", "Issuer", "http://uri.etsi.org/01903/v1.3.2#");
                 crlIdentifier.AppendChild(issuer);
-                issuer.InnerXml = crl.IssuerDN.ToString();
+                issuer.InnerText = crl.IssuerDN.ToString();
                 XmlElement issueTime = xdoc.CreateElement("xd", "IssueTime", "http://uri.etsi.org/01903/v1.3.2#");
                 crlIdentifier.AppendChild(issueTime);
                 // The pattern ends in a literal 'Z' and uses ThisUpdate exactly as returned, with
@@ -399,7 +399,7 @@ namespace DocSign
             cert.AppendChild(certDigest);
             XmlElement issuerSerial = doc.CreateElement("xd", "IssuerSerial", "http://uri.etsi.org/01903/v1.3.2#");
             XmlElement x509IssuerName = doc.CreateElement("X509IssuerName", "http://www.w3.org/2000/09/xmldsig#");
-            x509IssuerName.InnerXml = xcer.Issuer;
+            x509IssuerName.InnerText = xcer.Issuer;
             issuerSerial.AppendChild(x509IssuerName);
             KeyInfoX509Data keyInfoData = new KeyInfoX509Data(xcer);
             string issuerName = xcer.Issuer;

@@ -44,10 +44,13 @@ namespace Security.Tests
         [InlineData(SIGLEVEL.XADES_EPES)]
         public void SignXML_ThenResign_VerifiesWithTheCertificate(SIGLEVEL level)
         {
-            X509Certificate2 certificate = TestCert.Make("CN=Xml Signer").ToX509Certificate2();
+            // names outside ASCII, and an "&"
+            X509Certificate2 certificate = TestCert.Make("CN=Xml Signer, O=Müller & Söhne, OU=חתימות").ToX509Certificate2();
             XmlDocument doc = SignAndResign(Document, certificate, level);
             Assert.True(Verifies(doc, certificate));
             Assert.Equal(level == SIGLEVEL.XADES_EPES, doc.GetElementsByTagName("SignedProperties", "http://uri.etsi.org/01903/v1.3.2#").Count == 1);
+            foreach (XmlNode issuer in doc.GetElementsByTagName("X509IssuerName", SignedXml.XmlDsigNamespaceUrl))
+                Assert.Equal(certificate.Issuer, issuer.InnerText);
 
             doc.GetElementsByTagName("total")[0].InnerText = "999.00";
             Assert.False(Verifies(doc, certificate));
@@ -102,7 +105,8 @@ namespace Security.Tests
             return ms.ToArray();
         }
 
-        public static byte[] MakeXlsx(string sheetName)
+        /// <summary>A workbook with one sheet, with a cell comment (and so a legacy drawing) when asked.</summary>
+        public static byte[] MakeXlsx(string sheetName, bool comment = false)
         {
             var ms = new MemoryStream();
             using (var doc = SpreadsheetDocument.Create(ms, DocumentFormat.OpenXml.SpreadsheetDocumentType.Workbook))
@@ -112,6 +116,17 @@ namespace Security.Tests
                 WorksheetPart sheet = workbook.AddNewPart<WorksheetPart>();
                 sheet.Worksheet = new S.Worksheet(new S.SheetData());
                 workbook.Workbook.AppendChild(new S.Sheets(new S.Sheet { Id = workbook.GetIdOfPart(sheet), SheetId = 1, Name = sheetName }));
+                if (comment)
+                {
+                    sheet.AddNewPart<WorksheetCommentsPart>().Comments = new S.Comments(new S.Authors(new S.Author("Dana")),
+                        new S.CommentList(new S.Comment(new S.CommentText(new S.Text("Checked"))) { Reference = "A1", AuthorId = 0 }));
+                    VmlDrawingPart vml = sheet.AddNewPart<VmlDrawingPart>();
+                    using (var writer = new StreamWriter(vml.GetStream(FileMode.Create)))
+                        writer.Write("<xml xmlns:v=\"urn:schemas-microsoft-com:vml\" xmlns:o=\"urn:schemas-microsoft-com:office:office\" xmlns:x=\"urn:schemas-microsoft-com:office:excel\">"
+                            + "<o:shapelayout v:ext=\"edit\"><o:idmap v:ext=\"edit\" data=\"1\"/></o:shapelayout><v:shapetype id=\"_x0000_t202\" coordsize=\"21600,21600\" o:spt=\"202\" path=\"m,l,21600r21600,l21600,xe\"/>"
+                            + "<v:shape id=\"_x0000_s1025\" type=\"#_x0000_t202\" style=\"position:absolute;visibility:hidden\"><x:ClientData ObjectType=\"Note\"><x:Row>0</x:Row><x:Column>0</x:Column></x:ClientData></v:shape></xml>");
+                    sheet.Worksheet.Append(new S.LegacyDrawing { Id = sheet.GetIdOfPart(vml) });
+                }
             }
             return ms.ToArray();
         }
@@ -162,6 +177,23 @@ namespace Security.Tests
                 ImagePart emf = vml.ImageParts.Single();
                 Assert.Equal("image/x-emf", emf.ContentType);
                 Assert.Contains("o:relid=\"" + vml.GetIdOfPart(emf) + "\"", vmlText);
+            }
+
+            // a sheet with a comment already has a drawing: the signature line joins it
+            stream = new MemoryStream();
+            xlsx = MakeXlsx("Budget", comment: true);
+            stream.Write(xlsx, 0, xlsx.Length);
+            Assert.True(new ExcelClass("Budget", "Dana Levi", 0, 0, 200, 100, "{1}").AddSignatureLine(stream));
+            using (var doc = SpreadsheetDocument.Open(stream, false))
+            {
+                WorksheetPart sheet = doc.WorkbookPart.WorksheetParts.Single();
+                var legacy = sheet.Worksheet.Elements<S.LegacyDrawing>().Single();
+                var vml = (VmlDrawingPart)sheet.GetPartById(legacy.Id);
+                var shapes = System.Xml.Linq.XDocument.Load(vml.GetStream()).Descendants(System.Xml.Linq.XName.Get("shape", "urn:schemas-microsoft-com:vml")).ToList();
+                Assert.Equal(new[] { "_x0000_s1025", "_x0000_s1026" }, shapes.Select(e => (string)e.Attribute("id")));
+                Assert.Contains("ObjectType=\"Note\"", shapes[0].ToString());
+                Assert.Contains("signatureline", shapes[1].ToString());
+                Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(doc).Where(e => e.Part == sheet));
             }
         }
     }
