@@ -590,6 +590,9 @@ namespace LanvoTix
             {
                 return new RelayCommand(o => 
                 {
+                    // the licence request is built from the user's saved details: ask for them first
+                    if (!LanvoTix.license.UserInformation.IsFinishToFill())
+                        new LanvoTix.license.UserInformation().ShowDialog();
                     var license = new License();
                     license.ShowDialog();
                 });

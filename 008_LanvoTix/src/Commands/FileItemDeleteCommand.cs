@@ -17,7 +17,12 @@ namespace LanvoTix.Commands
         }
 
 
-        public event EventHandler CanExecuteChanged;
+        // WPF asks again whenever input may have changed the selection
+        public event EventHandler CanExecuteChanged
+        {
+            add { CommandManager.RequerySuggested += value; }
+            remove { CommandManager.RequerySuggested -= value; }
+        }
 
         public bool CanExecute(object parameter)
         {
