@@ -111,6 +111,30 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void SignPDF_AgainByProfileAndById_KeepsEachEarlierSignature()
+        {
+            Assembly engine = Engine.Load();
+            Engine.WorkFolder();
+            Engine.PdfProfile("First", TestCert.Make("CN=First Signer").AddToStore());
+            PDFProfileXML second = Engine.PdfProfile("Second", TestCert.Make("CN=Second Signer").AddToStore());
+            second.top = "200";
+            second.Save();
+
+            byte[] once = null, twice = null, thrice = null;
+            Assert.Equal(Result.SUCCESS, PDF.SignPDF(engine, Engine.Pdf().ToStream(), "First", "", "a.pdf", ref once));
+            Assert.Equal(Result.SUCCESS, PDF.SignPDF(engine, once.ToStream(), "Second", "", "a.pdf", ref twice));
+            Assert.Equal(Result.SUCCESS, PDF.SignPDFEx_ID(engine, twice.ToStream(), Convert.ToBase64String(Engine.Png()), "300", "400", "100", "50", "First Signer", "1", "1", "SHA256", "0", "", "", "a.pdf", ref thrice));
+            // each signing appends: the earlier revisions stay byte for byte
+            Assert.Equal(once, twice.Take(once.Length));
+            Assert.Equal(twice, thrice.Take(twice.Length));
+            string report = Engine.PdfSig(thrice);
+            Assert.Equal(3, System.Text.RegularExpressions.Regex.Matches(report, "Signature is Valid").Count);
+            Assert.Equal(new[] { "CN=First Signer", "CN=First Signer", "CN=Second Signer" }, SignerTests.InitFrom().GetPDFSigners(thrice).OrderBy(s => s));
+            using (var page = PdfStampTests.Render(thrice))
+                Assert.True(new[] { page.GetPixel(110, 80), page.GetPixel(110, 220), page.GetPixel(350, 420) }.All(PdfStampTests.IsBlue));
+        }
+
+        [Fact]
         public void SignPDF_WithTsa_EmbedsTheTimestamp()
         {
             Assembly engine = Engine.Load();

@@ -32,19 +32,8 @@ namespace Security.Tests
             new OfficeProfileXML { ProfileName = "Office", ProfileType = "excel", certificate = Certificate.Thumbprint, sheetName = "Sheet1" }.Save();
             string exe = Path.Combine(Path.GetDirectoryName(typeof(SignServiceHost).Assembly.Location), "SignService.exe");
             process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + Port + " \"" + Folder + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            // it says so once it listens
             process.StandardOutput.ReadLine();
-            for (int i = 0; i < 100; i++)
-            {
-                try
-                {
-                    using (new TcpClient("127.0.0.1", Port))
-                        return;
-                }
-                catch (SocketException)
-                {
-                    Thread.Sleep(100);
-                }
-            }
         }
 
         public DesktopLib Client() { return new DesktopLib("127.0.0.1", Port.ToString()); }

@@ -72,6 +72,9 @@ namespace CyraLor.slots
                     return ErrorNumbers.ImageNotOK;
                 }
             }
+            MemoryStream original = new MemoryStream();
+            input.Position = 0;
+            input.CopyTo(original);
             PdfDocument document = Open(input);
             if (document == null)
                 return ErrorNumbers.FileIsCorrupt;
@@ -80,15 +83,23 @@ namespace CyraLor.slots
                 int pageIndex = Math.Min(Math.Max(ParseInt(profile.page, 1), 1), document.PageCount) - 1;
                 double pageHeight = document.Pages[pageIndex].Height.Point;
                 double width = ParseInt(profile.width, 0), height = ParseInt(profile.height, 0);
+                XRect box = visible ? new XRect(ParseInt(profile.left, 0), pageHeight - ParseInt(profile.top, 0) - height, width, height) : new XRect(0, 0, 0, 0);
+                string tsa = profile.useTsa == "1" ? profile.tsaServer : null;
+                CmsSigner signer = new CmsSigner(certificate, profile.digestAlgorithm, tsa);
+                if (profile.appendable != "0")
+                {
+                    // an incremental update keeps the signatures the document already holds
+                    PdfUpdate.Sign(original.ToArray(), pageIndex, box, new ImageAppearance(image), signer, output);
+                    return ErrorNumbers.Success;
+                }
                 DigitalSignatureOptions options = new DigitalSignatureOptions
                 {
                     AppName = "SyraRo",
                     PageIndex = pageIndex,
-                    Rectangle = visible ? new XRect(ParseInt(profile.left, 0), pageHeight - ParseInt(profile.top, 0) - height, width, height) : new XRect(0, 0, 0, 0),
+                    Rectangle = box,
                     AppearanceHandler = new ImageAppearance(image)
                 };
-                string tsa = profile.useTsa == "1" ? profile.tsaServer : null;
-                DigitalSignatureHandler.ForDocument(document, new CmsSigner(certificate, profile.digestAlgorithm, tsa), options);
+                DigitalSignatureHandler.ForDocument(document, signer, options);
                 document.Save(output, false);
                 return ErrorNumbers.Success;
             }
