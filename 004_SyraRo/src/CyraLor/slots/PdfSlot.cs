@@ -75,7 +75,10 @@ namespace CyraLor.slots
             MemoryStream original = new MemoryStream();
             input.Position = 0;
             input.CopyTo(original);
-            PdfDocument document = Open(input);
+            // an incremental update keeps the signatures the document already holds: it reads the
+            // document for import, which keeps its object numbers
+            bool append = profile.appendable != "0";
+            PdfDocument document = Open(input, append ? PdfDocumentOpenMode.Import : PdfDocumentOpenMode.Modify);
             if (document == null)
                 return ErrorNumbers.FileIsCorrupt;
             try
@@ -86,10 +89,9 @@ namespace CyraLor.slots
                 XRect box = visible ? new XRect(ParseInt(profile.left, 0), pageHeight - ParseInt(profile.top, 0) - height, width, height) : new XRect(0, 0, 0, 0);
                 string tsa = profile.useTsa == "1" ? profile.tsaServer : null;
                 CmsSigner signer = new CmsSigner(certificate, profile.digestAlgorithm, tsa);
-                if (profile.appendable != "0")
+                if (append)
                 {
-                    // an incremental update keeps the signatures the document already holds
-                    PdfUpdate.Sign(original.ToArray(), pageIndex, box, new ImageAppearance(image), signer, output);
+                    PdfUpdate.Sign(original.ToArray(), document, pageIndex, box, new ImageAppearance(image), signer, output);
                     return ErrorNumbers.Success;
                 }
                 DigitalSignatureOptions options = new DigitalSignatureOptions
@@ -114,14 +116,15 @@ namespace CyraLor.slots
         }
 
         /// <summary>
-        /// The PDF of the stream, from its start, open for changes; null when it is no PDF.
+        /// The PDF of the stream, from its start, open for changes unless another mode is given;
+        /// null when it is no PDF.
         /// </summary>
-        public static PdfDocument Open(Stream input)
+        public static PdfDocument Open(Stream input, PdfDocumentOpenMode mode = PdfDocumentOpenMode.Modify)
         {
             try
             {
                 input.Position = 0;
-                return PdfReader.Open(input, PdfDocumentOpenMode.Modify);
+                return PdfReader.Open(input, mode);
             }
             catch (Exception)
             {

@@ -8,7 +8,6 @@ using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.Annotations;
-using PdfSharp.Pdf.IO;
 
 namespace CyraLor.slots
 {
@@ -24,12 +23,12 @@ namespace CyraLor.slots
 
         /// <summary>
         /// Writes original, with a signature of signer in box (points from the page's bottom left;
-        /// empty for an invisible one) on the page, to output.
+        /// empty for an invisible one) on the page, to output. document is original opened for
+        /// import, where the objects keep their numbers.
         /// </summary>
-        public static void Sign(byte[] original, int pageIndex, XRect box, IAnnotationAppearanceHandler appearance, PdfSlot.CmsSigner signer, Stream output)
+        public static void Sign(byte[] original, PdfDocument document, int pageIndex, XRect box, IAnnotationAppearanceHandler appearance, PdfSlot.CmsSigner signer, Stream output)
         {
-            // opened for import, the objects keep their numbers; pages are written back as they are read
-            PdfDocument document = PdfReader.Open(new MemoryStream(original), PdfDocumentOpenMode.Import);
+            // pages are written back as they are read
             document.Options.ColorMode = PdfColorMode.Undefined;
             string text = Encoding.GetEncoding("ISO-8859-1").GetString(original);
             Match startxref = Regex.Match(text, @"startxref\s+(\d+)", RegexOptions.RightToLeft);
@@ -142,8 +141,9 @@ namespace CyraLor.slots
             Write(update, "startxref\n" + xref + "\n%%EOF\n");
 
             byte[] pdf = update.ToArray();
-            int rangeAt = IndexOf(pdf, ByteRangePlaceholder, offsets[PdfInternals.GetObjectNumber(signature)]);
-            int contentsStart = IndexOf(pdf, "<00", offsets[PdfInternals.GetObjectNumber(signature)]), contentsEnd = Array.IndexOf(pdf, (byte)'>', contentsStart) + 1;
+            long signatureAt = offsets[PdfInternals.GetObjectNumber(signature)];
+            int rangeAt = IndexOf(pdf, ByteRangePlaceholder, signatureAt);
+            int contentsStart = IndexOf(pdf, "<00", signatureAt), contentsEnd = Array.IndexOf(pdf, (byte)'>', contentsStart) + 1;
             Encoding.ASCII.GetBytes(("[0 " + contentsStart + " " + contentsEnd + " " + (pdf.Length - contentsEnd) + "]").PadRight(ByteRangePlaceholder.Length)).CopyTo(pdf, rangeAt);
             byte[] signed = new byte[contentsStart + pdf.Length - contentsEnd];
             Array.Copy(pdf, signed, contentsStart);
