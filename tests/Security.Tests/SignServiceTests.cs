@@ -36,7 +36,11 @@ namespace Security.Tests
             process.StandardOutput.ReadLine();
         }
 
-        public DesktopLib Client() { return new DesktopLib("127.0.0.1", Port.ToString()); }
+        DesktopLib client;
+
+        // one client for all, as a program keeps one: Mono's net.tcp listener can miss a
+        // connection that opens just as it answers another, and that client then waits for ever
+        public DesktopLib Client() { return client ?? (client = new DesktopLib("127.0.0.1", Port.ToString())); }
 
         public void Dispose() { process.Kill(); }
     }
