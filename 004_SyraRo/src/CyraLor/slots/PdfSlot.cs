@@ -72,9 +72,6 @@ namespace CyraLor.slots
                     return ErrorNumbers.ImageNotOK;
                 }
             }
-            MemoryStream original = new MemoryStream();
-            input.Position = 0;
-            input.CopyTo(original);
             // an incremental update keeps the signatures the document already holds: it reads the
             // document for import, which keeps its object numbers
             bool append = profile.appendable != "0";
@@ -91,6 +88,9 @@ namespace CyraLor.slots
                 CmsSigner signer = new CmsSigner(certificate, profile.digestAlgorithm, tsa);
                 if (append)
                 {
+                    MemoryStream original = new MemoryStream();
+                    input.Position = 0;
+                    input.CopyTo(original);
                     PdfUpdate.Sign(original.ToArray(), document, pageIndex, box, new ImageAppearance(image), signer, output);
                     return ErrorNumbers.Success;
                 }
