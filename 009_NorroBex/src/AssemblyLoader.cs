@@ -17,16 +17,11 @@ namespace NorroBex
         }
 
         /// <summary>
-        /// path is the automation config; a SyraRo.dll in its folder is taken before the one next
-        /// to NorroBex.
+        /// path is the automation config; the engine is still the one next to NorroBex; a
+        /// SyraRo.dll in the config's folder is never loaded.
         /// </summary>
         public static Assembly LoadSyraRoAssembly(string path, out Result result)
         {
-            string folder = new FileInfo(path).DirectoryName;
-            if (File.Exists(Path.Combine(folder, SyraRoFile)))
-            {
-                return Load(folder, out result);
-            }
             return LoadSyraRoAssembly(out result);
         }
 

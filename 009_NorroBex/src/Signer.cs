@@ -70,8 +70,9 @@ namespace NorroBex
 			RegistryKey regKey = Registry.ClassesRoot.OpenSubKey(sb.ToString(), true);
 			regKey.DeleteSubKey("Control", false);
 
-			regKey.OpenSubKey(@"InprocServer32", true);
-			regKey.DeleteSubKey("CodeBase", false);
+			RegistryKey inprocServerKey = regKey.OpenSubKey(@"InprocServer32", true);
+			inprocServerKey.DeleteValue("CodeBase", false);
+			inprocServerKey.Close();
 
 			regKey.Close();
 		}
@@ -134,6 +135,7 @@ namespace NorroBex
 			catch (Exception e)
 			{
 				logger.Error("Failed to intialize methods", e);
+				throw;
 			}
 		}
 		public Result CheckAutomationLicense()
@@ -342,6 +344,7 @@ namespace NorroBex
 					col.Add(cert);
 				}
 			}
+			store.Close();
 			X509Certificate2Collection sel = X509Certificate2UI.SelectFromCollection(col, "Please choose a certificate", "Please choose a certificate", X509SelectionFlag.SingleSelection);
 			if (sel == null || sel.Count == 0)
 			{
@@ -421,14 +424,26 @@ namespace NorroBex
 			string base64Bytes = string.Empty;
 			try
 			{
-				WebClient wc = new WebClient();
-				wc.DownloadFile(link, tempFilePath);
+				// only a web address: a local file or share is not fetched
+				Uri uri = new Uri(link);
+				if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps)
+				{
+					throw new ArgumentException("Not a web address: " + link);
+				}
+				using (WebClient wc = new WebClient())
+				{
+					wc.DownloadFile(uri, tempFilePath);
+				}
 				base64Bytes = Convert.ToBase64String(File.ReadAllBytes(tempFilePath));
 			}
 			catch (Exception e)
 			{
 				logger.Error(e);
 				throw new Exception(Result.DOWNLOAD_FAILED.ToString());
+			}
+			finally
+			{
+				File.Delete(tempFilePath);
 			}
 			return SignPDFWeb(base64Bytes, profile, password, filename);
 		}
@@ -748,8 +763,9 @@ namespace NorroBex
 			if (CheckAutomationLicense() == Result.SUCCESS)
 			{				
 				Folders.StopFolderSigning(desktopAssembly, rule);
+				return Result.SUCCESS;
 			}
-			return Result.SUCCESS;
+			return Result.INSUFFICIENT_LICENSE;
 		}
 
 		public Result SignDetached([In, MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_UI1)] byte[] detachedBytes, [In, MarshalAs(UnmanagedType.BStr)] string profile, [In, MarshalAs(UnmanagedType.BStr)] string password, [In, MarshalAs(UnmanagedType.BStr)] string filename, [Out, MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_UI1)] out byte[] resBytes)
@@ -803,7 +819,7 @@ namespace NorroBex
 					Result result = Detached.SignDetached(desktopAssembly, ms, profile, password, filename, ref resBytes);
 					if (result != Result.SUCCESS)
 					{
-						return result.ToString();
+						throw new Exception(result.ToString());
 					}
 					logger.Debug($"Result size: {resBytes.Length}");
 					return resBytes.ToBase64();
@@ -848,15 +864,15 @@ namespace NorroBex
 				try
 				{
 					logger.Debug("DetachedVerify checking signature...");
+					signedCms.CheckSignature(verifySignatureOnly: true);
+					signerSubject = signedCms.SignerInfos[0].Certificate.Subject;
+					signatureValid = true;
 					if (verifySigner)
 					{
 						logger.Debug("DetachedVerify full check with signer validation.");
-						signedCms.CheckSignature(verifySignatureOnly: true);
+						signedCms.CheckSignature(verifySignatureOnly: false); //for check trust on signer certificate and location must use false
 						signerValid = true;
 					}
-					signedCms.CheckSignature(verifySignatureOnly: false); //for check trust on signer certificate and location must use false
-					signerSubject = signedCms.SignerInfos[0].Certificate.Subject;
-					signatureValid = true;
 				}
 				catch (Exception e)
 				{
@@ -978,6 +994,10 @@ namespace NorroBex
 			catch (Exception e)
 			{
 				logger.Error(e);
+			}
+			finally
+			{
+				store?.Close();
 			}
 			return null;
 		}

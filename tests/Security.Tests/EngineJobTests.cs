@@ -36,12 +36,12 @@ namespace Security.Tests
             Detached("D", certificate, "Detached");
             Assert.Equal(Result.SUCCESS, NorroBex.Detached.SignDetached(engine, content.ToStream(), "D", "", "o.xml", ref result));
             // the signature itself is checked: the certificate is not among the trusted roots
-            signer.DetachedVerify(content, result, true, out _, out bool valid, out _);
+            signer.DetachedVerify(content, result, true, out bool valid, out _, out _);
             Assert.True(valid);
 
             Detached("C", certificate, "Code");
             Assert.Equal(Result.SUCCESS, NorroBex.Detached.SignDetached(engine, content.ToStream(), "C", "", "o.xml", ref result));
-            signer.DetachedVerify(content, Convert.FromBase64String(Encoding.ASCII.GetString(result)), true, out _, out valid, out _);
+            signer.DetachedVerify(content, Convert.FromBase64String(Encoding.ASCII.GetString(result)), true, out valid, out _, out _);
             Assert.True(valid);
 
             Detached("A", certificate, "Attached");
@@ -59,7 +59,7 @@ namespace Security.Tests
             Assert.Equal(Result.PROFILE_NOT_DEFINED, NorroBex.Detached.SignDetached(engine, content.ToStream(), "Missing", "", "o.xml", ref result));
 
             Assert.Equal(Result.SUCCESS, NorroBex.Detached.SignDetached_ID(engine, content.ToStream(), "Detached", "Detached Profile", "SHA256", "0", "", "", "o.xml", ref result));
-            signer.DetachedVerify(content, result, true, out _, out valid, out _);
+            signer.DetachedVerify(content, result, true, out valid, out _, out _);
             Assert.True(valid);
             Assert.Equal(Result.SIGNATURE_POSITION_INVALID, NorroBex.Detached.SignDetached_ID(engine, content.ToStream(), "detached", "Detached Profile", "SHA256", "0", "", "", "o.xml", ref result));
             Assert.Equal(Result.CERTIFICATE_NOT_FOUND, NorroBex.Detached.SignDetached_ID(engine, content.ToStream(), "Detached", "Nobody", "SHA256", "0", "", "", "o.xml", ref result));

@@ -203,6 +203,11 @@ namespace Security.Tests
         public void Init_Version_Profiles_AndTheLicenceRefusesWithoutALicence()
         {
             Assert.Equal(Result.SUCCESS, new Signer().Init());
+            // a SyraRo.dll in the config's folder is not the one loaded
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "SyraRo.dll"), "not an assembly");
+            Assert.Equal(Result.SUCCESS, new Signer().InitFrom(Path.Combine(folder, "automation.config")));
             Signer signer = InitFrom();
             Assert.Equal(typeof(CyraLor.CLicense).Assembly.GetName().Version.ToString(), signer.GetVersion());
             Assert.Equal(Result.SUCCESS, signer.GetProfiles("PDF", out string[] none));
@@ -304,6 +309,13 @@ namespace Security.Tests
             Assert.False(valid);
             Assert.False(signerValid);
             Assert.Equal(Result.GENERAL_FAILURE, signer.DetachedVerify(content, content, true, out valid, out signerValid, out subject));
+
+            // a signer this machine does not trust: the signature is valid, the signer is not
+            byte[] untrusted = TestCert.Make("CN=Untrusted Signer").SignCms(content, false);
+            Assert.Equal(Result.SUCCESS, signer.DetachedVerify(content, untrusted, true, out valid, out signerValid, out subject));
+            Assert.True(valid);
+            Assert.False(signerValid);
+            Assert.Equal("CN=Untrusted Signer", subject);
         }
 
         [Fact]

@@ -468,12 +468,12 @@ namespace NorroBex.Interfaces
         );
 
         /// <summary>
-        /// Both the input array and the returned list are declared with VARIANT elements, unlike
-        /// the VT_I1 byte arrays used by the other calls.
+        /// The returned list is declared with VARIANT elements; the input is a VT_I1 byte array
+        /// like those of the other calls.
         /// </summary>
         [DispId(516)]
         [return: MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_VARIANT)]
-        string[] GetPDFSigners([MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_VARIANT)] byte[] fileBytes);
+        string[] GetPDFSigners([MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_I1)] byte[] fileBytes);
 
         /// <summary>
         /// Returns a bare int with no Result code, and the input is Optional.
