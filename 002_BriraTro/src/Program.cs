@@ -64,10 +64,12 @@ namespace BriraTro
                 {
                     if (args.Length >= argIdx + 2)
                     {
-                        // Dictionary.Add throws ArgumentException on a repeated switch, so passing
-                        // the same option twice ends in the unhandled-exception handler rather
-                        // than an ARGS_ERROR code. A switch in last position has no value and is
-                        // silently ignored.
+                        // The same option passed twice is an argument error. A switch in last
+                        // position has no value and is silently ignored.
+                        if (m_parameters.ContainsKey(args[argIdx]))
+                        {
+                            return false;
+                        }
                         m_parameters.Add(args[argIdx], args[argIdx + 1]);
                     }
                 }
@@ -210,9 +212,6 @@ namespace BriraTro
                 // monitoring starts.
                 GC.KeepAlive(mutex);
                 res = signingService.StartFolderMonitoring(m_parameters["/rule"], password);
-                // Ownership is released straight after the start call, before the key wait, so a
-                // second instance started while this one waits for a key gets isFirst true.
-                mutex.ReleaseMutex();
                 if (res == Result.SUCCESS)
                 {
                     WriteSuccess("Successfully started folder monitoring");
@@ -220,6 +219,9 @@ namespace BriraTro
                     // Blocks until a key is pressed; the process, and with it monitoring, ends
                     // when Main returns.
                     Console.ReadKey();
+                    // Ownership is held while monitoring runs, so a second instance started
+                    // while this one waits for a key gets isFirst false.
+                    mutex.ReleaseMutex();
                 }
                 else
                 {
