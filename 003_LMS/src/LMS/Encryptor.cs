@@ -92,7 +92,13 @@ namespace LMS
                                 // Ciphertext is never shorter than the plaintext, because padding
                                 // only adds bytes, so this buffer is large enough.
                                 var plainTextBytes = new byte[cipherTextBytes.Length];
-                                var decryptedByteCount = cryptoStream.Read(plainTextBytes, 0, plainTextBytes.Length);
+                                // A single Read may return only part of the text: read until none is left.
+                                var decryptedByteCount = 0;
+                                int read;
+                                while ((read = cryptoStream.Read(plainTextBytes, decryptedByteCount, plainTextBytes.Length - decryptedByteCount)) > 0)
+                                {
+                                    decryptedByteCount += read;
+                                }
                                 memoryStream.Close();
                                 cryptoStream.Close();
                                 return Encoding.UTF8.GetString(plainTextBytes, 0, decryptedByteCount);
