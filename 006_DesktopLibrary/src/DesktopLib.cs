@@ -79,6 +79,8 @@ namespace DesktopLibrary
                 {
                     return m_client;
                 }
+                // a client that failed is let go before a new one takes its place
+                m_client?.Abort();
 
                 NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
                 binding.MaxBufferPoolSize = Int32.MaxValue;
