@@ -83,15 +83,22 @@ namespace SyraRo
             foreach (SignerInformation signer in signers.GetSigners())
             {
                 try
-                {       //WARNING: certificates[List.Count - 1] is assumed to be signing certificate
-                    signer.Verify( certificates[certificates.Count - 1] );
+                {       // the signing certificate is the one that the signer's ID names
+                    X509Certificate signerCertificate = certificates.Find(signer.SignerID.Match);
+                    // Verify answers false for a signature that its certificate's key did not make
+                    if (!signer.Verify( signerCertificate ))
+                    {
+                        throw new CmsException("The signature does not match the signer's certificate.");
+                    }
                     vr.IsValid = true;
-                    vr.Certificate = certificates[certificates.Count - 1];
+                    vr.Certificate = signerCertificate;
                 }
                 catch (Exception ex) //Org.BouncyCastle.Cms.CmsException
                 {
                     vr.FailureDescription = ex.Message;
                     vr.IsValid = false;
+                    // one signer that fails makes the file invalid
+                    return vr;
                 }
             }
 
@@ -145,10 +152,15 @@ namespace SyraRo
                                                     foreach (SignerInformation signer in signers.GetSigners())
                                                     {
                                                         try
-                                                        {       //WARNING: certificates[List.Count - 1] is assumed to be signing certificate
-                                                            signer.Verify( certificates[certificates.Count - 1] );
+                                                        {       // the signing certificate is the one that the signer's ID names
+                                                            X509Certificate signerCertificate = certificates.Find(signer.SignerID.Match);
+                                                            // Verify answers false for a signature that its certificate's key did not make
+                                                            if (!signer.Verify( signerCertificate ))
+                                                            {
+                                                                throw new CmsException("The signature does not match the signer's certificate.");
+                                                            }
                                                             vr.IsValid = true;
-                                                            vr.Certificate = certificates[certificates.Count - 1];
+                                                            vr.Certificate = signerCertificate;
 
                                                             vr.Content = sd.SignedContent.GetContent() as byte[];
                                                         }
@@ -156,6 +168,8 @@ namespace SyraRo
                                                         {
                                                             vr.IsValid = false;
                                                             vr.FailureDescription = ex.Message;
+                                                            // one signer that fails makes the file invalid
+                                                            return vr;
                                                         }
                                                     }
 
