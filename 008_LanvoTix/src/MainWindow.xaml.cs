@@ -25,7 +25,7 @@ namespace LanvoTix
     public partial class MainWindow : MetroWindow, INotifyPropertyChanged
     {
         private static NLog.ILogger log = NLog.LogManager.GetLogger("MainWindow");
-        private static string SHOW_MODE = "11";
+        private static int SHOW_MODE = 11;
         /// <summary>
         /// Settings folder under the roaming AppData. It is created on load, before OutputDir reads
         /// or writes the config file inside it.
@@ -36,7 +36,7 @@ namespace LanvoTix
         private double _progress;
 
         [DllImport("Shell32.dll")]
-        private static extern int ShellExecuteA(int hwnd, string lpOperation, string lpFile, string lpParameters, string lpDirectory, string nShowCmd);
+        private static extern int ShellExecuteA(int hwnd, string lpOperation, string lpFile, string lpParameters, string lpDirectory, int nShowCmd);
 
         private static PXCComLib5.CPXCPrinter PDFPrinter = null;
 
@@ -303,10 +303,20 @@ namespace LanvoTix
                             // name.
                             item.ConvertedPath = Path.Combine(outputFolder, item.Name);
                             log.Debug(string.Format("File type: {0}, path: {1}", item.FileType, item.ConvertedPath));
-                            var bytes = File.ReadAllBytes(item.Path);
-                            File.WriteAllBytes(item.ConvertedPath, bytes);
-                            item.IsConvertSuccess = true;
-                            log.Debug("No need to convert, read all file bytes");
+                            try
+                            {
+                                var bytes = File.ReadAllBytes(item.Path);
+                                File.WriteAllBytes(item.ConvertedPath, bytes);
+                                item.IsConvertSuccess = true;
+                                log.Debug("No need to convert, read all file bytes");
+                            }
+                            catch (Exception ex)
+                            {
+                                // As for images: the item is marked failed and the loop goes on.
+                                item.ErrText = ex.Message;
+                                item.IsConvertSuccess = false;
+                                log.Error(ex);
+                            }
                             break;
                         case FileViewModelItem.FILE_TYPE_WORD:
                         case FileViewModelItem.FILE_TYPE_EXCEL:
@@ -316,6 +326,8 @@ namespace LanvoTix
                             // The output path must be set before the print job starts, because one
                             // printer serves all files in turn.
                             PDFPrinter.set_Option("Save.File", item.ConvertedPath);
+                            // A signal left by an earlier job that ended late is dropped first.
+                            m_syncPrinter.Reset();
                             // "printto" has the file's associated application print it to the
                             // named printer. The name is quoted since it may contain spaces. It
                             // runs on the pool so the wait below can start.
@@ -323,8 +335,13 @@ namespace LanvoTix
                             {
                                 ShellExecuteA(0, "printto", item.Path, "\"" + PDFPrinter.Name + "\"", null, SHOW_MODE);
                             });
-                            // Waits up to 30 seconds per file for OnFileSaved or OnError.
-                            var signaled = m_syncPrinter.WaitOne(new TimeSpan(0, 0, 30));
+                            // Waits up to 30 seconds per file for OnFileSaved or OnError. A success
+                            // signal while this file's output is still missing belongs to an earlier
+                            // job that ended late, and the wait goes on.
+                            bool signaled;
+                            do
+                                signaled = m_syncPrinter.WaitOne(new TimeSpan(0, 0, 30));
+                            while (signaled && string.IsNullOrEmpty(m_lastErrorCode) && !File.Exists(item.ConvertedPath));
                             //If no event was signaled, check whether the output file was created
                             if (signaled == false)
                             {
@@ -433,7 +450,13 @@ namespace LanvoTix
                     signStatusView.ShowDialog();
                     this.IsIdle = true;
                 }));
-            });
+            }).ContinueWith(t =>
+            {
+                // Choosing the certificate or signing failed: the error is logged and the buttons
+                // come back.
+                log.Error(t.Exception);
+                this.IsIdle = true;
+            }, TaskContinuationOptions.OnlyOnFaulted);
         }
 
         /// <summary>
