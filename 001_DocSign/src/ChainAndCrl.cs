@@ -87,13 +87,25 @@ namespace DocSign
 
         /// <summary>
         /// Matches the child's authority key identifier text against the parent's subject key
-        /// identifier text, so two issuers sharing a subject name can be told apart. Both
-        /// extensions must be present.
+        /// identifier text, so two issuers sharing a subject name can be told apart. Without both
+        /// extensions, the parent is the one whose key verifies the child's signature.
         /// </summary>
         private static Boolean IsRealParent(X509Certificate child, X509Certificate parent)
         {
             var cchild = new System.Security.Cryptography.X509Certificates.X509Certificate2(child.GetEncoded());
             var cparent = new System.Security.Cryptography.X509Certificates.X509Certificate2(parent.GetEncoded());
+            if (cchild.Extensions[AUTHORITY_KEY_ID] == null || cparent.Extensions[SUBJECT_KEY_ID] == null)
+            {
+                try
+                {
+                    child.Verify(parent.GetPublicKey());
+                    return true;
+                }
+                catch (Exception)
+                {
+                    return false;
+                }
+            }
             string chex = cchild.Extensions[AUTHORITY_KEY_ID].Format(false);
             string phex = cparent.Extensions[SUBJECT_KEY_ID].Format(false);
 
@@ -139,13 +151,13 @@ namespace DocSign
                     {
 
                         X509Certificate cert = DotNetUtilities.FromX509Certificate(cer);
-                        // Store matches are chosen by subject name alone, then cached for later
-                        // lookups.
-                        if (AreSubjectsEqual(cert.SubjectDN, xcer.IssuerDN))
+                        // Store matches are chosen by subject name and key identifier, as cached
+                        // ones are, then cached for later lookups.
+                        if (AreSubjectsEqual(cert.SubjectDN, xcer.IssuerDN) && IsRealParent(xcer, cert))
                         {
                             chain.Add(cert);
                             s_cachedCerts.Add(cert);
-                            // Returning here leaves the store open.
+                            store.Close();
                             return GetCertificateChain(cert, chain);
                         }
                     }
@@ -201,7 +213,8 @@ namespace DocSign
                  CrlClientImp crlclient = new CrlClientImp();
                  X509CrlParser crlparser = new X509CrlParser();
 
-                if (s_cachedCrls.ContainsKey(xcer))
+                // An empty list, left by a download that failed, is fetched again.
+                if (s_cachedCrls.ContainsKey(xcer) && s_cachedCrls[xcer].Count > 0)
                 {
                     foreach (X509Crl c in s_cachedCrls[xcer])
                     {

@@ -7,7 +7,7 @@ namespace DocSign
         /// readers compare them as literal text.
         /// </summary>
         public const string DigitalSignatureOriginPart = @"application/vnd.openxmlformats-package.digital-signature-origin";
-        public const string DigitalSignatureXmlSignaturePart = @"application/vnd.openxmlformats-package.digital-signaturexmlsignature+xml";
-        public const string DigitalSignatureCertificatePart = @"application/vnd.openxmlformats-package.digital-signaturecertificate";
+        public const string DigitalSignatureXmlSignaturePart = @"application/vnd.openxmlformats-package.digital-signature-xmlsignature+xml";
+        public const string DigitalSignatureCertificatePart = @"application/vnd.openxmlformats-package.digital-signature-certificate";
     }
 }

@@ -126,12 +126,12 @@ namespace DocSign
                 // Some CRL servers refuse requests without a browser-like user agent.
                 con.UserAgent = "Mozilla/4.0 (Compatible; Windows NT 5.1; MSIE 6.0) (compatible; MSIE 6.0; Windows NT 5.1; .NET CLR 1.1.4322; .NET CLR 2.0.50727)";
                 
-                HttpWebResponse response = (HttpWebResponse)con.GetResponse();
+                using HttpWebResponse response = (HttpWebResponse)con.GetResponse();
                 
                 if ((response).StatusCode != HttpStatusCode.OK)
                     throw new IOException(response.StatusCode.ToString());
 
-                 var stream = response.GetResponseStream();
+                 using var stream = response.GetResponseStream();
                 int bufferSize = 1024;
                 byte[] buffer = new byte[bufferSize];
 

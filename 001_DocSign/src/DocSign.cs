@@ -96,6 +96,18 @@ namespace DocSign
             }
             return hashAlgorithm;
         }
+        /// <summary>
+        /// The hash name (SHA1, SHA256 or SHA512) of the SignedInfo's SignatureMethod.
+        /// </summary>
+        private static string GetHashName(XmlNode signedInfo, XmlNamespaceManager manager)
+        {
+            switch (signedInfo.SelectSingleNode("ns:SignatureMethod/@Algorithm", manager)?.Value)
+            {
+                case "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256": return "SHA256";
+                case "http://www.w3.org/2001/04/xmldsig-more#rsa-sha512": return "SHA512";
+            }
+            return "SHA1";
+        }
         private void AddSignableItems(PackageRelationship relationship,
                                List<Uri> partsToSign,
                                List<PackageRelationshipSelector> relationshipsToSign)
@@ -135,7 +147,8 @@ namespace DocSign
         private System.Security.Cryptography.Xml.DataObject CreateOfficeObject(string signatureID, string manifestHashAlgorithm, string setupID)
         {
 
-            string imageBase64 = Convert.ToBase64String(File.ReadAllBytes(m_imageLocation));
+            // No image file leaves the signature image empty.
+            string imageBase64 = !String.IsNullOrEmpty(m_imageLocation) && File.Exists(m_imageLocation) ? Convert.ToBase64String(File.ReadAllBytes(m_imageLocation)) : string.Empty;
             XmlDocument doc = new XmlDocument();
             string tdata = string.Format(global::DocSign.Properties.Resources.OfficeObject, signatureID, manifestHashAlgorithm, setupID, imageBase64);
             doc.LoadXml(tdata);
@@ -301,7 +314,8 @@ namespace DocSign
                         new System.Security.Cryptography.Xml.Reference[] { signatureObjRef });
                 }
                 signatureUri = tsignature.SignaturePart.Uri;
-                AddXadesInformation(tsignature.SignaturePart.GetStream(), certificate, sigLevel, sigAlgorithmURI, tsaUrl);
+                using (Stream sigStream = tsignature.SignaturePart.GetStream())
+                    AddXadesInformation(sigStream, certificate, sigLevel, sigAlgorithmURI, tsaUrl);
             }
             else
             {
@@ -312,7 +326,8 @@ namespace DocSign
                     new System.Security.Cryptography.Xml.DataObject[] { Xades.CreateQualifiedPropertiesObject(certificate, hashAlgorithm) },
                     new System.Security.Cryptography.Xml.Reference[] { Xades.CreateQualifiedPropertiesReference() });
                     signatureUri = signature.SignaturePart.Uri;
-                    AddXadesInformation(signature.SignaturePart.GetStream(), certificate, sigLevel, sigAlgorithmURI, tsaUrl);
+                    using (Stream sigStream = signature.SignaturePart.GetStream())
+                        AddXadesInformation(sigStream, certificate, sigLevel, sigAlgorithmURI, tsaUrl);
                 }
 
                 else
@@ -345,10 +360,12 @@ namespace DocSign
                 c14nDoc.Algorithm = "http://www.w3.org/TR/2001/REC-xml-c14n-20010315";
                 c14nDoc.LoadInput(signedInfoDoc);
 
-                HashAlgorithm sha1 = System.Security.Cryptography.SHA1.Create();
+                // The new value uses the hash of the SignedInfo's own SignatureMethod.
+                string hashName = GetHashName(xmlSignedInfoNode, manager);
+                HashAlgorithm hash = HashAlgorithm.Create(hashName);
 
-                byte[] hashed = c14nDoc.GetDigestedOutput(sha1);
-                byte[] newHashedSignature = (xcer.PrivateKey as System.Security.Cryptography.RSACryptoServiceProvider).SignHash(hashed, CryptoConfig.MapNameToOID("SHA1"));
+                byte[] hashed = c14nDoc.GetDigestedOutput(hash);
+                byte[] newHashedSignature = (xcer.PrivateKey as System.Security.Cryptography.RSACryptoServiceProvider).SignHash(hashed, CryptoConfig.MapNameToOID(hashName));
                 if (newHashedSignature != null)
                 {
                     XmlNode signatureNode = createdDoc.SelectSingleNode("/ns:Signature/ns:SignatureValue", manager);
@@ -429,7 +446,8 @@ namespace DocSign
 
             if (xmlSignedInfoNode != null)
             {
-                HashAlgorithm sha1 = System.Security.Cryptography.SHA1.Create();
+                string hashName = GetHashName(xmlSignedInfoNode, manager);
+                HashAlgorithm hash = HashAlgorithm.Create(hashName);
                 byte[] outputBytes = encoding.GetBytes(xmlSignedInfoNode.OuterXml);
                 XmlDocument newDoc = new XmlDocument();
                 newDoc.LoadXml(xmlSignedInfoNode.OuterXml);
@@ -439,8 +457,8 @@ namespace DocSign
                 };
                 transform.LoadInput(newDoc);
 
-                byte[] hashed = transform.GetDigestedOutput(sha1);
-                byte[] newHashedSignature = (xcer.PrivateKey as System.Security.Cryptography.RSACryptoServiceProvider).SignHash(hashed, CryptoConfig.MapNameToOID("SHA1"));
+                byte[] hashed = transform.GetDigestedOutput(hash);
+                byte[] newHashedSignature = (xcer.PrivateKey as System.Security.Cryptography.RSACryptoServiceProvider).SignHash(hashed, CryptoConfig.MapNameToOID(hashName));
                 if (newHashedSignature != null)
                 {
                     XmlNode signatureNode = createdDoc.SelectSingleNode("/ns:Signature/ns:SignatureValue", manager);

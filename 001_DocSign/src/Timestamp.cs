@@ -37,7 +37,6 @@ namespace DocSign
                 request.Credentials = cache;
  
                 //Attach the TSA query
-                Stream stream = request.GetRequestStream();
                 TimeStampRequestGenerator requestGenerator = new TimeStampRequestGenerator();
                 // Asks the authority to include its certificate in the reply.
                 requestGenerator.SetCertReq(true);
@@ -53,6 +52,8 @@ namespace DocSign
                 Org.BouncyCastle.Tsp.TimeStampRequest tsRequest = requestGenerator.Generate(
                     X509ObjectIdentifiers.IdSha1.Id, hash, nonce);
                 byte[] requestBytes = tsRequest.GetEncoded();
+                // Opened once the request is built, so a failure before leaves no stream open.
+                Stream stream = request.GetRequestStream();
                 stream.Write(requestBytes, 0, requestBytes.Length);
                 stream.Close();
  

@@ -64,17 +64,16 @@ namespace DocSign
 
         /// <summary>
         /// Opens the file for editing, adds the signature line, and saves over the original file.
-        /// The result of AddParts is discarded here, so a signed document is skipped without
-        /// telling the caller.
+        /// A signed document is skipped without telling the caller, and is not saved again.
         /// </summary>
         public void AddSignatureLine(string filePath, SIG_POS sigPosition)
         {
             using (WordprocessingDocument parent = WordprocessingDocument.Open(filePath, true))
             {
-                this.AddParts(parent, sigPosition);
                 // The document must be saved before the package is disposed, or the new paragraph
                 // never reaches the part stream.
-                parent.MainDocumentPart.Document.Save();
+                if (this.AddParts(parent, sigPosition))
+                    parent.MainDocumentPart.Document.Save();
                 parent.Dispose();
             }
         }
@@ -83,31 +82,33 @@ namespace DocSign
         /// The stream has to be readable, writable and seekable, because the package is opened for
         /// editing and saved back into the same stream.
         /// </summary>
-        public void AddHandwrittenImage(Stream stream, string imagePath, SIG_POS sigPosition)
+        public bool AddHandwrittenImage(Stream stream, string imagePath, SIG_POS sigPosition)
         {
             using (WordprocessingDocument parent = WordprocessingDocument.Open(stream, true))
             {
-                AddImagePart(parent, imagePath, sigPosition);
+                bool bAdded = AddImagePart(parent, imagePath, sigPosition);
                 parent.MainDocumentPart.Document.Save();
                 parent.Dispose();
+                return bAdded;
             }
         }
 
-        public void AddHandwrittenImage(string filePath, string imagePath, SIG_POS sigPosition)
+        public bool AddHandwrittenImage(string filePath, string imagePath, SIG_POS sigPosition)
         {
             using (WordprocessingDocument parent = WordprocessingDocument.Open(filePath, true))
             {
-                AddImagePart(parent, imagePath, sigPosition);
+                bool bAdded = AddImagePart(parent, imagePath, sigPosition);
                 parent.MainDocumentPart.Document.Save();
                 parent.Dispose();
+                return bAdded;
             }
         }
 
         /// <summary>
         /// The image part must exist under m_handwrittenPartRelID before the paragraph is added,
         /// because the paragraph's ImageData points at that ID. Any exception, including an ID
-        /// already in use or an unreadable image path, is only written to the console, and the
-        /// method still returns true.
+        /// already in use or an unreadable image path, is written to the console, and the method
+        /// returns false.
         /// </summary>
         private bool AddImagePart(WordprocessingDocument parent, string imagePath, SIG_POS sigPosition)
         {
@@ -115,9 +116,10 @@ namespace DocSign
             {
                 MainDocumentPart mainPart = parent.MainDocumentPart;
 
-                // The image is always registered as JPEG, whatever format the file at imagePath
-                // actually has.
-                ImagePart imagePart = mainPart.AddNewPart<ImagePart>("image/jpeg", m_handwrittenPartRelID);
+                // The content type follows the image file's extension: image/png for .png,
+                // image/jpeg for .jpg and .jpeg.
+                string extension = Path.GetExtension(imagePath).TrimStart('.').ToLowerInvariant();
+                ImagePart imagePart = mainPart.AddNewPart<ImagePart>(extension == "jpg" ? "image/jpeg" : "image/" + extension, m_handwrittenPartRelID);
                 GenerateHandwrittenImagePart(imagePart, imagePath);
 
                 // Inserting at index 0 places the image paragraph ahead of all existing body
@@ -137,9 +139,8 @@ namespace DocSign
             catch (System.Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                return false;
             }
-            // Reached on success and after a caught exception alike, so the result never signals
-            // failure.
             return true;
         }
 
@@ -167,14 +168,15 @@ namespace DocSign
 
         /// <summary>
         /// Returns false when the package already holds a digital signature origin part; in that
-        /// case the document is left unchanged but is still saved.
+        /// case the document is left unchanged and its main part is not saved again.
         /// </summary>
         public bool AddSignatureLine(Stream stream, SIG_POS sigPosition)
         {
             using (WordprocessingDocument parent = WordprocessingDocument.Open(stream, true))
             {
                 bool bAdded =  this.AddParts(parent, sigPosition);
-                parent.MainDocumentPart.Document.Save();
+                if (bAdded)
+                    parent.MainDocumentPart.Document.Save();
                 parent.Dispose();
                 return bAdded;
             }
@@ -222,7 +224,7 @@ namespace DocSign
                 // Removes an existing image part that already uses the chosen ID, because
                 // AddNewPart with an ID that is already taken would fail.
                 foreach (ImagePart img in mainPart
-                    .GetPartsOfType<ImagePart>())
+                    .GetPartsOfType<ImagePart>().ToList())
                 {
                     if (mainPart.GetIdOfPart(img) == m_imagePartRelID)
                     {
@@ -232,13 +234,14 @@ namespace DocSign
                 }
 
                 // The content type must match the EMF bytes written by GenerateImagePart1. Any
-                // exception here or above is only logged, and the method still returns true.
+                // exception here or above is logged, and the method returns false.
                 ImagePart imagePart = mainPart.AddNewPart<ImagePart>("image/x-emf", m_imagePartRelID);
                 GenerateImagePart1(imagePart);
             }
             catch (System.Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                return false;
             }
             
             return true;
@@ -423,7 +426,7 @@ namespace DocSign
             StringBuilder sb = new StringBuilder();
 
             //sign image is added below the date. Not ideal but will do for out test cases
-            sb.AppendFormat("position:absolute;left:{0}px;top:{1}px;width:{2}px;height:{3}px;z-index:2222;", m_left, m_top + (m_height * 1.3), m_width, 37);
+            sb.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, "position:absolute;left:{0}px;top:{1}px;width:{2}px;height:{3}px;z-index:2222;", m_left, m_top + (m_height * 1.3), m_width, 37);
 
             return new Paragraph(
                  new Run(

@@ -38,11 +38,11 @@ namespace DocSign
             nsmgr.AddNamespace("ns", "http://www.w3.org/2000/09/xmldsig#");
             nsmgr.AddNamespace("xd", "http://uri.etsi.org/01903/v1.3.2#");
             XmlNode signatureValue = xdoc.SelectSingleNode("//ns:SignatureValue", nsmgr);
-            ASCIIEncoding encoding = new ASCIIEncoding();
-            // The hash covers the SignatureValue element's OuterXml as ASCII text, tag and
-            // namespace included, not the canonicalized value, so a verifier must hash exactly the
-            // same bytes.
-            TimeStampResponse tsr = Timestamp.GetResponse(SHA1.Create().ComputeHash(encoding.GetBytes(signatureValue.OuterXml)), url);
+            // The hash covers the SignatureValue element canonicalized (C14N) where it stands, with
+            // the namespaces in scope there, as a verifier rebuilds it.
+            XmlDsigC14NTransform c14n = new XmlDsigC14NTransform();
+            c14n.LoadInput(signatureValue.SelectNodes("descendant-or-self::node()|descendant-or-self::*/@*|descendant-or-self::*/namespace::*"));
+            TimeStampResponse tsr = Timestamp.GetResponse(c14n.GetDigestedOutput(SHA1.Create()), url);
             XmlNode unsignedProperties = xdoc.SelectSingleNode("//xd:UnsignedProperties", nsmgr);
             XmlNamespaceManager nsmgr2 = new XmlNamespaceManager(xdoc.NameTable);
             nsmgr2.AddNamespace("xd", "http://uri.etsi.org/01903/v1.3.2#");
@@ -51,10 +51,9 @@ namespace DocSign
             // find the first one.
             unsignedProperties.AppendChild(unsignedSignatureProperties);
             XmlElement signatureTimeStamp = xdoc.CreateElement("xd", "SignatureTimeStamp", "http://uri.etsi.org/01903/v1.3.2#");
-            // This CanonicalizationMethod gets no Algorithm attribute, unlike the one in
-            // AddSigAndRefsElement.
             XmlElement cmSignatureTimeStamp = xdoc.CreateElement("CanonicalizationMethod", "http://www.w3.org/2000/09/xmldsig#");
             signatureTimeStamp.AppendChild(cmSignatureTimeStamp);
+            cmSignatureTimeStamp.SetAttribute("Algorithm", "http://www.w3.org/TR/2001/REC-xml-c14n-20010315");
             XmlElement e = xdoc.CreateElement("xd", "EncapsulatedTimeStamp", "http://uri.etsi.org/01903/v1.3.2#");
             e.InnerXml = Convert.ToBase64String(tsr.GetEncoded());
             signatureTimeStamp.AppendChild(e);
@@ -230,14 +229,15 @@ namespace DocSign
             element = (XmlElement)xdoc.GetElementsByTagName("SignatureTimeStamp", "http://uri.etsi.org/01903/v1.3.2#").Item(0);
             if (null != element)
             {
-                string xmlString = "<SignatureTimeStamp Id=\"SignatureTimeStamp\" xmlns=\"http://uri.etsi.org/01903/v1.3.2#\"";
+                // The element as it stands: xd prefix, the Signature's default namespace in scope.
+                string xmlString = "<xd:SignatureTimeStamp xmlns=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:xd=\"http://uri.etsi.org/01903/v1.3.2#\"";
                 for (int i = 0; i < nsAttrs.Count; i++)
                 {
                     xmlString += nsAttrs[i];
                 }
-                // Only the first child is copied, the CanonicalizationMethod written by
-                // AddTimestamp, so EncapsulatedTimeStamp is left out of the hashed data.
-                xmlString = xmlString + ">" + element.ChildNodes[0].OuterXml + "</SignatureTimeStamp>";
+                // All its children are copied: the CanonicalizationMethod and the
+                // EncapsulatedTimeStamp written by AddTimestamp.
+                xmlString = xmlString + ">" + element.InnerXml + "</xd:SignatureTimeStamp>";
                 tmpdoc.LoadXml(xmlString);
                 tran.LoadInput(tmpdoc);
                 using (StreamReader sr = new StreamReader((Stream)tran.GetOutput()))
@@ -250,15 +250,13 @@ namespace DocSign
             element = (XmlElement)xdoc.GetElementsByTagName("CompleteCertificateRefs", "http://uri.etsi.org/01903/v1.3.2#").Item(0);
             if (null != element)
             {
-                // The Id written here is part of the hashed bytes, so a verifier has to rebuild it
-                // the same way.
-                string xmlString = "<CompleteCertificateRefs Id=\"CompleteCertificationRefs\" xmlns=\"http://uri.etsi.org/01903/v1.3.2#\"";
+                string xmlString = "<xd:CompleteCertificateRefs xmlns=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:xd=\"http://uri.etsi.org/01903/v1.3.2#\"";
                 for (int i = 0; i < nsAttrs.Count; i++)
                 {
                     xmlString += nsAttrs[i];
                 }
                 // ChildNodes[0] is CertRefs, the only child AddCompleteCertificateRefs appends.
-                xmlString = xmlString + ">" + element.ChildNodes[0].OuterXml + "</CompleteCertificateRefs>";
+                xmlString = xmlString + ">" + element.ChildNodes[0].OuterXml + "</xd:CompleteCertificateRefs>";
                 tmpdoc.LoadXml(xmlString);
                 tran.LoadInput(tmpdoc);
                 using (StreamReader sr = new StreamReader((Stream)tran.GetOutput()))
@@ -271,13 +269,13 @@ namespace DocSign
             element = (XmlElement)xdoc.GetElementsByTagName("CompleteRevocationRefs", "http://uri.etsi.org/01903/v1.3.2#").Item(0);
             if (null != element)
             {
-                string xmlString = "<CompleteRevocationRefs Id=\"CompleteRevocationRefs\" xmlns=\"http://uri.etsi.org/01903/v1.3.2#\"";
+                string xmlString = "<xd:CompleteRevocationRefs xmlns=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:xd=\"http://uri.etsi.org/01903/v1.3.2#\"";
                 for (int i = 0; i < nsAttrs.Count; i++)
                 {
                     xmlString += nsAttrs[i];
                 }
                 // Unlike the fragments above, the whole inner XML is copied here.
-                xmlString = xmlString + ">" + element.InnerXml + "</CompleteRevocationRefs>";
+                xmlString = xmlString + ">" + element.InnerXml + "</xd:CompleteRevocationRefs>";
                 tmpdoc.LoadXml(xmlString);
                 tran.LoadInput(tmpdoc);
                 using (StreamReader sr = new StreamReader((Stream)tran.GetOutput()))
@@ -289,8 +287,8 @@ namespace DocSign
             // Any element not found adds an empty string, so the timestamp covers only the parts
             // present.
             originalData = sigXmlString + sigTimeStampXmlString + certRefsXmlString + crlRefsXmlString;
-            ASCIIEncoding encoding = new ASCIIEncoding();
-            // The ASCII bytes are hashed with SHA-1 whatever hashAlgURI says.
+            UTF8Encoding encoding = new UTF8Encoding(false);
+            // The UTF-8 bytes of the canonical text are hashed with SHA-1 whatever hashAlgURI says.
             TimeStampResponse tsr = Timestamp.GetResponse(SHA1.Create().ComputeHash(encoding.GetBytes(originalData)), tsaUrl);
             XmlNamespaceManager nsmgr = new XmlNamespaceManager(new NameTable());
             nsmgr.AddNamespace("ns", "http://www.w3.org/2000/09/xmldsig#");
@@ -373,8 +371,8 @@ namespace DocSign
             signedProperties.SetAttribute("Id", "idSignedProperties");
             XmlElement signedSignatureProperties = doc.CreateElement("xd", "SignedSignatureProperties", "http://uri.etsi.org/01903/v1.3.2#");
             XmlElement signingTime = doc.CreateElement("xd", "SigningTime", "http://uri.etsi.org/01903/v1.3.2#");
-            // Local time is written with a literal 'Z', with no UTC conversion.
-            signingTime.InnerXml = DateTime.Now.ToString("yyyy-MM-dd'T'HH:mm:ssZ");
+            // UTC time, marked with a literal 'Z'.
+            signingTime.InnerXml = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ssZ");
             signedSignatureProperties.AppendChild(signingTime);
             XmlElement signingCertificate = doc.CreateElement("xd", "SigningCertificate", "http://uri.etsi.org/01903/v1.3.2#");
             XmlElement cert = doc.CreateElement("xd", "Cert", "http://uri.etsi.org/01903/v1.3.2#");

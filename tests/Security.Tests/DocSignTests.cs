@@ -17,12 +17,13 @@ namespace Security.Tests
     {
         const string Document = "<invoice><number>17</number><total>100.00</total></invoice>";
         const string RsaSha1 = "http://www.w3.org/2000/09/xmldsig#rsa-sha1";
+        const string RsaSha256 = "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256";
 
         /// <summary>Signs with the temporary key, re-signs with the certificate, and puts the signature into the document.</summary>
-        public static XmlDocument SignAndResign(string xml, X509Certificate2 certificate, SIGLEVEL level, string tsaUrl = null)
+        public static XmlDocument SignAndResign(string xml, X509Certificate2 certificate, SIGLEVEL level, string tsaUrl = null, string algorithm = RsaSha1)
         {
             var docSign = new DocSign.DocSign();
-            string signature = docSign.SignXML(xml, certificate, level, RsaSha1, tsaUrl);
+            string signature = docSign.SignXML(xml, certificate, level, algorithm, tsaUrl);
             MemoryStream resigned = docSign.ResignXML(certificate, new MemoryStream(Encoding.UTF8.GetBytes(signature)));
             var signatureDoc = new XmlDocument { PreserveWhitespace = true };
             signatureDoc.Load(resigned);
@@ -40,13 +41,14 @@ namespace Security.Tests
         }
 
         [Theory]
-        [InlineData(SIGLEVEL.XMLDsig)]
-        [InlineData(SIGLEVEL.XADES_EPES)]
-        public void SignXML_ThenResign_VerifiesWithTheCertificate(SIGLEVEL level)
+        [InlineData(SIGLEVEL.XMLDsig, RsaSha1)]
+        [InlineData(SIGLEVEL.XADES_EPES, RsaSha1)]
+        [InlineData(SIGLEVEL.XADES_EPES, RsaSha256)]
+        public void SignXML_ThenResign_VerifiesWithTheCertificate(SIGLEVEL level, string algorithm)
         {
             // names outside ASCII, and an "&"
             X509Certificate2 certificate = TestCert.Make("CN=Xml Signer, O=Müller & Söhne, OU=חתימות").ToX509Certificate2();
-            XmlDocument doc = SignAndResign(Document, certificate, level);
+            XmlDocument doc = SignAndResign(Document, certificate, level, null, algorithm);
             Assert.True(Verifies(doc, certificate));
             Assert.Equal(level == SIGLEVEL.XADES_EPES, doc.GetElementsByTagName("SignedProperties", "http://uri.etsi.org/01903/v1.3.2#").Count == 1);
             foreach (XmlNode issuer in doc.GetElementsByTagName("X509IssuerName", SignedXml.XmlDsigNamespaceUrl))
@@ -67,7 +69,7 @@ namespace Security.Tests
             crls.Start();
             try
             {
-                TestCert cert = TestCert.Make("CN=Xades Signer", crls.Url + "signer.crl");
+                TestCert cert = TestCert.Make("CN=Xades Signer, O=Müller", crls.Url + "signer.crl");
                 File.WriteAllBytes(Path.Combine(crlFolder, "signer.crl"), cert.MakeCrl());
                 X509Certificate2 certificate = cert.ToX509Certificate2();
 
@@ -87,12 +89,60 @@ namespace Security.Tests
                 Assert.Equal(File.ReadAllBytes(Path.Combine(crlFolder, "signer.crl")), Convert.FromBase64String(crlValue));
                 string token = xl.GetElementsByTagName("EncapsulatedTimeStamp", "http://uri.etsi.org/01903/v1.3.2#")[0].InnerText;
                 new Org.BouncyCastle.Tsp.TimeStampResponse(Convert.FromBase64String(token)).TimeStampToken.Validate(tsa.Certificate);
+
+                // the time stamps cover the elements canonicalized where they stand, as UTF-8
+                var x = new XmlDocument();
+                x.LoadXml(new DocSign.DocSign().SignXML(Document, certificate, SIGLEVEL.XAdES_X, RsaSha1, tsa.Url));
+                var sha1 = System.Security.Cryptography.SHA1.Create();
+                Assert.Equal(sha1.ComputeHash(Canonical(x, "SignatureValue")), Imprint(x, "SignatureTimeStamp"));
+                Assert.Equal(SignedXml.XmlDsigC14NTransformUrl, x.SelectSingleNode("//*[local-name()='SignatureTimeStamp']/*[local-name()='CanonicalizationMethod']/@Algorithm").Value);
+                byte[] covered = new[] { "SignatureValue", "SignatureTimeStamp", "CompleteCertificateRefs", "CompleteRevocationRefs" }.SelectMany(name => Canonical(x, name)).ToArray();
+                Assert.Equal(sha1.ComputeHash(covered), Imprint(x, "SigAndRefsTimeStamp"));
+
+                // a CRL that could not be had is fetched again at the next call
+                TestCert later = TestCert.Make("CN=Crl Later", crls.Url + "later.crl");
+                Assert.Empty(ChainAndCrl.GetCRLs(later.Certificate));
+                File.WriteAllBytes(Path.Combine(crlFolder, "later.crl"), later.MakeCrl());
+                Assert.Single(ChainAndCrl.GetCRLs(later.Certificate));
             }
             finally
             {
                 tsa.Stop();
                 crls.Stop();
             }
+        }
+
+        static byte[] Canonical(XmlDocument doc, string name)
+        {
+            XmlNode element = doc.SelectSingleNode("//*[local-name()='" + name + "']");
+            var c14n = new XmlDsigC14NTransform();
+            c14n.LoadInput(element.SelectNodes("descendant-or-self::node()|descendant-or-self::*/@*|descendant-or-self::*/namespace::*"));
+            return ((MemoryStream)c14n.GetOutput()).ToArray();
+        }
+
+        static byte[] Imprint(XmlDocument doc, string name)
+        {
+            string token = doc.SelectSingleNode("//*[local-name()='" + name + "']/*[local-name()='EncapsulatedTimeStamp']").InnerText;
+            return new Org.BouncyCastle.Tsp.TimeStampResponse(Convert.FromBase64String(token)).TimeStampToken.TimeStampInfo.GetMessageImprintDigest();
+        }
+
+        [Fact]
+        public void CertificateChain_TakesTheIssuerWhoseKeySignedTheCertificate()
+        {
+            TestCert issuer = TestCert.Make("CN=Chain Test CA");
+            TestCert renewed = TestCert.Make("CN=Chain Test CA");
+            TestCert leaf = TestCert.Make("CN=Chain Test Leaf", null, issuer);
+            // the renewed one, same name and another key, is met first
+            foreach (var entry in new[] { (StoreName.CertificateAuthority, renewed), (StoreName.Root, issuer) })
+            {
+                var store = new X509Store(entry.Item1, StoreLocation.CurrentUser);
+                store.Open(OpenFlags.ReadWrite);
+                store.Add(new X509Certificate2(entry.Item2.Certificate.GetEncoded()));
+                store.Close();
+            }
+            // the second time from the cache
+            for (int i = 0; i < 2; i++)
+                Assert.Equal(new[] { leaf.Certificate, issuer.Certificate }, ChainAndCrl.GetCertificateChain(leaf.Certificate, null));
         }
 
         public static byte[] MakeDocx()
@@ -155,6 +205,28 @@ namespace Security.Tests
                 Assert.Single(paragraphs[2].Descendants<DocumentFormat.OpenXml.Vml.Office.SignatureLine>());
                 Assert.Single(paragraphs[2].Descendants<W.Break>());
             }
+
+            // the same instance again: the picture's part is replaced, not lost
+            Assert.True(word.AddSignatureLine(stream, WordClass.SIG_POS.END));
+            Assert.False(word.AddHandwrittenImage(stream, image, WordClass.SIG_POS.BEGINING));
+            using (var doc = WordprocessingDocument.Open(stream, false))
+            {
+                MainDocumentPart main = doc.MainDocumentPart;
+                ImagePart emf = main.ImageParts.Single(p => p.ContentType == "image/x-emf");
+                Assert.Equal(2, main.Document.Descendants<DocumentFormat.OpenXml.Vml.ImageData>().Count(d => d.RelationshipId == main.GetIdOfPart(emf)));
+            }
+
+            // a signed document is left as it is
+            const string raw = "<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body><w:p><w:r><w:t>Signed text</w:t></w:r></w:p></w:body></w:document>";
+            var signed = new MemoryStream();
+            using (var doc = WordprocessingDocument.Create(signed, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+            {
+                doc.AddMainDocumentPart().FeedData(new MemoryStream(Encoding.UTF8.GetBytes(raw)));
+                doc.AddDigitalSignatureOriginPart();
+            }
+            Assert.False(word.AddSignatureLine(signed, WordClass.SIG_POS.END));
+            using (var doc = WordprocessingDocument.Open(signed, false))
+                Assert.Equal(raw, new StreamReader(doc.MainDocumentPart.GetStream()).ReadToEnd());
         }
 
         [Fact]

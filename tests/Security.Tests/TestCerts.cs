@@ -24,7 +24,8 @@ namespace Security.Tests
 
         static readonly System.Collections.Generic.List<System.Security.Cryptography.X509Certificates.X509Certificate2> Imported = new System.Collections.Generic.List<System.Security.Cryptography.X509Certificates.X509Certificate2>();
 
-        public static TestCert Make(string subject, string crlUrl = null)
+        /// <summary>Self-signed, or issued by issuer when one is given.</summary>
+        public static TestCert Make(string subject, string crlUrl = null, TestCert issuer = null)
         {
             var random = new SecureRandom();
             var keys = new RsaKeyPairGenerator();
@@ -37,7 +38,7 @@ namespace Security.Tests
             while (!IsFullLength((RsaPrivateCrtKeyParameters)pair.Private));
             var gen = new X509V3CertificateGenerator();
             gen.SetSerialNumber(BigInteger.ValueOf(DateTime.UtcNow.Ticks));
-            gen.SetIssuerDN(new X509Name(subject));
+            gen.SetIssuerDN(issuer?.Certificate.SubjectDN ?? new X509Name(subject));
             gen.SetSubjectDN(new X509Name(subject));
             gen.SetNotBefore(DateTime.UtcNow.AddDays(-1));
             gen.SetNotAfter(DateTime.UtcNow.AddYears(1));
@@ -49,7 +50,7 @@ namespace Security.Tests
                 gen.AddExtension(X509Extensions.CrlDistributionPoints, false,
                     new CrlDistPoint(new[] { new DistributionPoint(new DistributionPointName(name), null, null) }));
             }
-            var cert = gen.Generate(new Asn1SignatureFactory("SHA256WITHRSA", pair.Private, random));
+            var cert = gen.Generate(new Asn1SignatureFactory("SHA256WITHRSA", issuer?.PrivateKey ?? pair.Private, random));
             return new TestCert { Certificate = cert, PrivateKey = pair.Private };
         }
 

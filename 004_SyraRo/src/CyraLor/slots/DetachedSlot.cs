@@ -82,7 +82,7 @@ namespace CyraLor.slots
 
         /// <summary>
         /// The XML document with its enveloped signature: DocSign signs it and re-signs the
-        /// signature with the certificate (RSA-SHA1, as ResignXML does).
+        /// signature with the certificate, both RSA-SHA1.
         /// </summary>
         private static byte[] SignXml(byte[] xml, X509Certificate2 certificate, string tsa)
         {
