@@ -274,7 +274,7 @@ namespace DocSign
                 {
                     xmlString += nsAttrs[i];
                 }
-                // Unlike the fragments above, the whole inner XML is copied here.
+                // The whole inner XML is copied here, as for SignatureTimeStamp.
                 xmlString = xmlString + ">" + element.InnerXml + "</xd:CompleteRevocationRefs>";
                 tmpdoc.LoadXml(xmlString);
                 tran.LoadInput(tmpdoc);
