@@ -40,10 +40,10 @@ namespace NorroBex
                 m_detachedSlotConstructor = desktopAssembly.GetType("CyraLor.slots.DetachedSlot").GetConstructors()
                        .Where((ci, b) =>
                        {
-                           ParameterInfo[] pis = ci.GetParameters();
+                           ParameterInfo[] parameters = ci.GetParameters();
                            // Selection looks only at the last parameter type. If several
                            // constructors match, the first in reflection order wins.
-                           return pis[(pis.Length - 1)].ParameterType == typeof(string);
+                           return parameters[parameters.Length - 1].ParameterType == typeof(string);
                        })
                        .ToArray()[0];
             }
@@ -59,10 +59,10 @@ namespace NorroBex
                 m_detachedSlotProfileConstructor = desktopAssembly.GetType("CyraLor.slots.DetachedSlot").GetConstructors()
                        .Where((ci, b) =>
                        {
-                           ParameterInfo[] pis = ci.GetParameters();
+                           ParameterInfo[] parameters = ci.GetParameters();
                            // Compared by full name because DetachedProfileXML lives in the desktop
                            // assembly and cannot be named with typeof here.
-                           return pis[(pis.Length - 1)].ParameterType.FullName.Equals("CyraLor.DetachedProfileXML");
+                           return parameters[parameters.Length - 1].ParameterType.FullName.Equals("CyraLor.DetachedProfileXML");
                        })
                        .ToArray()[0];
             }
@@ -180,19 +180,19 @@ namespace NorroBex
             {
                 logger.Debug("Settings profile details");
 
-                Type tProfile = desktopAssembly.GetType("CyraLor.DetachedProfileXML");
+                Type profileType = desktopAssembly.GetType("CyraLor.DetachedProfileXML");
                 profileObj = desktopAssembly.CreateInstance("CyraLor.DetachedProfileXML");
 
                 // Fields are set by name on the desktop type, and a missing one throws into
                 // GENERAL_FAILURE. The profile identifies the certificate by thumbprint, not by
                 // common name.
-                tProfile.GetField("certificate").SetValue(profileObj, certificate.Thumbprint);
-                tProfile.GetField("signaturePosition").SetValue(profileObj, signaturePosition);
-                tProfile.GetField("csp").SetValue(profileObj, csp);
-                tProfile.GetField("digestAlgorithm").SetValue(profileObj, digestAlg);
-                tProfile.GetField("useTsa").SetValue(profileObj, useTsa);
-                tProfile.GetField("tsaServer").SetValue(profileObj, tsaServer);
-                tProfile.GetField("toExtract").SetValue(profileObj, "0");
+                profileType.GetField("certificate").SetValue(profileObj, certificate.Thumbprint);
+                profileType.GetField("signaturePosition").SetValue(profileObj, signaturePosition);
+                profileType.GetField("csp").SetValue(profileObj, csp);
+                profileType.GetField("digestAlgorithm").SetValue(profileObj, digestAlg);
+                profileType.GetField("useTsa").SetValue(profileObj, useTsa);
+                profileType.GetField("tsaServer").SetValue(profileObj, tsaServer);
+                profileType.GetField("toExtract").SetValue(profileObj, "0");
             }
             catch (Exception e)
             {

@@ -24,7 +24,7 @@ namespace NorroBex
         /// whichever desktop assembly is passed first.
         /// </summary>
         private static ConstructorInfo m_pdfSlotConstructor = null;
-        private static ConstructorInfo m_pdfSlotExConstructur = null;
+        private static ConstructorInfo m_pdfSlotExConstructor = null;
 
         private static object CreatePDFSlot(Assembly desktopAssembly, string filename, MemoryStream inputStream, MemoryStream outputStream, string profile)
         {
@@ -44,12 +44,12 @@ namespace NorroBex
         /// </summary>
         private static object CreatePDFSlotEx(Assembly desktopAssembly, string filename, MemoryStream inputStream, MemoryStream outputStream, object profileInstance)
         {
-            if (m_pdfSlotExConstructur == null)
+            if (m_pdfSlotExConstructor == null)
             {
-                m_pdfSlotExConstructur = desktopAssembly.GetType("CyraLor.slots.PdfSlotEx").GetConstructors()[0];
+                m_pdfSlotExConstructor = desktopAssembly.GetType("CyraLor.slots.PdfSlotEx").GetConstructors()[0];
             }
 
-            return m_pdfSlotExConstructur.Invoke(new object[] { filename, filename, inputStream, outputStream, null, profileInstance });
+            return m_pdfSlotExConstructor.Invoke(new object[] { filename, filename, inputStream, outputStream, null, profileInstance });
         }
 
         /// <summary>
@@ -280,8 +280,8 @@ namespace NorroBex
                 
                 // Binds the static ProfileXML.DoesProfileExist(string, string) directly. This
                 // fails if that signature does not match.
-                Func<string, string, bool> querieslDelegateDoesProfileExist = (Func<string, string, bool>)Delegate.CreateDelegate(typeof(Func<string, string, bool>), profileType, "DoesProfileExist");
-                if (!querieslDelegateDoesProfileExist(profile, "pdf"))
+                Func<string, string, bool> doesProfileExist = (Func<string, string, bool>)Delegate.CreateDelegate(typeof(Func<string, string, bool>), profileType, "DoesProfileExist");
+                if (!doesProfileExist(profile, "pdf"))
                 {
                     logger.Error("Profile does not exist: " + profile);
                     return Result.PROFILE_NOT_DEFINED;
@@ -317,7 +317,7 @@ namespace NorroBex
 
                 object formInstance = Activator.CreateInstance(formType);
 
-                setPositionDelegate setPositionDeleg = (setPositionDelegate)Delegate.CreateDelegate(typeof(setPositionDelegate), formInstance , "SetPosition");
+                SetPositionDelegate setPosition = (SetPositionDelegate)Delegate.CreateDelegate(typeof(SetPositionDelegate), formInstance , "SetPosition");
                 Func<string, bool> loadFile = (Func<string, bool>)Delegate.CreateDelegate(typeof(Func<string, bool>), formInstance, "LoadFile");
                 Action hideLoadBtn = (Action)Delegate.CreateDelegate(typeof(Action), formInstance, "HideLoadButton");
                 Func<DialogResult> showDialog = (Func<DialogResult>)Delegate.CreateDelegate(typeof(Func<DialogResult>), formInstance, "ShowDialog");
@@ -338,7 +338,7 @@ namespace NorroBex
                     loadFile(tempFile.FilePath);
                     logger.Trace("Setting image position");
                     // A false result from SetPosition is treated as the user cancelling.
-                    if (!setPositionDeleg(left, top, width, height, page))
+                    if (!setPosition(left, top, width, height, page))
                     {
                         logger.Trace("Preview operation has been canceled.");
                         return Result.ACTION_CANCELED;
@@ -429,7 +429,7 @@ namespace NorroBex
                     // parameter is null here.
                     object inkSlot = Activator.CreateInstance(imageSlotType, tempFile.FilePath, null, inputStream, outputStream, imageProfile);
 
-                    if ((ErrorNumbers)((Func<ErrorNumbers>)Delegate.CreateDelegate(typeof(Func<ErrorNumbers>), inkSlot, "TrySign"))() != ErrorNumbers.Success)
+                    if (((Func<ErrorNumbers>)Delegate.CreateDelegate(typeof(Func<ErrorNumbers>), inkSlot, "TrySign"))() != ErrorNumbers.Success)
                     {
                         return Result.FAILED_TO_SIGN;
                     }
@@ -475,7 +475,7 @@ namespace NorroBex
             }
         }
 
-        private delegate bool setPositionDelegate(int left, int top, int width, int height, int page);
+        private delegate bool SetPositionDelegate(int left, int top, int width, int height, int page);
 
         /// <summary>
         /// Opens the preview form in scribble mode so the user can place an ink box, then signs
@@ -490,7 +490,7 @@ namespace NorroBex
 
                 object formInstance = Activator.CreateInstance(formType);
 
-                setPositionDelegate setPositionDeleg = (setPositionDelegate)Delegate.CreateDelegate(typeof(setPositionDelegate), formInstance, "SetPosition");
+                SetPositionDelegate setPosition = (SetPositionDelegate)Delegate.CreateDelegate(typeof(SetPositionDelegate), formInstance, "SetPosition");
                 Action setScribbleImage = (Action)Delegate.CreateDelegate(typeof(Action), formInstance, "SetScribbleImage");
                 Func<string, bool> loadFile = (Func<string, bool>)Delegate.CreateDelegate(typeof(Func<string, bool>), formInstance, "LoadFile");
                 Func<DialogResult> showDialog = (Func<DialogResult>)Delegate.CreateDelegate(typeof(Func<DialogResult>), formInstance, "ShowDialog");
@@ -509,7 +509,7 @@ namespace NorroBex
                     }
 
                     // Starting box at 0,0, 100×100 on page 1.
-                    setPositionDeleg(0, 0, 100, 100, 1);
+                    setPosition(0, 0, 100, 100, 1);
                     setScribbleImage();
                     hideLoadBtn();
 

@@ -71,20 +71,20 @@ namespace NorroBex
 
             // The image settings are built into a fresh PDFImageProfileXML rather than loaded from
             // a saved profile. This is why this call needs no profile name.
-            Type slotType = desktopAssembly.GetType("CyraLor.PDFImageProfileXML");
+            Type profileType = desktopAssembly.GetType("CyraLor.PDFImageProfileXML");
 
             object profileInstance = desktopAssembly.CreateInstance("CyraLor.PDFImageProfileXML");
             // Position, size and page go in as the caller's raw strings and are not validated
             // here. Any parsing happens in the desktop component.
-            slotType.GetField("base64Image").SetValue(profileInstance, base64Image);
-            slotType.GetField("left").SetValue(profileInstance, left);
-            slotType.GetField("top").SetValue(profileInstance, top);
-            slotType.GetField("width").SetValue(profileInstance, width);
-            slotType.GetField("height").SetValue(profileInstance, height);
-            slotType.GetField("page").SetValue(profileInstance, page);
+            profileType.GetField("base64Image").SetValue(profileInstance, base64Image);
+            profileType.GetField("left").SetValue(profileInstance, left);
+            profileType.GetField("top").SetValue(profileInstance, top);
+            profileType.GetField("width").SetValue(profileInstance, width);
+            profileType.GetField("height").SetValue(profileInstance, height);
+            profileType.GetField("page").SetValue(profileInstance, page);
             // Stored as a boolean field, unlike the string-typed position fields above.
-            slotType.GetField("reverseCoordinates").SetValue(profileInstance, reverseCoordinates);
-            slotType.GetField("isInk").SetValue(profileInstance, isInk);
+            profileType.GetField("reverseCoordinates").SetValue(profileInstance, reverseCoordinates);
+            profileType.GetField("isInk").SetValue(profileInstance, isInk);
 
             // The populated profile instance is handed straight to the slot.
             object outputSlot = CreatePDFImageSlot(desktopAssembly, filename, inputStream, outputStream, profileInstance);

@@ -338,21 +338,21 @@ namespace NorroBex
 			X509Certificate2Collection col = new X509Certificate2Collection();
 			foreach (X509Certificate2 cert in store.Certificates)
 			{
-				String subject = cert.Issuer.ToLower();
-				if (subject.Contains("velladex"))
+				String issuer = cert.Issuer.ToLower();
+				if (issuer.Contains("velladex"))
 				{
 					col.Add(cert);
 				}
 			}
 			store.Close();
-			X509Certificate2Collection sel = X509Certificate2UI.SelectFromCollection(col, "Please choose a certificate", "Please choose a certificate", X509SelectionFlag.SingleSelection);
-			if (sel == null || sel.Count == 0)
+			X509Certificate2Collection selected = X509Certificate2UI.SelectFromCollection(col, "Please choose a certificate", "Please choose a certificate", X509SelectionFlag.SingleSelection);
+			if (selected == null || selected.Count == 0)
 			{
 				logger.Debug("Certificate was not selected.");
 				return string.Empty;
 			}
 
-			string subj = sel[0].Subject;
+			string subj = selected[0].Subject;
 			String id = String.Empty;
 			var regex = new Regex(@"SERIALNUMBER=01-([0-9]*)");
 			var match = regex.Match(subj);
@@ -398,18 +398,18 @@ namespace NorroBex
 			{
 				logger.Error("Failed to load XML file.", e);
 			}
-			XmlNodeList lst = doc.GetElementsByTagName("IKUL");
-			if (lst.Count == 0)
+			XmlNodeList ikulNodes = doc.GetElementsByTagName("IKUL");
+			if (ikulNodes.Count == 0)
 			{
 				logger.Error("No IKUL tag in XML");
 				return String.Empty;
 			}
-			String xmlText = lst[0].InnerXml.Trim(new char[] { '\r', '\n' }).TrimStart();
+			String xmlText = ikulNodes[0].InnerXml.Trim(new char[] { '\r', '\n' }).TrimStart();
 			String newIDText = String.Empty;
 			newIDText += xmlText.Substring(0, 141);
 			newIDText += idNumber.PadLeft(16, '0');
 			newIDText += xmlText.Substring(157);
-			lst[0].InnerXml = newIDText;
+			ikulNodes[0].InnerXml = newIDText;
 			return Convert.ToBase64String(Encoding.GetEncoding(1255).GetBytes(doc.OuterXml));
 		}
 		public string SignPDFWebLink([In, MarshalAs(UnmanagedType.BStr)] string link, [In, MarshalAs(UnmanagedType.BStr)] string profile, [In, MarshalAs(UnmanagedType.BStr)] string password, [In, MarshalAs(UnmanagedType.BStr)] string filename)
@@ -897,11 +897,11 @@ namespace NorroBex
 				using (MemoryStream ms = signedBytes.ToStream())
 				{	
 					objXmlDoc.Load(ms);
-					XmlElement tt = objXmlDoc.CreateElement("SignedSignatureProperties", @"http://www.w3.org/2009/09/xmldsig#");
-					XmlElement ttt = objXmlDoc.CreateElement("SigningTime", @"http://www.w3.org/2009/09/xmldsig#");
-					ttt.InnerText = date;
-					tt.AppendChild(ttt);
-					objXmlDoc.DocumentElement.AppendChild(tt);
+					XmlElement signedSignatureProperties = objXmlDoc.CreateElement("SignedSignatureProperties", @"http://www.w3.org/2009/09/xmldsig#");
+					XmlElement signingTime = objXmlDoc.CreateElement("SigningTime", @"http://www.w3.org/2009/09/xmldsig#");
+					signingTime.InnerText = date;
+					signedSignatureProperties.AppendChild(signingTime);
+					objXmlDoc.DocumentElement.AppendChild(signedSignatureProperties);
 					MemoryStream msResult = new MemoryStream();
 					objXmlDoc.Save(msResult);
 					return msResult.ToArray().ToBase64();
@@ -1008,11 +1008,11 @@ namespace NorroBex
 			logger.Debug("Input size: " + base64Bytes.Length);
 			try
 			{
-				SaveFileDialog sdb = new SaveFileDialog();
-				if (sdb.ShowDialog() == DialogResult.OK)
+				SaveFileDialog saveDialog = new SaveFileDialog();
+				if (saveDialog.ShowDialog() == DialogResult.OK)
 				{
 					logger.Debug("Opening file...");
-					Stream s = sdb.OpenFile();
+					Stream s = saveDialog.OpenFile();
 					if (s == null)
 					{
 						logger.Error("Failed to open file stream...");
@@ -1042,10 +1042,10 @@ namespace NorroBex
 			logger.Trace("OpenFileWeb");
 			try
 			{
-				OpenFileDialog sdb = new OpenFileDialog();
-				if (sdb.ShowDialog() == DialogResult.OK)
+				OpenFileDialog openDialog = new OpenFileDialog();
+				if (openDialog.ShowDialog() == DialogResult.OK)
 				{
-					Stream s = sdb.OpenFile();
+					Stream s = openDialog.OpenFile();
 					byte[] buf = new byte[s.Length];
 					s.Read(buf, 0, buf.Length);
 					s.Close();
