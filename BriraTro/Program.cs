@@ -142,7 +142,7 @@ namespace BriraTro
             string errorfilename = errorDir + "\\exception.txt";
             Exception ex = (Exception)e.ExceptionObject;
             // Only the outer and first inner message are kept, and only the outer stack trace.
-            string errorStr = "Unhandled Exception\n"; ;
+            string errorStr = "Unhandled Exception\n";
             errorStr += ex.Message + "\n";
             if (ex.InnerException != null)
             {
