@@ -61,15 +61,15 @@ namespace DocSign
             {
                 try
                 {
-                    IList vs = source.GetValueList(oid);
+                    IList sourceValues = source.GetValueList(oid);
 
-                    IList vd = dest.GetValueList(oid);
-                    if (vs.Count != vd.Count) return false;
-                    for (int i = 0; i < vs.Count; i++)
+                    IList destValues = dest.GetValueList(oid);
+                    if (sourceValues.Count != destValues.Count) return false;
+                    for (int i = 0; i < sourceValues.Count; i++)
                     {
-                        String vs1 = vs[i].ToString();
-                        String vd1 = vd[i].ToString();
-                        if (!vs1.Equals(vd1))
+                        String sourceValue = sourceValues[i].ToString();
+                        String destValue = destValues[i].ToString();
+                        if (!sourceValue.Equals(destValue))
                         {
                             return false;
                         }
@@ -106,10 +106,10 @@ namespace DocSign
                     return false;
                 }
             }
-            string chex = cchild.Extensions[AUTHORITY_KEY_ID].Format(false);
-            string phex = cparent.Extensions[SUBJECT_KEY_ID].Format(false);
+            string childKeyId = cchild.Extensions[AUTHORITY_KEY_ID].Format(false);
+            string parentKeyId = cparent.Extensions[SUBJECT_KEY_ID].Format(false);
 
-            if (chex.Contains(phex)) return true;
+            if (childKeyId.Contains(parentKeyId)) return true;
             else return false;
         }
 
@@ -191,11 +191,11 @@ namespace DocSign
            
             foreach (String url in urls)
             {
-                var bcrl = crlclient.GetEncoded(xcer, url);
+                var encodedCrl = crlclient.GetEncoded(xcer, url);
 
-                if (bcrl != null)
+                if (encodedCrl != null)
                 {
-                    X509Crl crl = crlparser.ReadCrl(bcrl);
+                    X509Crl crl = crlparser.ReadCrl(encodedCrl);
                     s_cachedCrls[xcer].Add(crl);
                 }
             }
@@ -209,17 +209,12 @@ namespace DocSign
 
             try
             {
-
-                 CrlClientImp crlclient = new CrlClientImp();
-                 X509CrlParser crlparser = new X509CrlParser();
-
                 // An empty list, left by a download that failed, is fetched again.
                 if (s_cachedCrls.ContainsKey(xcer) && s_cachedCrls[xcer].Count > 0)
                 {
                     foreach (X509Crl c in s_cachedCrls[xcer])
                     {
                         // Throws if a CRL has no NextUpdate, because Value is read with no check.
-                        var datevalue = c.NextUpdate.Value;
                         if (c.NextUpdate.Value < DateTime.Now)
                         {
                             //retry update CRLS

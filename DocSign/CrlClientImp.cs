@@ -93,8 +93,8 @@ namespace DocSign
                         {
                             if (GeneralName.UniformResourceIdentifier == gn.TagNo)
                             {
-                                DerIA5String id4 = DerIA5String.GetInstance(gn.Name);
-                                urlpoints.Add(id4.GetString());
+                                DerIA5String uri = DerIA5String.GetInstance(gn.Name);
+                                urlpoints.Add(uri.GetString());
                             }
                         }
                     }
@@ -122,13 +122,13 @@ namespace DocSign
                 }
                 if (url == null)
                     return null;
-                HttpWebRequest con = (HttpWebRequest)WebRequest.Create(url);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                 // Some CRL servers refuse requests without a browser-like user agent.
-                con.UserAgent = "Mozilla/4.0 (Compatible; Windows NT 5.1; MSIE 6.0) (compatible; MSIE 6.0; Windows NT 5.1; .NET CLR 1.1.4322; .NET CLR 2.0.50727)";
+                request.UserAgent = "Mozilla/4.0 (Compatible; Windows NT 5.1; MSIE 6.0) (compatible; MSIE 6.0; Windows NT 5.1; .NET CLR 1.1.4322; .NET CLR 2.0.50727)";
                 
-                using HttpWebResponse response = (HttpWebResponse)con.GetResponse();
+                using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 
-                if ((response).StatusCode != HttpStatusCode.OK)
+                if (response.StatusCode != HttpStatusCode.OK)
                     throw new IOException(response.StatusCode.ToString());
 
                  using var stream = response.GetResponseStream();

@@ -73,15 +73,15 @@ namespace DocSign
                 Console.WriteLine(e.Message);
                 throw new ApplicationException("Private key fails to export");
             }
-            CspParameters sp = new CspParameters(24);
+            CspParameters cspParameters = new CspParameters(24);
             if (IsWin2003OrHigher())
-                sp.ProviderName = "Microsoft Enhanced RSA and AES Cryptographic Provider";
+                cspParameters.ProviderName = "Microsoft Enhanced RSA and AES Cryptographic Provider";
             else
-                sp.ProviderName = "Microsoft Enhanced RSA and AES Cryptographic Provider (Prototype)";
-            sp.KeyNumber = 1;
-            sp.KeyContainerName = containerName;
-            sp.Flags = CspProviderFlags.UseExistingKey;
-            RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(sp);
+                cspParameters.ProviderName = "Microsoft Enhanced RSA and AES Cryptographic Provider (Prototype)";
+            cspParameters.KeyNumber = 1;
+            cspParameters.KeyContainerName = containerName;
+            cspParameters.Flags = CspProviderFlags.UseExistingKey;
+            RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(cspParameters);
             rsa.ImportCspBlob(keyBlob);
             xcer.PrivateKey = rsa;
             return xcer;
@@ -150,8 +150,8 @@ namespace DocSign
             // No image file leaves the signature image empty.
             string imageBase64 = !String.IsNullOrEmpty(m_imageLocation) && File.Exists(m_imageLocation) ? Convert.ToBase64String(File.ReadAllBytes(m_imageLocation)) : string.Empty;
             XmlDocument doc = new XmlDocument();
-            string tdata = string.Format(global::DocSign.Properties.Resources.OfficeObject, signatureID, manifestHashAlgorithm, setupID, imageBase64);
-            doc.LoadXml(tdata);
+            string officeObjectXml = string.Format(global::DocSign.Properties.Resources.OfficeObject, signatureID, manifestHashAlgorithm, setupID, imageBase64);
+            doc.LoadXml(officeObjectXml);
             System.Security.Cryptography.Xml.DataObject dataObject = new System.Security.Cryptography.Xml.DataObject();
             dataObject.LoadXml(doc.DocumentElement);
             dataObject.Id = DocSign.OfficeObjectID;
@@ -214,10 +214,10 @@ namespace DocSign
             {
                 for (int i = 0; i < signedXml.SignedInfo.References.Count; i++)
                 {
-                    System.Security.Cryptography.Xml.Reference refe = signedXml.SignedInfo.References[i] as System.Security.Cryptography.Xml.Reference;
-                    if (refe.Uri == "#idSignedPropertiesObject")
+                    System.Security.Cryptography.Xml.Reference reference = signedXml.SignedInfo.References[i] as System.Security.Cryptography.Xml.Reference;
+                    if (reference.Uri == "#idSignedPropertiesObject")
                     {
-                        signedXml.SignedInfo.References.Remove(refe);
+                        signedXml.SignedInfo.References.Remove(reference);
                         break;
                     }
                 }
@@ -300,21 +300,21 @@ namespace DocSign
             {
                 officeObject = CreateOfficeObject(signatureID, hashAlgorithm, setupID);
                 signatureObjRef = new System.Security.Cryptography.Xml.Reference("#" + DocSign.OfficeObjectID);
-                PackageDigitalSignature tsignature = null;
+                PackageDigitalSignature signature = null;
                 if (sigLevel >= SIGLEVEL.XADES_EPES)
                 {
-                    tsignature = signatureManager.Sign(partsToSign, xcer, relationshipsToSign, signatureID,
+                    signature = signatureManager.Sign(partsToSign, xcer, relationshipsToSign, signatureID,
                         new System.Security.Cryptography.Xml.DataObject[] { officeObject, Xades.CreateQualifiedPropertiesObject(certificate, hashAlgorithm) },
                         new System.Security.Cryptography.Xml.Reference[] { signatureObjRef, Xades.CreateQualifiedPropertiesReference() });
                 }
                 else
                 {
-                    tsignature = signatureManager.Sign(partsToSign, xcer, relationshipsToSign, signatureID,
+                    signature = signatureManager.Sign(partsToSign, xcer, relationshipsToSign, signatureID,
                         new System.Security.Cryptography.Xml.DataObject[] { officeObject },
                         new System.Security.Cryptography.Xml.Reference[] { signatureObjRef });
                 }
-                signatureUri = tsignature.SignaturePart.Uri;
-                using (Stream sigStream = tsignature.SignaturePart.GetStream())
+                signatureUri = signature.SignaturePart.Uri;
+                using (Stream sigStream = signature.SignaturePart.GetStream())
                     AddXadesInformation(sigStream, certificate, sigLevel, sigAlgorithmURI, tsaUrl);
             }
             else
@@ -417,11 +417,11 @@ namespace DocSign
                     byte[] bytes = new byte[outStream.Length];
                     outStream.Read(bytes, 0, bytes.Length);
 
-                    String tcadena = System.Text.Encoding.UTF8.GetString(bytes,0,bytes.Length);
-                    Regex rspaces = new Regex(@">(\s+)<");
-                    tcadena = rspaces.Replace(tcadena, "><", tcadena.Length - 1);
+                    String xmlText = System.Text.Encoding.UTF8.GetString(bytes,0,bytes.Length);
+                    Regex spacesBetweenTags = new Regex(@">(\s+)<");
+                    xmlText = spacesBetweenTags.Replace(xmlText, "><", xmlText.Length - 1);
 
-                    bytes = System.Text.Encoding.UTF8.GetBytes(tcadena);
+                    bytes = System.Text.Encoding.UTF8.GetBytes(xmlText);
                     outStream = new MemoryStream();
                     outStream.Write(bytes, 0, bytes.Length);
                     outStream.Flush();
@@ -469,15 +469,13 @@ namespace DocSign
                         signatureNode.InnerText = Convert.ToBase64String(newHashedSignature);
 
                     }
-                    XmlDocument modifiedDocument = new XmlDocument();
-                    modifiedDocument = createdDoc;
-                    outputBytes = encoding.GetBytes(modifiedDocument.OuterXml);
+                    outputBytes = encoding.GetBytes(createdDoc.OuterXml);
 
-                    String tcadena = encoding.GetString(outputBytes, 0, outputBytes.Length);
-                    Regex rspaces = new Regex(@">(\s+)<");
-                    tcadena = rspaces.Replace(tcadena, "><", tcadena.Length - 1);
+                    String xmlText = encoding.GetString(outputBytes, 0, outputBytes.Length);
+                    Regex spacesBetweenTags = new Regex(@">(\s+)<");
+                    xmlText = spacesBetweenTags.Replace(xmlText, "><", xmlText.Length - 1);
 
-                    outputBytes = encoding.GetBytes(tcadena);
+                    outputBytes = encoding.GetBytes(xmlText);
 
                     MemoryStream ms = new MemoryStream();
                     ms.Write(outputBytes, 0, outputBytes.Length);
@@ -491,8 +489,8 @@ namespace DocSign
         public Stream GetHashToResign(Package signedPackage, Uri signatureUri)
         {
 
-            PackagePart signatureAux = signedPackage.GetPart(signatureUri);
-            return signatureAux.GetStream();
+            PackagePart signaturePart = signedPackage.GetPart(signatureUri);
+            return signaturePart.GetStream();
 
         }
         public SignatureState SignWord(Stream stream, X509Certificate2 certificate, string imageLocation, string suggestedSigner, int left, int top, int width, int height, string handwrittenImage, SIGLEVEL sigLevel, string sigAlgorithmURI, string tsaUrl, WordClass.SIG_POS sigPosition)
@@ -520,13 +518,12 @@ namespace DocSign
         {
             string setupID = System.Guid.NewGuid().ToString("B");
             ExcelClass excelClass = new ExcelClass(sheetName, suggestedSigner, left, top, width, height, setupID);
-            X509Certificate2 xcer = certificate;
             m_imageLocation = imageLocation;
             if (m_bVisibleSignature)
             {
                 m_bFirstSignature=excelClass.AddSignatureLine(stream);
             }
-            SignatureState oSignatureState = SignFile(stream, xcer, sigLevel, sigAlgorithmURI, tsaUrl, setupID); 
+            SignatureState oSignatureState = SignFile(stream, certificate, sigLevel, sigAlgorithmURI, tsaUrl, setupID); 
             m_bFirstSignature = true;
             return oSignatureState;
             
@@ -575,9 +572,9 @@ namespace DocSign
                 stream.Write(output, 0, output.Length);
                 stream.Seek(0, SeekOrigin.Begin);
                 AddXadesInformation(stream, certificate, sigLevel, sigAlgorithmURI, tsaUrl);
-                XmlDocument output2 = new XmlDocument();
-                output2.LoadXml(utf8.GetString(stream.ToArray()));
-                return output2.DocumentElement.OuterXml;
+                XmlDocument signedDocument = new XmlDocument();
+                signedDocument.LoadXml(utf8.GetString(stream.ToArray()));
+                return signedDocument.DocumentElement.OuterXml;
 
             }
             return signedXml.GetXml().OuterXml;
@@ -612,15 +609,15 @@ namespace DocSign
             newSigDef.SigningLocale = location;
 
             // Add the information to the first FixedDocument
-            IXpsFixedDocumentReader fdoc = xpsDocument.FixedDocumentSequenceReader.FixedDocuments[0];
+            IXpsFixedDocumentReader fixedDocument = xpsDocument.FixedDocumentSequenceReader.FixedDocuments[0];
 
             // Calling AddSignatureDefinition puts the information in 
             // the SignatureDefinitions collection of the FixedDocument.
-            fdoc.AddSignatureDefinition(newSigDef);
+            fixedDocument.AddSignatureDefinition(newSigDef);
 
             // Effectively adds the information
             // to the content of the FixedDocument
-            fdoc.CommitSignatureDefinition();
+            fixedDocument.CommitSignatureDefinition();
 
             X509Certificate2 xcer = GetTempCertificate();
 
@@ -635,39 +632,39 @@ namespace DocSign
             }
 
             // Sign the Packager
-            XpsDigitalSignature xDigSig = xpsDocument.SignDigitally(
+            XpsDigitalSignature xpsSignature = xpsDocument.SignDigitally(
                 xcer,
                 true,
                 digSigRestrictions,
                 spotID,
                 true);
 
-            PackageDigitalSignature PKGDigSig = xDigSig.GetType().GetProperty("PackageSignature", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(xDigSig, null) as PackageDigitalSignature;
+            PackageDigitalSignature packageSignature = xpsSignature.GetType().GetProperty("PackageSignature", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(xpsSignature, null) as PackageDigitalSignature;
 
-            Uri certUri = PackUriHelper.CreatePartUri(new Uri("/package/services/digital-signature/certificate/" + xcer.SerialNumber + ".cer", UriKind.Relative));
+            Uri tempCertificateUri = PackUriHelper.CreatePartUri(new Uri("/package/services/digital-signature/certificate/" + xcer.SerialNumber + ".cer", UriKind.Relative));
 
-            Uri certUri2 = PackUriHelper.CreatePartUri(new Uri("/package/services/digital-signature/certificate/" + certificate.SerialNumber + ".cer", UriKind.Relative));
+            Uri certificateUri = PackUriHelper.CreatePartUri(new Uri("/package/services/digital-signature/certificate/" + certificate.SerialNumber + ".cer", UriKind.Relative));
             List<string> relsIDToDelete = new List<string>();
-            foreach (var item in PKGDigSig.SignaturePart.GetRelationshipsByType("http://schemas.openxmlformats.org/package/2006/relationships/digital-signature/certificate"))
+            foreach (var item in packageSignature.SignaturePart.GetRelationshipsByType("http://schemas.openxmlformats.org/package/2006/relationships/digital-signature/certificate"))
             {
                 relsIDToDelete.Add(item.Id);
             }
             foreach (string relID in relsIDToDelete)
             {
-                PKGDigSig.SignaturePart.DeleteRelationship(relID);
+                packageSignature.SignaturePart.DeleteRelationship(relID);
             }
-            package.DeletePart(certUri);
+            package.DeletePart(tempCertificateUri);
             
-            PackagePart digitalSigCertPart = package.CreatePart(certUri2, "application/vnd.openxmlformats-package.digital-signature-certificate");
-            Stream certStreamAux = digitalSigCertPart.GetStream(FileMode.Create, FileAccess.ReadWrite);
-            certStreamAux.Write(certificate.RawData, 0, certificate.RawData.Length);
-            certStreamAux.Flush();
-            certStreamAux.Close();
-            PKGDigSig.SignaturePart.CreateRelationship(certUri2, TargetMode.Internal, "http://schemas.openxmlformats.org/package/2006/relationships/digital-signature/certificate");
+            PackagePart digitalSigCertPart = package.CreatePart(certificateUri, "application/vnd.openxmlformats-package.digital-signature-certificate");
+            Stream certificateStream = digitalSigCertPart.GetStream(FileMode.Create, FileAccess.ReadWrite);
+            certificateStream.Write(certificate.RawData, 0, certificate.RawData.Length);
+            certificateStream.Flush();
+            certificateStream.Close();
+            packageSignature.SignaturePart.CreateRelationship(certificateUri, TargetMode.Internal, "http://schemas.openxmlformats.org/package/2006/relationships/digital-signature/certificate");
 
             SignatureState oSignatureState = new SignatureState()
             {
-                SignatureUri = PKGDigSig.SignaturePart.Uri,
+                SignatureUri = packageSignature.SignaturePart.Uri,
                 WorkingPackage = package
             };
             

@@ -125,11 +125,11 @@ namespace DocSign
                 // Inserting at index 0 places the image paragraph ahead of all existing body
                 // content.
                 if (sigPosition == SIG_POS.BEGINING)
-                    mainPart.Document.Body.InsertAt(GenerateHadwrittenImage(), 0);
+                    mainPart.Document.Body.InsertAt(GenerateHandwrittenImage(), 0);
                 else
                 {
-                    Paragraph para = GenerateHadwrittenImage();
-                    // ChildElements[0] is the Run built by GenerateHadwrittenImage. Putting the
+                    Paragraph para = GenerateHandwrittenImage();
+                    // ChildElements[0] is the Run built by GenerateHandwrittenImage. Putting the
                     // page break first in that run starts the image on a new page after the
                     // existing content.
                     para.ChildElements[0].InsertAt(new Break() { Type = BreakValues.Page }, 0);
@@ -152,11 +152,7 @@ namespace DocSign
         {
             byte[] bytes = File.ReadAllBytes(imagePath);
 
-            string s = System.Convert.ToBase64String(bytes);
-
-            byte[] binaryData = System.Convert.FromBase64String(s);
-
-            Stream data = new MemoryStream(binaryData);
+            Stream data = new MemoryStream(bytes);
 
             // FeedData replaces the whole content of the part with the stream, so the part holds
             // exactly the file's bytes.
@@ -397,7 +393,7 @@ namespace DocSign
                                                                 SuggestedSigner = m_suggestedSigner
                                                             })
                            {
-                               // The same shape ID is used by GenerateHadwrittenImage, so a
+                               // The same shape ID is used by GenerateHandwrittenImage, so a
                                // document that gets both pictures contains two shapes with this
                                // ID.
                                Id = "_x0000_i1027",
@@ -421,7 +417,7 @@ namespace DocSign
         /// GenerateSignaturePicture it has no SignatureLine element, so Word shows it as a plain
         /// picture.
         /// </summary>
-        private Paragraph GenerateHadwrittenImage()
+        private Paragraph GenerateHandwrittenImage()
         {
             StringBuilder sb = new StringBuilder();
 

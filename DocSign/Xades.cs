@@ -44,8 +44,6 @@ namespace DocSign
             c14n.LoadInput(signatureValue.SelectNodes("descendant-or-self::node()|descendant-or-self::*/@*|descendant-or-self::*/namespace::*"));
             TimeStampResponse tsr = Timestamp.GetResponse(c14n.GetDigestedOutput(SHA1.Create()), url);
             XmlNode unsignedProperties = xdoc.SelectSingleNode("//xd:UnsignedProperties", nsmgr);
-            XmlNamespaceManager nsmgr2 = new XmlNamespaceManager(xdoc.NameTable);
-            nsmgr2.AddNamespace("xd", "http://uri.etsi.org/01903/v1.3.2#");
             XmlElement unsignedSignatureProperties = xdoc.CreateElement("xd", "UnsignedSignatureProperties", "http://uri.etsi.org/01903/v1.3.2#");
             // A second call would add a second UnsignedSignatureProperties, and later methods only
             // find the first one.
@@ -54,9 +52,9 @@ namespace DocSign
             XmlElement cmSignatureTimeStamp = xdoc.CreateElement("CanonicalizationMethod", "http://www.w3.org/2000/09/xmldsig#");
             signatureTimeStamp.AppendChild(cmSignatureTimeStamp);
             cmSignatureTimeStamp.SetAttribute("Algorithm", "http://www.w3.org/TR/2001/REC-xml-c14n-20010315");
-            XmlElement e = xdoc.CreateElement("xd", "EncapsulatedTimeStamp", "http://uri.etsi.org/01903/v1.3.2#");
-            e.InnerXml = Convert.ToBase64String(tsr.GetEncoded());
-            signatureTimeStamp.AppendChild(e);
+            XmlElement encapsulatedTimeStamp = xdoc.CreateElement("xd", "EncapsulatedTimeStamp", "http://uri.etsi.org/01903/v1.3.2#");
+            encapsulatedTimeStamp.InnerXml = Convert.ToBase64String(tsr.GetEncoded());
+            signatureTimeStamp.AppendChild(encapsulatedTimeStamp);
             unsignedSignatureProperties.AppendChild(signatureTimeStamp);
         }
 
@@ -70,8 +68,6 @@ namespace DocSign
             nsmgr.AddNamespace("ns", "http://www.w3.org/2000/09/xmldsig#");
             nsmgr.AddNamespace("xd", "http://uri.etsi.org/01903/v1.3.2#");
             XmlNode unsignedSignatureProperties = xdoc.SelectSingleNode("//xd:UnsignedSignatureProperties", nsmgr);
-            XmlNamespaceManager nsmgr2 = new XmlNamespaceManager(xdoc.NameTable);
-            nsmgr2.AddNamespace("xd", "http://uri.etsi.org/01903/v1.3.2#");
             XmlElement completeCertificateRefs = xdoc.CreateElement("xd", "CompleteCertificateRefs", "http://uri.etsi.org/01903/v1.3.2#");
             unsignedSignatureProperties.AppendChild(completeCertificateRefs);
             XmlElement cerRefs = xdoc.CreateElement("xd", "CertRefs", "http://uri.etsi.org/01903/v1.3.2#");
@@ -133,8 +129,6 @@ namespace DocSign
             nsmgr.AddNamespace("ns", "http://www.w3.org/2000/09/xmldsig#");
             nsmgr.AddNamespace("xd", "http://uri.etsi.org/01903/v1.3.2#");
             XmlNode unsignedSignatureProperties = xdoc.SelectSingleNode("//xd:UnsignedSignatureProperties", nsmgr);
-            XmlNamespaceManager nsmgr2 = new XmlNamespaceManager(xdoc.NameTable);
-            nsmgr2.AddNamespace("xd", "http://uri.etsi.org/01903/v1.3.2#");
             XmlElement completeRevocationRefs = xdoc.CreateElement("xd", "CompleteRevocationRefs", "http://uri.etsi.org/01903/v1.3.2#");
             unsignedSignatureProperties.AppendChild(completeRevocationRefs);
             XmlElement crlRefs = xdoc.CreateElement("xd", "CRLRefs", "http://uri.etsi.org/01903/v1.3.2#");
@@ -188,7 +182,7 @@ namespace DocSign
             string certRefsXmlString = string.Empty;
             string crlRefsXmlString = string.Empty;
             XmlDocument tmpdoc = new XmlDocument();
-            XmlDsigC14NTransform tran = new XmlDsigC14NTransform();
+            XmlDsigC14NTransform transform = new XmlDsigC14NTransform();
             List<string> nsAttrs = new List<string>();
             // Gathers the prefixed namespace declarations on the root so every rebuilt fragment
             // carries them, as if still in scope in the document. The default xmlns is skipped
@@ -218,8 +212,8 @@ namespace DocSign
                 // empty element would throw here.
                 xmlString = xmlString + ">" + element.ChildNodes[0].Value + "</SignatureValue>";
                 tmpdoc.LoadXml(xmlString);
-                tran.LoadInput(tmpdoc);
-                using (StreamReader sr = new StreamReader((Stream)tran.GetOutput()))
+                transform.LoadInput(tmpdoc);
+                using (StreamReader sr = new StreamReader((Stream)transform.GetOutput()))
                 {
                     sigXmlString = sr.ReadToEnd();
                 }
@@ -239,8 +233,8 @@ namespace DocSign
                 // EncapsulatedTimeStamp written by AddTimestamp.
                 xmlString = xmlString + ">" + element.InnerXml + "</xd:SignatureTimeStamp>";
                 tmpdoc.LoadXml(xmlString);
-                tran.LoadInput(tmpdoc);
-                using (StreamReader sr = new StreamReader((Stream)tran.GetOutput()))
+                transform.LoadInput(tmpdoc);
+                using (StreamReader sr = new StreamReader((Stream)transform.GetOutput()))
                 {
                     sigTimeStampXmlString = sr.ReadToEnd();
                 }
@@ -258,8 +252,8 @@ namespace DocSign
                 // ChildNodes[0] is CertRefs, the only child AddCompleteCertificateRefs appends.
                 xmlString = xmlString + ">" + element.ChildNodes[0].OuterXml + "</xd:CompleteCertificateRefs>";
                 tmpdoc.LoadXml(xmlString);
-                tran.LoadInput(tmpdoc);
-                using (StreamReader sr = new StreamReader((Stream)tran.GetOutput()))
+                transform.LoadInput(tmpdoc);
+                using (StreamReader sr = new StreamReader((Stream)transform.GetOutput()))
                 {
                     certRefsXmlString = sr.ReadToEnd();
                 }
@@ -277,8 +271,8 @@ namespace DocSign
                 // The whole inner XML is copied here, as for SignatureTimeStamp.
                 xmlString = xmlString + ">" + element.InnerXml + "</xd:CompleteRevocationRefs>";
                 tmpdoc.LoadXml(xmlString);
-                tran.LoadInput(tmpdoc);
-                using (StreamReader sr = new StreamReader((Stream)tran.GetOutput()))
+                transform.LoadInput(tmpdoc);
+                using (StreamReader sr = new StreamReader((Stream)transform.GetOutput()))
                 {
                     crlRefsXmlString = sr.ReadToEnd();
                 }
@@ -294,13 +288,11 @@ namespace DocSign
             nsmgr.AddNamespace("ns", "http://www.w3.org/2000/09/xmldsig#");
             nsmgr.AddNamespace("xd", "http://uri.etsi.org/01903/v1.3.2#");
             XmlNode unsignedProperties = xdoc.SelectSingleNode("//xd:UnsignedSignatureProperties", nsmgr);
-            XmlNamespaceManager nsmgr2 = new XmlNamespaceManager(xdoc.NameTable);
-            nsmgr2.AddNamespace("xd", "http://uri.etsi.org/01903/v1.3.2#");
             XmlElement sigAndRefTimeStamp = xdoc.CreateElement("xd", "SigAndRefsTimeStamp", "http://uri.etsi.org/01903/v1.3.2#");
             unsignedProperties.AppendChild(sigAndRefTimeStamp);
-            XmlElement cm = xdoc.CreateElement("CanonicalizationMethod", "http://www.w3.org/2000/09/xmldsig#");
-            sigAndRefTimeStamp.AppendChild(cm);
-            cm.SetAttribute("Algorithm", "http://www.w3.org/TR/2001/REC-xml-c14n-20010315");
+            XmlElement canonicalizationMethod = xdoc.CreateElement("CanonicalizationMethod", "http://www.w3.org/2000/09/xmldsig#");
+            sigAndRefTimeStamp.AppendChild(canonicalizationMethod);
+            canonicalizationMethod.SetAttribute("Algorithm", "http://www.w3.org/TR/2001/REC-xml-c14n-20010315");
             XmlElement eTimestamp = xdoc.CreateElement("xd", "EncapsulatedTimeStamp", "http://uri.etsi.org/01903/v1.3.2#");
             sigAndRefTimeStamp.AppendChild(eTimestamp);
             eTimestamp.InnerXml = Convert.ToBase64String(tsr.GetEncoded());
@@ -318,8 +310,6 @@ namespace DocSign
             nsmgr.AddNamespace("ns", "http://www.w3.org/2000/09/xmldsig#");
             nsmgr.AddNamespace("xd", "http://uri.etsi.org/01903/v1.3.2#");
             XmlNode unsignedSignatureProperties = xdoc.SelectSingleNode("//xd:UnsignedSignatureProperties", nsmgr);
-            XmlNamespaceManager nsmgr2 = new XmlNamespaceManager(xdoc.NameTable);
-            nsmgr2.AddNamespace("xd", "http://uri.etsi.org/01903/v1.3.2#");
             XmlNode completeCertRefs = xdoc.SelectSingleNode("//xd:CompleteCertificateRefs", nsmgr);
             XmlElement certValues = xdoc.CreateElement("xd", "CertificateValues", "http://uri.etsi.org/01903/v1.3.2#");
             // If CompleteCertificateRefs is missing, InsertAfter gets null for the reference node
