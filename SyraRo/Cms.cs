@@ -64,13 +64,13 @@ namespace SyraRo
     {
         public static CmsValidationResult VerifyDetached(String file, String signature)
         {
-            CmsValidationResult vr = new CmsValidationResult();
+            CmsValidationResult result = new CmsValidationResult();
 
-            CmsProcessableFile msg = new CmsProcessableFile(new FileInfo(file));
+            CmsProcessableFile content = new CmsProcessableFile(new FileInfo(file));
 
-            CmsSignedData sd = new CmsSignedData(msg, File.ReadAllBytes(signature));
+            CmsSignedData signedData = new CmsSignedData(content, File.ReadAllBytes(signature));
 
-            ICollection certs = sd.GetCertificates("COLLECTION").GetMatches(null);
+            ICollection certs = signedData.GetCertificates("COLLECTION").GetMatches(null);
 
             List<X509Certificate> certificates = new List<X509Certificate>();
             foreach (X509Certificate cert in certs)
@@ -79,7 +79,7 @@ namespace SyraRo
                 certificates.Add(cert);
             }
 
-            SignerInformationStore signers = sd.GetSignerInfos();
+            SignerInformationStore signers = signedData.GetSignerInfos();
             foreach (SignerInformation signer in signers.GetSigners())
             {
                 try
@@ -90,52 +90,52 @@ namespace SyraRo
                     {
                         throw new CmsException("The signature does not match the signer's certificate.");
                     }
-                    vr.IsValid = true;
-                    vr.Certificate = signerCertificate;
+                    result.IsValid = true;
+                    result.Certificate = signerCertificate;
                 }
                 catch (Exception ex) //Org.BouncyCastle.Cms.CmsException
                 {
-                    vr.FailureDescription = ex.Message;
-                    vr.IsValid = false;
+                    result.FailureDescription = ex.Message;
+                    result.IsValid = false;
                     // one signer that fails makes the file invalid
-                    return vr;
+                    return result;
                 }
             }
 
-            return vr;
+            return result;
         }
 
         /// <summary>
         /// verify CMS signature file with included attached payload
-        /// WARNING: this method implies that signarture file contains only ASN.1 encoded content
+        /// WARNING: this method implies that signature file contains only ASN.1 encoded content
         /// </summary>
         /// <param name="signature"></param>
         /// <returns></returns>
         public static CmsValidationResult VerifyAttached(String signature)
         {
-            CmsValidationResult vr = new CmsValidationResult();
+            CmsValidationResult result = new CmsValidationResult();
 
             Console.WriteLine("Starting verification...");
 
-            CmsSignedData sd = null;
+            CmsSignedData signedData = null;
             try
             {
-                sd = new CmsSignedData(File.ReadAllBytes(signature));
+                signedData = new CmsSignedData(File.ReadAllBytes(signature));
             }
             catch (CmsException ex)
             {
-                vr.IsValid = false;
-                vr.FailureDescription = ex.Message;
-                return vr;
+                result.IsValid = false;
+                result.FailureDescription = ex.Message;
+                return result;
             }
             catch (Exception ex) //System.IO.IOException
             {
-                vr.IsValid = false;
-                vr.FailureDescription = ex.Message;
-                return vr;
+                result.IsValid = false;
+                result.FailureDescription = ex.Message;
+                return result;
             }
 
-            ICollection certs = sd.GetCertificates("COLLECTION").GetMatches(null);
+            ICollection certs = signedData.GetCertificates("COLLECTION").GetMatches(null);
 
             List<X509Certificate> certificates = new List<X509Certificate>();
 
@@ -148,7 +148,7 @@ namespace SyraRo
 
             }
 
-                                                    SignerInformationStore signers = sd.GetSignerInfos();
+                                                    SignerInformationStore signers = signedData.GetSignerInfos();
                                                     foreach (SignerInformation signer in signers.GetSigners())
                                                     {
                                                         try
@@ -159,21 +159,21 @@ namespace SyraRo
                                                             {
                                                                 throw new CmsException("The signature does not match the signer's certificate.");
                                                             }
-                                                            vr.IsValid = true;
-                                                            vr.Certificate = signerCertificate;
+                                                            result.IsValid = true;
+                                                            result.Certificate = signerCertificate;
 
-                                                            vr.Content = sd.SignedContent.GetContent() as byte[];
+                                                            result.Content = signedData.SignedContent.GetContent() as byte[];
                                                         }
                                                         catch (Exception ex) //Org.BouncyCastle.Cms.CmsException
                                                         {
-                                                            vr.IsValid = false;
-                                                            vr.FailureDescription = ex.Message;
+                                                            result.IsValid = false;
+                                                            result.FailureDescription = ex.Message;
                                                             // one signer that fails makes the file invalid
-                                                            return vr;
+                                                            return result;
                                                         }
                                                     }
 
-            return vr;
+            return result;
         }
 
     }
