@@ -212,7 +212,7 @@ namespace LanvoTix
 
         public event PropertyChangedEventHandler PropertyChanged;
 
-        private void OnPropertyChagned(string property)
+        private void OnPropertyChanged(string property)
         {
             if (PropertyChanged != null)
             {
@@ -227,7 +227,7 @@ namespace LanvoTix
             set
             {   
                 _isSigningMode = value;
-                OnPropertyChagned("IsSigningMode");
+                OnPropertyChanged("IsSigningMode");
             }
             get { return _isSigningMode; }
         }
@@ -240,7 +240,7 @@ namespace LanvoTix
             set
             {
                 _isIdle = value;
-                OnPropertyChagned("IsIdle");
+                OnPropertyChanged("IsIdle");
             }
             get { return _isIdle; }
         }
@@ -248,7 +248,7 @@ namespace LanvoTix
         public double Progress
         {
             get { return _progress; }
-            set { _progress = value; OnPropertyChagned("Progress"); }
+            set { _progress = value; OnPropertyChanged("Progress"); }
         }
 
         /// <summary>

@@ -144,7 +144,7 @@ namespace LanvoTix.license
         /// Returns its argument, so a caller can set Valid and change the label's look in one
         /// assignment.
         /// </summary>
-        private bool setValid(Label Label, bool Valid)
+        private bool SetValid(Label Label, bool Valid)
         {
             if (Valid)
             {
@@ -166,11 +166,11 @@ namespace LanvoTix.license
         /// </summary>
         private bool IsValid()
         {
-            setValid(CompanyNameLabel, true);
-            setValid(FullNamelabel, true);
-            setValid(IDlabel, true);
-            setValid(Phonelabel, true);
-            setValid(Emaillabel, true);
+            SetValid(CompanyNameLabel, true);
+            SetValid(FullNamelabel, true);
+            SetValid(IDlabel, true);
+            SetValid(Phonelabel, true);
+            SetValid(Emaillabel, true);
 
             bool Valid = true;
 
@@ -178,15 +178,15 @@ namespace LanvoTix.license
             long phoneNumber = 0;
             // There is no early return, so every failing field is marked, not just the first.
             if (String.IsNullOrEmpty(CompanyNametextBox.Text) || CompanyNametextBox.Text.Length < 3)
-                Valid = setValid(CompanyNameLabel, false);
+                Valid = SetValid(CompanyNameLabel, false);
             if (String.IsNullOrEmpty(FullNametextBox.Text) || FullNametextBox.Text.Length < 5)
-                Valid = setValid(FullNamelabel, false);
+                Valid = SetValid(FullNamelabel, false);
             if (String.IsNullOrEmpty(IDtextBox.Text) || IDtextBox.Text.Length < 6 || IDtextBox.Text.Length > 10 || !(int.TryParse(IDtextBox.Text, out n)))
-                Valid = setValid(IDlabel, false);
+                Valid = SetValid(IDlabel, false);
             if (String.IsNullOrEmpty(PhonetextBox.Text) || PhonetextBox.Text.Length < 8 || PhonetextBox.Text.Length > 15 || !(long.TryParse(PhonetextBox.Text, out phoneNumber)))
-                Valid = setValid(Phonelabel, false);
+                Valid = SetValid(Phonelabel, false);
             if (!IsValidEmail(EmailtextBox.Text))
-                Valid = setValid(Emaillabel, false);
+                Valid = SetValid(Emaillabel, false);
 
             return Valid;
         }
