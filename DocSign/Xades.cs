@@ -107,11 +107,10 @@ namespace DocSign
                 issuerSerial.AppendChild(x509IssuerName);
                 x509IssuerName.InnerText = cert.Issuer;
                 KeyInfoX509Data keyInfoData = new KeyInfoX509Data(cert); 
-                string issuerName = cert.Issuer; 
                 // KeyInfoX509Data turns the serial string into the form written to
                 // X509SerialNumber; it holds only this one pair, so index 0 is the entry just
                 // added.
-                keyInfoData.AddIssuerSerial(issuerName, cert.GetSerialNumberString()); 
+                keyInfoData.AddIssuerSerial(cert.Issuer, cert.GetSerialNumberString()); 
                 XmlElement x509SerialNumber = xdoc.CreateElement("X509SerialNumber", "http://www.w3.org/2000/09/xmldsig#");
                 issuerSerial.AppendChild(x509SerialNumber);
                 x509SerialNumber.InnerXml = ((X509IssuerSerial)keyInfoData.IssuerSerials[0]).SerialNumber;
@@ -293,9 +292,9 @@ namespace DocSign
             XmlElement canonicalizationMethod = xdoc.CreateElement("CanonicalizationMethod", "http://www.w3.org/2000/09/xmldsig#");
             sigAndRefTimeStamp.AppendChild(canonicalizationMethod);
             canonicalizationMethod.SetAttribute("Algorithm", "http://www.w3.org/TR/2001/REC-xml-c14n-20010315");
-            XmlElement eTimestamp = xdoc.CreateElement("xd", "EncapsulatedTimeStamp", "http://uri.etsi.org/01903/v1.3.2#");
-            sigAndRefTimeStamp.AppendChild(eTimestamp);
-            eTimestamp.InnerXml = Convert.ToBase64String(tsr.GetEncoded());
+            XmlElement encapsulatedTimeStamp = xdoc.CreateElement("xd", "EncapsulatedTimeStamp", "http://uri.etsi.org/01903/v1.3.2#");
+            sigAndRefTimeStamp.AppendChild(encapsulatedTimeStamp);
+            encapsulatedTimeStamp.InnerXml = Convert.ToBase64String(tsr.GetEncoded());
         }
 
         /// <summary>
@@ -352,8 +351,6 @@ namespace DocSign
         public static DataObject CreateQualifiedPropertiesObject(X509Certificate2 xcer, string hashAlgURI)
         {
             XmlDocument doc = new XmlDocument();
-            XmlNamespaceManager nsmgr = new XmlNamespaceManager(doc.NameTable);
-            nsmgr.AddNamespace("xd", "http://uri.etsi.org/01903/v1.3.2#");
             XmlElement qualifyingProperties = doc.CreateElement("xd", "QualifyingProperties", "http://uri.etsi.org/01903/v1.3.2#");
             // Target has to point at the Id of the enclosing Signature element.
             qualifyingProperties.SetAttribute("Target", "#idPackageSignature");
@@ -390,8 +387,7 @@ namespace DocSign
             x509IssuerName.InnerText = xcer.Issuer;
             issuerSerial.AppendChild(x509IssuerName);
             KeyInfoX509Data keyInfoData = new KeyInfoX509Data(xcer);
-            string issuerName = xcer.Issuer;
-            keyInfoData.AddIssuerSerial(issuerName, xcer.GetSerialNumberString());
+            keyInfoData.AddIssuerSerial(xcer.Issuer, xcer.GetSerialNumberString());
             XmlElement x509SerialNumber = doc.CreateElement("X509SerialNumber", "http://www.w3.org/2000/09/xmldsig#");
             x509SerialNumber.InnerXml = ((X509IssuerSerial)keyInfoData.IssuerSerials[0]).SerialNumber; 
             issuerSerial.AppendChild(x509SerialNumber);
